@@ -25,8 +25,8 @@ namespace PelnoFen
                 WindowStartupLocation = WindowStartupLocation.CenterOwner, Content = scroll,
                 FontFamily = win.FontFamily, FontSize = 14, Background = win.Background,
                 Foreground = win.Foreground };
-            dialog.SetResourceReference(Control.BackgroundProperty, "CanvasBrush");
-            dialog.SetResourceReference(Control.ForegroundProperty, "InkBrush");
+            dialog.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "CanvasBrush");
+            dialog.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "InkBrush");
             // The caption is styled on SourceInitialized because the window handle exists by then
             // but the window is not yet shown.
             dialog.SourceInitialized += (_, __) => Caption(dialog);
@@ -55,34 +55,13 @@ namespace PelnoFen
                 MinHeight = 30 };
             var save = ActionButton("保存", () =>
             {
-                // A blank or whitespace title keeps the dialog open, so RenameTo never receives an
+                // A blank or whitespace title keeps the dialog open, so Rename never receives an
                 // empty title.
                 if (!string.IsNullOrWhiteSpace(field.Text)) dialog.DialogResult = true;
             }); save.IsDefault = true;
             panel.Children.Add(field); panel.Children.Add(save);
             dialog.Loaded += (_, __) => { field.Focus(); field.SelectAll(); };
-            if (dialog.ShowDialog() == true) RenameTo(field.Text);
-        }
-
-        private async void RenameTo(string title)
-        {
-            var old = (string)active["title"];
-            // An unchanged title sends no request and leaves the queue untouched.
-            if (title == old) return;
-            // The new title is applied and saved before the request, so the list shows it at once.
-            // Only the non-network failures below put `old` back.
-            active["title"] = title; Save();
-            try { await api.Post("/threads/rename",
-                    new { threadId = (string)active["id"], title }); }
-            catch (Exception error) when (Network(error))
-            {
-                // On a network failure the local title stays. Every queued rename entry is
-                // rewritten to this title, so a later replay sends the newest name rather than an
-                // earlier one.
-                foreach (var q in Queue()) if ((string)q["type"] == "rename") q["title"] = title;
-            }
-            catch (UnauthorizedAccessException) { active["title"] = old; Save(); Account(); }
-            catch (Exception error) { active["title"] = old; Save(); Toast(Describe(error)); }
+            if (dialog.ShowDialog() == true) Rename(field.Text);
         }
 
         private IEnumerable<JObject> DeletedThreads()
@@ -151,16 +130,13 @@ namespace PelnoFen
             if (choice.ShowDialog() != true) return;
             try
             {
-                // Threads without a remote entry take the legacy path. The others send the
-                // revision the local copy was read at: relationRevision for restore,
-                // metadataRevision for purge. A conflict then reports a change made on another
+                // Threads without a remote entry take the legacy path. The others are purged
+                // through TrashHistory, or restored by writing the copy without its deletion fields
+                // over the server copy it was read from. A conflict then reports a change made on another
                 // device.
-                if (remote[threadId] == null) await SelectLegacyDeletion(thread);
-                else await api.Post(restoring
-                        ? "/threads/restore" : "/threads/purge",
-                        restoring
-                        ? (object)new { threadId, expectedRevision = thread.Value<string>("relationRevision") }
-                        : new { threadId, expectedMetadataRevision = thread.Value<string>("metadataRevision") });
+                if (remote[threadId] == null) await SelectLegacyDeletion(thread, restoring);
+                else if (!restoring) await TrashHistory(new HashSet<string> { threadId });
+                else { var copy = (JObject)thread.DeepClone(); copy.Remove("deletedAt"); copy.Remove("purgeAfter"); copy.Remove("purgedAt"); copy["updatedAt"] = Now(); await api.Sync(copy, thread); }
             }
             catch (Exception error) when (Conflict(error))
             { MessageBox.Show("该线已在其他设备更改。请刷新后重试。", "回收站"); return; }
@@ -169,15 +145,12 @@ namespace PelnoFen
             await Refresh();
         }
 
-        private async Task SelectLegacyDeletion(JObject thread)
+        private async Task SelectLegacyDeletion(JObject thread, bool? restoring = null)
         {
-            var answer = MessageBox.Show("选择“是”恢复此对话；选择“取消”永久删除。",
+            var answer = restoring != null ? (restoring == true ? MessageBoxResult.Yes : MessageBoxResult.No) : MessageBox.Show("选择“是”恢复此对话；选择“否”永久删除。",
                 "回收站", MessageBoxButton.YesNoCancel);
             if (answer == MessageBoxResult.Cancel) return;
             bool restore = answer == MessageBoxResult.Yes;
-            // The old deletedAt is captured before the fields change. It is sent as the expected
-            // value only when it is a string; otherwise null is sent.
-            var expected = thread["deletedAt"];
             if (restore)
             {
                 // Removing all three fields means DeletedThreads no longer lists the thread.
@@ -189,43 +162,9 @@ namespace PelnoFen
             {
                 thread["deletedAt"] = 1;
                 thread["purgeAfter"] = 1;
-                thread["purgedAt"] = thread["id"];
+                thread["purgedAt"] = Now();
             }
-            // Local state is saved before publishing, so it persists even if the publish call
-            // throws.
-            api.Save();
-            await api.PublishThread((string)thread["id"],
-                new List<Delta>(LocalDelta.For(api.Owner, restore
-                    ? new[] { "deleted-at", "purge-after", "purged-at" }
-                    : new[] { "deleted-at", "purge-after", "purged-at" },
-                    thread, (string)thread["id"])),
-                expected?.Type == JTokenType.String ? (string)expected : null);
-        }
-
-        private async Task ChangeMetadata(string title)
-        {
-            if (MemberModelsUnavailable())
-            { Toast("会员模型暂不可用；请保留当前对话后稍后刷新"); return; }
-            if (!Ready().Any())
-            { if (api.Owner == "") Account(); else ConfigureModel(); return; }
-            PersistTurnSettings();
-            // Threads without a remote entry never go through ChangeMetadata. A null title only
-            // resets the local title to Default.
-            if (remote[(string)active["id"]] == null)
-            {
-                if (title == null) { active["title"] = Default; Save(); Toast("已切换模型"); }
-                else { await api.Post("/threads/rename", new { threadId = (string)active["id"], title }); await Refresh(); }
-                return;
-            }
-            var path = (string)active["id"];
-            // The modelId and Memory() are joined with a bar. For example, modelId "m1" with
-            // Memory() "x" gives "m1|x", and a missing modelId gives "|x".
-            string value = (active.Value<string>("modelId") ?? "") + "|" + Memory();
-            string money = HostedPolicy(Selected()) ? "@pelnofen" + path : Value(path);
-            await api.ChangeMetadata(path, new List<Delta> {
-                API.From(title == null ? "metadata.model" : "metadata.conversation",
-                    money,(title??(string)active["title"])+"\n"+value) });
-            await Refresh();
+            Save();
         }
 
         private void ShowPausedMemberModels()
@@ -240,15 +179,15 @@ namespace PelnoFen
             models.Click += async (_, __) =>
             {
                 try {
-                    // One HttpRequestException triggers an inventory refresh and one retry. A
+                    // One HttpRequestException triggers one retry. A
                     // second failure reaches the outer catch, shows a toast and keeps this dialog
                     // open.
                     JArray entries; try {
-                        entries = await api.PlatformModels("chat");
+                        entries = await api.Models();
                     } catch (HttpRequestException) {
-                        await api.RefreshInventory(); entries = await api.PlatformModels("chat");
+                        entries = await api.Models();
                     }
-                    api.RecordMembership(entries); Toast("会员模型信息已更新");
+                    catalog = entries; Toast("会员模型信息已更新");
                 } catch (Exception error) { Toast(Describe(error)); return; }
                 // This dialog closes before Choose runs so the picker does not stack on it. If
                 // models are still unavailable, Choose reopens this dialog.
@@ -388,8 +327,8 @@ namespace PelnoFen
             {
                 if (e.Key == Key.Escape) { e.Handled = true; dialog.Close(); }
             };
-            select.SetResourceReference(Control.BackgroundProperty, "PrimaryBrush");
-            select.SetResourceReference(Control.ForegroundProperty, "OnPrimaryBrush");
+            select.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "PrimaryBrush");
+            select.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "OnPrimaryBrush");
             actions.Children.Add(select); actions.Children.Add(star);
             list.MouseDoubleClick += (_, __) =>
             { if (select.IsEnabled) select.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); };
@@ -402,7 +341,7 @@ namespace PelnoFen
             dialog.ShowDialog();
         }
 
-        private static void Launch(string path) => System.Diagnostics.Process.Start("https://works.pelnofen.example" + path);
+        private static void Launch(string path) => System.Diagnostics.Process.Start(Uri.IsWellFormedUriString(path, UriKind.Absolute) ? path : Service.Origin + path);
 
         private void Account()
         {
@@ -441,10 +380,10 @@ namespace PelnoFen
                 account.Items.Add(new Separator());
                 Item(account, "退出当前账号", async () =>
                 {
-                    await api.Logout();
-                    // Sign-out clears the thread cache, the active thread and the address before
+                    try { await api.Logout(); } catch (Exception error) { Toast(Describe(error)); return; }
+                    // Sign-out ends the local login and loads the guest profile before
                     // the UI is redrawn.
-                    remote = new JObject(); active = null; address = "";
+                    EndLocalLogin();
                     win.Title = "极光Ⅱ · 远行集"; RenderThreadList();
                     Render();
                     Toast("已退出当前账号");

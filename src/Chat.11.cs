@@ -17,7 +17,7 @@ namespace PelnoFen
 {
  internal sealed partial class Chat {
   private async void HandleLaunch() {
-   LaunchTarget target=pendingLaunch;
+   ExternalTarget target=pendingLaunch;
    // Runs only once launch handling is ready and the main window is shown; a session link waits
    // while the app is busy.
    if(!launchReady||!win.IsVisible||target==null||target.Session!=null&&Busy)return;

@@ -104,7 +104,7 @@ internal sealed partial class Chat
    hint.Visibility=hint.Text.Length==0?Visibility.Collapsed:Visibility.Visible;
    status.Text="";
    orders.Items.Clear();selection();foreach(SubscriptionRow row in rows)orders.Items.Add(row);
-   var target=rows.FirstOrDefault(x=>x.Id==checkout);if(target!=null&&string.IsNullOrEmpty(checkout))orders.ScrollIntoView(target);
+   var target=rows.FirstOrDefault(x=>x.Id==checkout);if(target!=null)orders.ScrollIntoView(target);
    offers=scoped["offers"] as JArray;if(offers==null||offers.Count>200)throw new InvalidDataException("套餐清单不完整。");
    var checkoutProducts=scoped["checkoutProducts"] as JArray;
    var appPaymentChannels=scoped["appPaymentChannels"] as JArray;

@@ -178,7 +178,6 @@ namespace PelnoFen {
             }
 
             public async void OnCollectClicked(object s, RoutedEventArgs e) {
-        if (!billing.VerifyAccountEmail(dialog, owner)) return;
         await read();
             }
         }

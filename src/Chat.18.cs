@@ -332,12 +332,7 @@ namespace PelnoFen
 
             public void OnCancelClicked(object s, System.Windows.RoutedEventArgs e)
             {
-                ViewRestoreStateMachine machine = default(ViewRestoreStateMachine);
-                machine.Owner30 = this;
-                machine.Builder = System.Runtime.CompilerServices.AsyncVoidMethodBuilder.Create();
-                machine.State92 = -1;
-                System.Runtime.CompilerServices.AsyncVoidMethodBuilder builder = machine.Builder;
-                builder.Start(ref machine);
+                this.CloseDialog();
             }
 
             /// <summary>

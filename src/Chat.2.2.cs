@@ -9,7 +9,7 @@ using System.Windows.Controls;
 namespace PelnoFen {
     internal sealed partial class Chat {
 
-        private sealed class AccountAccess {
+        private sealed partial class AccountAccess {
             public StackPanel panel;
             public Window dialog;
             public TextBox email;

@@ -318,7 +318,7 @@ internal sealed partial class Chat {
             row.Period = query == "" && next != group ? next : ""; group = next;
             rows.Add(row);
         }
-        // The selecting flag makes SelectHistory ignore selection events caused by this rebuild.
+        // The selecting flag makes the list handler ignore selection events caused by this rebuild.
         selecting = true; try {
             var list = Get<ListBox>("History"); list.ItemsSource = rows;
             Get<Button>("ManageHistory").IsEnabled = rows.Any(delegate(Row r) { return CanTrashHistory(r.Thread); });
@@ -328,96 +328,14 @@ internal sealed partial class Chat {
         finally { selecting = false; }
     }
     private bool CanTrashHistory(JObject thread) { return (thread.Value<long?>("purgedAt") ?? 0) == 0; }
-    /// <summary>
-    /// Archives the given rows on the server and then removes them locally. If any server call
-    /// fails, the local list is left untouched. For a single row, the neighbouring thread is opened
-    /// first so the view does not stay on the archived one.
-    /// </summary>
-    private async void SelectHistory(Row[] rows, bool preselect = false) {
-        if (selecting || Busy || rows.Length == 0) return;
-        if (!rows.All(delegate(Row r) { return CanTrashHistory(r.Thread); })) return;
-        // The index is read before any await, because Sessions may change while the calls are in
-        // progress.
-        var active = (string?)this.active["id"]; var index = rows.Length == 1 ? Sessions.IndexOf(rows[0].Thread) : -1; Row? selectAfterwards = null;
-        if (rows.Length == 1) {
-            var by = rows[0];
-            var nextId = by.Thread["id"];
-            if (preselect) {
-                var processSnapshot = new HashSet<string>(rows.Select(delegate(Row row) { return (string?)row.Thread["id"]; })!, StringComparer.Ordinal);
-                var processing = (ListBox)by.Tag;
-                var positions = processing.Items.Cast<object?>().Select(delegate(object? value, int at) { return new { value, at }; }).Where(row =>
-                    !ReferenceEquals(row.value, by) && row.value is Row processed && processSnapshot.Contains((string?)processed.Thread["id"]!)).ToList();
-                var remover = positions.Where(row => row.at < processing.SelectedIndex).Count();
-                // Positions are removed from the highest down, so the indices still to be removed
-                // stay valid.
-                for (var at = positions.Count - 1; at >= 0; at--) processing.Items.RemoveAt(positions[at].at);
-                if (remover > 0) processing.SelectedIndex -= remover;
-                if ((string?)by.Thread["id"] == active) { selectAfterwards = rows[rows.Length - 1]; nextId = rows[rows.Length - 1].Thread["id"]; }
-            } else {
-                var list = by.Tag as ListBox;
-                if (list == null && rows.Length == 1) list = Get<ListBox>("History");
-                var at2 = list == null ? -1 : list.Items.Cast<object?>().TakeWhile(delegate(object? row) { return !ReferenceEquals(row, rows[0]); }).Count();
-                // The row below is preferred, then the row above. With neither, nextId stays null
-                // and no thread is opened.
-                if (list != null && at2 + 1 < list.Items.Count && list.Items[at2 + 1] is Row below) nextId = below.Thread["id"];
-                else if (list != null && at2 > 0 && list.Items[at2 - 1] is Row above) nextId = above.Thread["id"];
-                else nextId = null;
-            }
-            if (nextId != null) { var next = Service.Find(Sessions, (string?)nextId); if (next != null) Open(next); }
-        }
-        // Rows are archived one at a time. An earlier row may already be archived on the server
-        // when a later one fails.
-        try { foreach (var row in rows) await api.TrashThreadAsync((string?)row.Thread["id"], $"{AppName}历史归档"); }
-        catch (Exception failure) { UserMessage("历史归档失败，本机列表未改变。", failure); return; }
-        if (rows.Length > 1) {
-            var selected = new HashSet<string>(rows.Select(delegate(Row row) { return (string?)row.Thread["id"]; })!, StringComparer.Ordinal);
-            if (selected.Contains((string?)this.active["id"]!)) Open(Blank());
-            // Removal runs backwards so RemoveAt does not shift entries that are still to be
-            // checked.
-            for (var index2 = Sessions.Count - 1; index2 >= 0; index2--) if (Sessions[index2] is JObject thread && selected.Contains((string?)thread["id"]!)) Sessions.RemoveAt(index2);
-            Save();
-            var list2 = Get<ListBox>("History");
-            if (preselect) list2.SelectedIndex = -1;
-        } else if (index >= 0) { Sessions.RemoveAt(index); Save(); }
-        if (preselect && rows.Length != 1) {
-            var list3 = Get<ListBox>("History");
-            list3.SelectedIndex = -1;
-            var remaining = list3.Items.OfType<Row>().ToList();
-            CheckBox allChecks = Get<CheckBox>("HistoryAll"), currentChecks = Get<CheckBox>("HistoryCurrent");
-            allChecks.IsChecked = remaining.Count > 0 && remaining.All(delegate(Row r) { return r.Selected; });
-            currentChecks.IsChecked = remaining.Select(delegate(Row r) { return r.Thread; }).GroupBy(delegate(JObject t) { return (bool)t["storedInDataDirectory"]!; }).Select(delegate(IGrouping<bool, JObject> g) {
-                var selected = remaining.Where(delegate(Row r) { return r.Selected && (bool)r.Thread["storedInDataDirectory"]!; }).ToList();
-                return selected.Count == g.Count() ? (bool?)true : selected.Count > 0 ? (bool?)null : false;
-            }).Distinct().Count() == 1 ? remaining.Select(delegate(Row r) { return r.Thread; }).GroupBy(delegate(JObject t) { return (bool)t["storedInDataDirectory"]!; }).Select(delegate(IGrouping<bool, JObject> g) {
-                var selected = remaining.Where(delegate(Row r) { return r.Selected && (bool)r.Thread["storedInDataDirectory"]!; }).ToList();
-                return selected.Count == g.Count() ? (bool?)true : selected.Count > 0 ? (bool?)null : false;
-            }).First() : null;
-        } else Rail(!preselect, false);
-        History(); if (selectAfterwards != null) { var index3 = Sessions.OfType<JObject>().TakeWhile(delegate(JObject t) { return !ReferenceEquals(t, selectAfterwards.Thread); }).Count(); ((ListBox)selectAfterwards.Tag).SelectedIndex = index3; ((ListBox)selectAfterwards.Tag).ScrollIntoView(selectAfterwards); } else if (rows.Length == 1) ToggleHistory(null, null);
-    }
-    /// <summary>
-    /// Archives every id on the server before any local change. The blank thread is opened before
-    /// removal so the active thread is never one that has been removed.
-    /// </summary>
-    private async Task TrashHistory(HashSet<string> selected) {
-        var clearCurrent = selected.Contains((string?)active["id"]!);
-        try { foreach (var id in selected) await api.TrashThreadAsync(id, $"{AppName}历史归档"); }
-        catch (Exception failure) { UserMessage("历史归档失败，本机列表未改变。", failure); return; }
-        if (clearCurrent) Open(Blank());
-        for (var index = Sessions.Count - 1; index >= 0; index--) if (Sessions[index] is JObject thread && selected.Contains((string?)thread["id"]!)) Sessions.RemoveAt(index);
-        Save();
-        Get<ListBox>("History").SelectedIndex = -1;
-        History();
-        ToggleHistory(null, null);
-    }
     private void BindHistorySearch() {
         var list = Get<ListBox>("History"); TextBox find = Get<TextBox>("Find");
         Click("SearchReturn", ReturnToSearch);
-        Click("ManageHistory", delegate { SelectHistory(list.Items.OfType<Row>().Where(delegate(Row r) { return CanTrashHistory(r.Thread); }).ToArray()); });
+        Click("ManageHistory", delegate { SessionHistory(list.Items.OfType<Row>().Where(delegate(Row r) { return CanTrashHistory(r.Thread); }).ToArray(), false); });
         Click("HistoryBin", RecycleBin);
-        // The Delete key archives only the selected row, and only when it can be trashed.
+        // The Delete key offers only the selected row for deletion, and only when it can be trashed.
         list.PreviewKeyDown += delegate(object s, KeyEventArgs e) {
-            if (e.Key == Key.Delete && !Busy && list.SelectedItem is Row row && CanTrashHistory(row.Thread)) { e.Handled = true; SelectHistory(new[] { row }, true); }
+            if (e.Key == Key.Delete && !Busy && list.SelectedItem is Row row && CanTrashHistory(row.Thread)) { e.Handled = true; SessionHistory(new[] { row }, true); }
         };
         // The menu is built for the row under the pointer, falling back to the selection. Handling
         // the event suppresses the menu when there is nothing to act on.
@@ -425,7 +343,7 @@ internal sealed partial class Chat {
             var item = e.OriginalSource is DependencyObject source ? ItemsControl.ContainerFromElement(list, source) as ListBoxItem : null;
             var row = item == null ? list.SelectedItem as Row : item.Content as Row;
             if (Busy || row == null || !CanTrashHistory(row.Thread)) { e.Handled = true; return; }
-            list.ContextMenu!.Items.Clear(); Item(list.ContextMenu, "永久删除", delegate { SelectHistory(new[] { row }, true); });
+            list.ContextMenu!.Items.Clear(); Item(list.ContextMenu, "永久删除", delegate { SessionHistory(new[] { row }, true); });
         };
         list.ContextMenu = new ContextMenu();
         // A click opens a result only while a query is active. Without a query, normal selection

@@ -56,13 +56,6 @@ namespace PelnoFen {
             if (theme != "system" && theme != "light" && theme != "dark") throw new InvalidDataException("账户外观数据无效。");
             state["appearanceTheme"] = theme; ApplyAppearance();
         }
-        private async Task<JObject> ReadAppearance(string owner) {
-            var result = await api.ReadAppearance();
-            // The account may have changed while the request was in flight. A result for a
-            // previous owner is thrown away rather than shown in the new owner's dialog.
-            if (api.Owner != owner) throw new InvalidOperationException();
-            return (JObject)result["appearance"];
-        }
         private void ChooseAppearance() {
             string owner = api.Owner;
             if (owner == "") return;
@@ -76,6 +69,7 @@ namespace PelnoFen {
             var save = ActionButton("保存", () => { }); var again = ActionButton("重新读取", () => { }); var back = ActionButton("返回", () => dialog.Close()); back.IsCancel = true; WorkPrimary(save);
             var actions = new WrapPanel { HorizontalAlignment = System.Windows.HorizontalAlignment.Right }; actions.Children.Add(again); actions.Children.Add(back); actions.Children.Add(save); panel.Children.Add(actions);
             RadioButton selected = null; long revision = 0; bool writing = false, focusSelection = true;
+            long stored = 0; Task<JObject> putting = null;
             foreach (var value in new[] { new[] { "system", "跟随系统" }, new[] { "light", "浅色" }, new[] { "dark", "深色" } }) {
                 var option = new RadioButton { Content = value[1], Tag = value[0], MinHeight = 38, VerticalContentAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(0, 1, 0, 1) };
                 if (!SystemParameters.HighContrast) option.Style = (Style)win.FindResource("ThemeOption");
@@ -89,16 +83,16 @@ namespace PelnoFen {
             // and revision still equals the value taken at the start. A save bumps revision, so a
             // read that finishes after a save began never overwrites the user's choice. Resetting
             // revision to 0 afterwards lets the next read start clean.
-            read = async () => { long expected = revision; again.IsEnabled = false; save.IsEnabled = false; status.Visibility = Visibility.Collapsed; foreach (RadioButton option in choices.Children) option.IsEnabled = false; try { var appearance = await ReadAppearance(owner); if (!dialog.IsVisible || api.Owner != owner || revision != expected) return; string target = appearance == null ? "light" : (string)appearance["theme"]; foreach (RadioButton option in choices.Children) { option.IsChecked = (string)option.Tag == target; if ((string)option.Tag == target) option.Focus(); } status.Visibility = Visibility.Collapsed; save.IsEnabled = true; revision = 0; } catch (Exception error) { if (!dialog.IsVisible || api.Owner != owner || revision != expected) return; status.Text = "读取失败：" + error.GetBaseException().Message; status.Foreground = (System.Windows.Media.Brush)win.Resources["StatusBrush"]; status.Visibility = Visibility.Visible; revision = 0; } finally { if (dialog.IsVisible) foreach (RadioButton option in choices.Children) option.IsEnabled = !writing; again.IsEnabled = !writing; if (!writing) save.IsEnabled = selected != null; } };
+            read = async () => { long expected = revision; again.IsEnabled = false; save.IsEnabled = false; status.Visibility = Visibility.Collapsed; foreach (RadioButton option in choices.Children) option.IsEnabled = false; try { var appearance = await ReadAppearance(owner); if (!dialog.IsVisible || api.Owner != owner || revision != expected) return; stored = appearance.Value<long>("revision"); string target = appearance == null ? "light" : (string)appearance["theme"]; foreach (RadioButton option in choices.Children) { option.IsChecked = (string)option.Tag == target; if ((string)option.Tag == target) option.Focus(); } status.Visibility = Visibility.Collapsed; save.IsEnabled = true; revision = 0; } catch (Exception error) { if (!dialog.IsVisible || api.Owner != owner || revision != expected) return; status.Text = "读取失败：" + error.GetBaseException().Message; status.Foreground = (System.Windows.Media.Brush)win.Resources["StatusBrush"]; status.Visibility = Visibility.Visible; revision = 0; } finally { if (dialog.IsVisible) foreach (RadioButton option in choices.Children) option.IsEnabled = !writing; again.IsEnabled = !writing; if (!writing) save.IsEnabled = selected != null; } };
             again.Click += async (_, __) => await read();
             save.Click += async (_, __) => {
                 // token is the revision this save owns. An error is shown only if no later read or
                 // save has replaced it. expected holds the theme in effect before the save, and
                 // only that option stays enabled after a failure.
                 if (selected == null) return; string choice = (string)selected.Tag, expected = (string)state["appearanceTheme"]; long token = ++revision; writing = true; again.IsEnabled = false; save.IsEnabled = false; status.Visibility = Visibility.Collapsed; foreach (RadioButton option in choices.Children) option.IsEnabled = false;
-                try { await api.PutAppearance(choice); }
+                try { var payload = await (putting = api.Json("PUT", "/api/account/appearance", new JObject { { "theme", choice }, { "revision", stored }, { "expectedAccountId", owner } })); if (api.Owner != owner || (string)payload["accountId"] != owner) throw new InvalidDataException("账号已变化。"); KeepAppearance((JObject)payload["appearance"]); Save(); writing = false; if (dialog.IsVisible) dialog.Close(); }
                 catch (OperationCanceledException) {}
-                catch (ServerForbidden) { if (api.Owner != owner) return; MessageBox.Show("服务刷新后权限已变化。请重新登录。", "Yonder Works"); dialog.Close(); }
+                catch (Service.ResponseError e) when (e.Status == 403) { if (api.Owner != owner) return; MessageBox.Show("服务刷新后权限已变化。请重新登录。", "Yonder Works"); writing = false; dialog.Close(); }
                 catch (Exception error) { if (!dialog.IsVisible || api.Owner != owner || revision != token) return; status.Text = error.GetBaseException().Message; status.Foreground = (System.Windows.Media.Brush)win.Resources["StatusBrush"]; status.Visibility = Visibility.Visible; foreach (RadioButton option in choices.Children) option.IsEnabled = (string)option.Tag == expected; again.IsEnabled = true; save.IsEnabled = selected != null && selected != choices.Children[choice == "system" ? 0 : choice == "light" ? 1 : 2]; focusSelection = true; }
                 finally { writing = false; }
             };
@@ -114,7 +108,7 @@ namespace PelnoFen {
             // While a save is running, closing is cancelled and retried after waiting up to 3 s
             // for the preference write. The handler is removed first so that the dialog.Close()
             // call here does not re-enter it. It is re-added when the wait result is not null.
-            closing = async (_, data) => { if (!writing) return; data.Cancel = true; dialog.Closing -= closing; if (await api.WaitForPrefsPut(TimeSpan.FromSeconds(3)) == null) dialog.Close(); else dialog.Closing += closing; };
+            closing = async (_, data) => { if (!writing) return; data.Cancel = true; dialog.Closing -= closing; if (await Task.WhenAny(putting, Task.Delay(TimeSpan.FromSeconds(3))) != putting) dialog.Close(); else dialog.Closing += closing; };
             dialog.Closing += closing;
             dialog.Loaded += async (_, __) => await read();
             dialog.ShowDialog(); Get<Button>("Account").Focus();
@@ -179,26 +173,15 @@ namespace PelnoFen {
             // The button is enabled only for a parseable amount and only while no request is
             // running. The min and max limits are checked on click, not here.
             bool busy = false; Action validate = () => next.IsEnabled = CashFen(amount.Text) != 0 && !busy;
-            amount.TextChanged += (_, __) => { feedback.Visibility = Visibility.Collapsed; validate(); };
+            var top = new AmountDialog { OwnerChat = this, parent = parent, owner = owner, window = window, amount = amount, minimum = min, maximum = max, custom = custom, presets = presets, hint = hint, choices = choices, method = method, feedback = feedback, next = next }; top.validate = top.RefreshValidity;
+            for (int index = 0; index < methods.Length; index++) ((RadioButton)choices.Children[index]).Checked += new GatewaySelector { Dialog4 = top, GatewayId = methods[index] }.OnGatewayClicked;
+            amount.TextChanged += top.OnAmountChanged;
             // Closing is refused while an order is being created, so the result always has a
             // window to open from.
             window.Closing += (_, e) => { if (busy) e.Cancel = true; };
-            next.Click += async (_, __) => {
-                long fen = CashFen(amount.Text); if (fen < min || fen > max) { feedback.Text = "充值金额必须为" + ((decimal)min / 100m).ToString("0.00", CultureInfo.InvariantCulture) + "–" + ((decimal)max / 100m).ToString("0.00", CultureInfo.InvariantCulture) + "元。"; feedback.Foreground = (System.Windows.Media.Brush)win.Resources["StatusBrush"]; feedback.Visibility = Visibility.Visible; amount.Focus(); return; }
-                busy = true; next.IsEnabled = false; amount.IsEnabled = false; choices.IsEnabled = false; feedback.Text = "正在创建充值订单…"; feedback.Foreground = (System.Windows.Media.Brush)win.Resources["MutedBrush"]; feedback.Visibility = Visibility.Visible;
-                try { WalletOrder order = await api.CreateTopUpOrder(fen, method); ReviewCashOrder(window, owner, order); }
-                catch (OperationCanceledException) {}
-                catch (ServerForbidden) { if (api.Owner != owner) return; MessageBox.Show("服务刷新后权限已变化。请重新登录。", "Yonder Works"); busy = false; window.Close(); }
-                catch (Exception error) {
-                    if (!window.IsVisible || api.Owner != owner) return;
-                    // A malformed server reply closes this dialog and reopens the wallet view, so
-                    // the limits and channels get re-read.
-                    if (error is JsonException) { busy = false; window.Close(); ShowWalletDialog(parent); return; }
-                    feedback.Text = error is BusyException ? "正在同步账户，请稍后重试。" : error.GetBaseException().Message; feedback.Foreground = (System.Windows.Media.Brush)win.Resources["StatusBrush"]; busy = false; next.IsEnabled = true; amount.IsEnabled = true; choices.IsEnabled = true;
-                }
-                finally { busy = false; }
-            };
+            window.Closing += top.OnClosing; next.Click += top.OnPayClicked;
             window.Loaded += (_, __) => { hint.Text = limits == null ? "正在确认充值上限…" : "单笔充值" + ((decimal)min / 100m).ToString("0.00", CultureInfo.InvariantCulture) + "–" + ((decimal)max / 100m).ToString("0.00", CultureInfo.InvariantCulture) + "元。"; validate(); amount.Focus(); amount.SelectAll(); };
+            window.Loaded += top.OnLoaded;
             window.ShowDialog();
         }
         private static string CashTarget(WalletOrder order, JToken result) {
@@ -228,26 +211,7 @@ namespace PelnoFen {
             }
             throw new IOException("付款链接与原订单不符。");
         }
-        private async Task<WalletOrder> ReadCashOrder(string owner, string id) {
-            JObject result = await api.ReadCashOrder(id);
-            // A reply that arrives after the owner changed is turned into a cancellation, and
-            // callers treat that silently.
-            if (api.Owner != owner) throw new OperationCanceledException();
-            JToken order = result["order"];
-            return order != null && order.Type == JTokenType.Object ? CashReceipt.Order(order) : null;
-        }
-        private async Task RestoreCashWindow(Window parent, Action<string> feedback) {
-            string owner = api.Owner, id;
-            try { JObject result = await api.CashStatus(); if (api.Owner != owner) return; JToken active = result["order"]; WalletOrder order = active != null && active.Type == JTokenType.Object ? CashReceipt.Order(active) : null; if (order != null && ForgetClosedIntent(order)) api.SaveSuppressionSoon(); id = api.PendingCashOrder; if (id == "") { if (order != null && order.Status == "pending") { ReviewCashOrder(parent, owner, order); return; } feedback(order == null ? "暂无可查看的充值订单。" : "最近充值已结束。"); return; } }
-            catch (OperationCanceledException) { return; } catch (ServerForbidden) { if (api.Owner == owner) { MessageBox.Show("服务刷新后权限已变化。请重新登录。", "Yonder Works"); parent.Close(); } return; }
-            catch (Exception error) { if (api.Owner == owner) feedback(error is BusyException ? "正在同步账户，请稍后重试。" : "查询充值记录失败：" + error.GetBaseException().Message); return; }
-            // A paid or closed order that still held its intent has the intent and the pending id
-            // dropped before the user is told. If a finished order had no matching intent, the
-            // outcome is reported as unconfirmed rather than as paid or closed.
-            try { WalletOrder order = await ReadCashOrder(owner, id); if (api.Owner != owner) return; bool remove = order != null && ForgetClosedIntent(order); if (remove) await api.ForgetPendingCashOrder(id); if (order == null || order.PaidOrClosed) { if (remove) feedback(order.Paid ? "充值已到账。" : "充值已关闭。"); else feedback("查询充值状态失败：" + (order == null ? "订单已不可用。" : "充值保存确认超时，请稍后重试。")); } else ReviewCashOrder(parent, owner, order); }
-            catch (OperationCanceledException) {} catch (ServerForbidden) { if (api.Owner == owner) { MessageBox.Show("服务刷新后权限已变化。请重新登录。", "Yonder Works"); parent.Close(); } }
-            catch (Exception error) { if (api.Owner == owner) feedback(error is BusyException ? "正在同步账户，请稍后重试。" : "查询充值记录失败：" + error.GetBaseException().Message); }
-        }
+        private Task RestoreCashWindow(Window parent, Action<string> feedback) => CheckOpenCashOrder(parent, feedback);
         private void ReviewCashOrder(Window parent, string owner, WalletOrder order) {
             var panel = new StackPanel { Margin = new Thickness(20) }; var window = Dialog("核对充值订单", panel, 485); window.Owner = parent;
             panel.Children.Add(new TextBlock { Text = "收款方 · 示例收款单位", TextWrapping = TextWrapping.Wrap });
@@ -262,6 +226,8 @@ namespace PelnoFen {
             bool busy = false, leftOrderWindow = false, attempted = order.CheckoutStarted, resumable = false;
             int stateRevision = 0;
             Action refresh = null; Action<WalletOrder> accept = null;
+            // Payment may be resumed on open only while at least 10 s remain, so no checkout restarts for an order about to lapse.
+            var review = new CashOrderReviewState { Host = this, owner = owner, order = order, window = window, info = info, QrImage = qr, message = message, actions = actions, pay = pay, query = query, attempted = order.CheckoutStarted, resumable = order.CheckoutStarted && order.Expires - Now() >= 10000 };
             // After payment has started, leaving the window explains what to do. Querying is
             // disabled while busy, and also once the window has already been left.
             window.Deactivated += (_, __) => { if (attempted && order.Status == "pending") { query.IsEnabled = busy ? false : !leftOrderWindow; message.Text = leftOrderWindow ? "正在等待跳转或完成支付；到账是权威结果。" : "已离开当前付款页。返回后可核对是否到账。"; message.Foreground = leftOrderWindow ? (System.Windows.Media.Brush)win.Resources["MutedBrush"] : (System.Windows.Media.Brush)win.Resources["StatusBrush"]; message.Visibility = Visibility.Visible; } };
@@ -271,66 +237,19 @@ namespace PelnoFen {
             // already running.
             window.Activated += async (_, __) => { if (attempted && order.Status == "pending" && !busy && !reading) await readFresh(); };
             Func<bool, Task> run = null;
-            // An order that is no longer pending, or has passed its expiry, is marked expired
-            // locally. Its intent for this gateway and amount is dropped and both buttons are
-            // disabled. Paid or closed orders go through accept instead.
-            refresh = () => { info.Text = order.Detail; if (order.PaidOrClosed) accept(order); else if (order.Status != "pending" || order.Expires <= Now()) { order.Status = order.Status == "pending" ? "expired" : order.Status; CashIntents.Remove(order.Gateway + "-" + order.Fen.ToString(CultureInfo.InvariantCulture)); api.SaveSuppressionSoon(); pay.IsEnabled = query.IsEnabled = false; message.Text = "该订单已不可支付，请返回重新核对。"; message.Foreground = (System.Windows.Media.Brush)win.Resources["StatusBrush"]; message.Visibility = Visibility.Visible; } else { pay.Content = order.Gateway == "wechat" ? (order.CheckoutStarted ? "显示微信付款码" : "创建微信付款码") : (order.CheckoutStarted ? "前往支付宝" : "创建支付宝订单"); query.IsEnabled = attempted && !resumable; } };
-            // Receipts with a lower revision than one already applied are ignored, so an
-            // out-of-order reply cannot roll the state back. An equal revision is applied again.
-            accept = (next) => { if (stateRevision > CashReceipt.Revision(next)) return; stateRevision = CashReceipt.Revision(next); order.ApplyReceipt(next); refresh(); };
+            refresh = review.refresh = review.RefreshView;
+            accept = review.accept = review.ApplyFreshOrder;
             // The fresh copy is applied only if this order is still the pending one and its expiry
             // did not change during the read.
-            readFresh = async () => { if (busy || reading) return; reading = true; long expected = order.Expires; try { WalletOrder current = await ReadCashOrder(owner, order.Id); if (current != null && window.IsVisible && api.Owner == owner && api.PendingCashOrder == order.Id && order.Expires == expected) accept(current); } catch (OperationCanceledException) {} catch (ServerForbidden) { if (api.Owner == owner) { MessageBox.Show("服务刷新后权限已变化。请重新登录。", "Yonder Works"); window.Close(); } } catch (WebException) { if (window.IsVisible && api.Owner == owner && api.PendingCashOrder == order.Id && !busy) { message.Text = "付款已保存；请返回账单核对到账状态。"; message.Foreground = (System.Windows.Media.Brush)win.Resources["StatusBrush"]; message.Visibility = Visibility.Visible; } } catch { } finally { reading = false; } };
-            run = async (forceQuery) => {
-                busy = true; pay.IsEnabled = query.IsEnabled = false; message.Text = "正在核对订单…"; message.Foreground = (System.Windows.Media.Brush)win.Resources["MutedBrush"]; message.Visibility = Visibility.Visible;
-                try {
-                    // An explicit query, or a restart after checkout was attempted but not
-                    // recorded as started, only reads status. Only a first payment press asks the
-                    // server to start checkout.
-                    JObject result = forceQuery || (attempted && !order.CheckoutStarted) ? await api.QueryCashOrder(order.Id) : await api.CheckoutCashOrder(order.Id);
-                    if (!CashReceipt.Valid(result, order.Id)) throw new IOException("支付渠道返回的订单与原订单不符。");
-                    string target = null;
-                    if ((forceQuery || order.CheckoutStarted) && result["order"] != null && result["order"].Type == JTokenType.Object) accept(CashReceipt.Order(result["order"]));
-                    else if (!forceQuery && !order.CheckoutStarted && (string)result["status"] == "pending") { target = CashTarget(order, result["payment"]); if (CashReceipt.Paid(JsonConvert.SerializeObject(result["order"]))) { accept(CashReceipt.Order(result["order"])); return; } }
-                    else if (!forceQuery && !order.CheckoutStarted && (string)result["status"] == "paid" && !order.Paid) { WalletOrder current = await ReadCashOrder(owner, order.Id); accept(current?.Paid == true ? current : CashReceipt.Order(result["order"])); return; }
-                    else throw new IOException(forceQuery || order.CheckoutStarted ? "从支付系统读取订单结果失败。" : "订单状态已变化，请重新核对。");
-                    // Even after checkout returns a link, the order is queried again before
-                    // anything is opened, because checkout may already have taken effect on the
-                    // server.
-                    if (target != null && window.IsVisible) {
-                        attempted = true; resumable = false; query.IsEnabled = false; pay.IsEnabled = false; message.Text = "订单可能已在告知付款页面后生效，正在重新核对。"; message.Visibility = Visibility.Visible;
-                        result = await api.QueryCashOrder(order.Id); if (!CashReceipt.Valid(result, order.Id)) throw new IOException("支付渠道返回的订单与原订单不符。"); if (result["order"] != null && result["order"].Type == JTokenType.Object) accept(CashReceipt.Order(result["order"]));
-                        else if (CashReceipt.Paid(JsonConvert.SerializeObject(result["order"])) || (string)result["status"] == "paid") { WalletOrder current = await ReadCashOrder(owner, order.Id); accept(current?.Paid == true ? current : CashReceipt.Order(result["order"])); return; }
-                        else if ((string)result["status"] != "pending") throw new IOException("订单状态已变化，请重新核对。");
-                        else { target = CashTarget(order, result["payment"]); if (CashReceipt.Paid(JsonConvert.SerializeObject(result["order"]))) { accept(CashReceipt.Order(result["order"])); return; } }
-                        // A WeChat code is shown only if checkout is recorded as started. An
-                        // Alipay link opens only if a saved intent for this amount names this
-                        // order and is not yet marked started. Otherwise the link is refused.
-                        if (target != null && (target.StartsWith("weixin://") ? !order.CheckoutStarted : order.Gateway != "alipay" || CashIntents["alipay-" + order.Fen.ToString(CultureInfo.InvariantCulture)] as JObject == null || (string)((JObject)CashIntents["alipay-" + order.Fen.ToString(CultureInfo.InvariantCulture)])["order"] != order.Id || (bool)((JObject)CashIntents["alipay-" + order.Fen.ToString(CultureInfo.InvariantCulture)])["started"])) throw new IOException("订单状态已变化，请重新核对。");
-                        // Before opening Alipay, the client waits up to 3 s for the preference
-                        // write. A null result here is treated as a timeout and nothing is opened.
-                        if (target == null) { accept(order); } else if (target.StartsWith("weixin://")) { qr.Source = PngBitmapSource(QrPng(target, 200)); qr.Visibility = Visibility.Visible; message.Text = "请使用手机微信扫码付款；扫码并输入密码后，Yonder Works 会自动刷新到账结果。"; busy = false; } else if (await api.WaitForPrefsPut(TimeSpan.FromSeconds(3)) == null) throw new IOException("充值保存确认超时，请稍后重试。");
-                        else { Process.Start(target); busy = false; message.Text = "已尝试打开支付宝。请使用能确认安全地址的浏览器完成付款；返回 Yonder Works 后核对到账状态。"; refresh(); }
-                    }
-                } catch (OperationCanceledException) { }
-                catch (ServerForbidden) { if (api.Owner != owner) return; MessageBox.Show("服务刷新后权限已变化。请重新登录。", "Yonder Works"); window.Close(); return; }
-                catch (BusyException) { }
-                catch (WebException) { message.Text = forceQuery || order.CheckoutStarted ? "从支付系统读取失败；请稍后查询，到账后会自动更新。" : "请求未确认；请等待订单到期。"; message.Foreground = (System.Windows.Media.Brush)win.Resources["StatusBrush"]; resumable = false; }
-                catch (Exception error) { if (error is JsonException && api.PendingCashOrder != order.Id) return; message.Text = forceQuery || order.CheckoutStarted ? (error is IOException && error.Message == "订单保存确认超时，请稍后重试。" ? "订单状态尚未确认；请稍后重新查询。" : "从支付系统读取失败；请稍后查询，到账后会自动更新。") : (error is IOException && error.Message == "订单状态已变化，请重新核对。" ? "订单状态已变化，请重新核对。" : "请求未确认；请等待订单到期。"); message.Foreground = (System.Windows.Media.Brush)win.Resources["StatusBrush"]; resumable = false; }
-                finally { busy = false; refresh(); }
-            };
-            pay.Click += async (_, __) => await run(false); query.Click += async (_, __) => await run(true);
+            readFresh = review.readFresh = review.RefreshOrderAsync;
+            review.run = review.RunAsync; pay.Click += review.OnPayClicked; query.Click += review.OnQueryClicked;
+            window.Deactivated += review.OnWindowLeft; window.Activated += review.OnActivated;
             // left is the number of milliseconds until expiry, based on the server's timestamp and
             // the local clock.
             DispatcherTimer expiry = new DispatcherTimer(); long left = order.Expires - Now();
-            // The timer fires 1 ms after expiry, but no later than 30 minutes, so refresh sees the
-            // order as expired. For longer expiries it keeps re-checking every 30 minutes until
-            // the order is paid or closed.
-            if (order.Status == "pending" && left > 0) { expiry.Interval = TimeSpan.FromMilliseconds(Math.Min(left, 30 * 60 * 1000) + 1); expiry.Tick += (_, __) => { refresh(); if (order.PaidOrClosed) expiry.Stop(); }; expiry.Start(); }
-            // Status is restored on open only if at least 10 s remain, so no checkout is resumed
-            // for an order about to lapse. Resume hints are applied only when the server's expiry
-            // still matches.
-            window.Loaded += async (_, __) => { WalletSurface.Background = null; refresh(); if (order.Status == "pending" && attempted && order.Expires - Now() >= 10000) { busy = true; pay.IsEnabled = query.IsEnabled = false; message.Text = "正在读取支付状态…"; message.Foreground = (System.Windows.Media.Brush)win.Resources["MutedBrush"]; message.Visibility = Visibility.Visible; try { WalletOrder current = await ReadCashOrder(owner, order.Id); if (current?.Paid == true) accept(current); else if (current?.Status == "pending" && window.IsVisible && order.Expires == current.Expires && order.Expires - Now() >= 10000) { attempted = current.CheckoutStarted; CashReceipt.ApplyResumeHints(order, current); resumable = true; } } catch (OperationCanceledException) {} catch (ServerForbidden) { if (api.Owner == owner) { MessageBox.Show("服务刷新后权限已变化。请重新登录。", "Yonder Works"); window.Close(); } } catch (Exception error) { if (window.IsVisible && api.Owner == owner && api.PendingCashOrder == order.Id) { message.Text = error is BusyException ? "正在同步账户，请稍后核对。" : "请求未确认；请等待订单到期。"; message.Foreground = (System.Windows.Media.Brush)win.Resources["StatusBrush"]; } resumable = false; } finally { if (window.IsVisible && api.Owner == owner && api.PendingCashOrder == order.Id) { busy = false; refresh(); } } } };
+            // The one-shot timer fires 1 ms after expiry, so refresh sees the order as expired.
+            review.expiry = expiry; if (order.Status == "pending" && left > 0) { expiry.Interval = TimeSpan.FromMilliseconds(Math.Min(left, int.MaxValue - 1L) + 1); expiry.Tick += review.OnExpiryTick; expiry.Start(); }
+            window.Loaded += review.OnPaymentWindowShown; window.Closed += review.OnPaymentWindowClosed; window.Closing += review.OnClosing;
             window.Closed += (_, __) => expiry.Stop();
             // Once payment has started on a pending order, the window may close and takes its
             // owned windows with it. Otherwise, closing is blocked while a request is running.

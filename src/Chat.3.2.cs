@@ -17,7 +17,7 @@ internal sealed partial class Chat {
                 Reset();
                 // Taken after Reset so that any later navigation makes this load's results stale.
                 int expected = generation;
-                Command(snapshot == null ? "返回项目" : "返回已保存的对话", delegate { Load(null); });
+                Command(snapshot == null ? "返回项目" : "返回已保存的对话", delegate { if (snapshot == null) Browse(); else Load(null); });
                 Group(snapshot == null ? "项目中已保存的对话" : (string)snapshot["title"]);
                 status.Text = "正在读取…";
                 try {

@@ -59,7 +59,7 @@ internal sealed partial class Chat
             BorderThickness = new Thickness(0),
             Padding = new Thickness(0)
         };
-        sheet.orders.SetResourceReference(Control.BackgroundProperty, "CanvasBrush");
+        sheet.orders.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "CanvasBrush");
         AutomationProperties.SetName(sheet.orders, "订阅订单");
         var item = new FrameworkElementFactory(typeof(StackPanel));
         item.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 7, 8, 7));
@@ -265,12 +265,12 @@ internal sealed partial class Chat
         connect.writing = false;
         connect.selectedVendor = null;
         connect.model.SelectionChanged += connect.OnModelChanged;
-        connect.load = connect.FetchChoicesAsync;
-        connect.dialog.Loaded += connect.OnSaveClicked;
-        connect.retry.Click += connect.OnRemoveClicked;
+        connect.load = connect.Refresh;
+        connect.dialog.Loaded += (_, __) => connect.Open();
+        connect.retry.Click += (_, __) => connect.Retry();
         connect.dialog.Closed += connect.OnWindowClosed;
         connect.dialog.Closing += connect.OnClosing;
-        connect.save.Click += connect.OnRetryClicked;
+        connect.save.Click += (_, __) => connect.Save();
         connect.dialog.ShowDialog();
     }
 

@@ -31,6 +31,7 @@ namespace PelnoFen
             var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             DateTime resendAt = DateTime.MinValue;
             bool ready = false, delivery = false, pending = false, sent = false;
+            string mailbox = "";
             // Results are applied only while the dialog is open and the same account session is
             // active. A change of owner or OwnerVersion makes any late response be dropped.
             Func<bool> current = () => dialog.IsVisible && api.Owner == owner && api.OwnerVersion == visit;
@@ -54,9 +55,9 @@ namespace PelnoFen
             Func<string, System.Threading.Tasks.Task> act = async address =>
             {
                 Newtonsoft.Json.Linq.JObject response;
-                if (address == null)
+                if (address != null)
                 {
-                    long status = await api.PostAsync(endpoint, new Newtonsoft.Json.Linq.JObject { ["ticket"] = token.Password }, origin);
+                    long status = await api.PostAsync(endpoint, new Newtonsoft.Json.Linq.JObject { ["ticket"] = address }, origin);
                     var result = await api.ClearAsync(status);
                     if (!current()) return;
                     if (status < 300 && Text(result["error"], "") == "") { complete(); return; }
@@ -64,10 +65,11 @@ namespace PelnoFen
                     message.Text = RefundConfirmation(status, result) ?? Text(result["error"], "验证失败，请重新取得邮件凭据。");
                     return;
                 }
-                long delivered = await api.PostAsync(endpoint, new Newtonsoft.Json.Linq.JObject { ["email"] = address }, origin);
+                long delivered = await api.PostAsync(endpoint, new Newtonsoft.Json.Linq.JObject { ["email"] = mailbox }, origin);
                 response = await api.ClearAsync(delivered);
                 if (!current()) return;
                 if (delivered >= 300) { delivery = false; controls(); message.Text = Text(response["error"], "验证邮件发送失败，请稍后重试。"); return; }
+                resendAt = DateTime.UtcNow.AddSeconds(60);
                 sent = true; token.IsEnabled = true; send.Content = "重新发送"; controls(); token.Focus();
                 message.Text = "如果这个账户能够接收邮件，验证邮件已经发出；如果没有收到，可以稍后重发。";
                 timer.Start();
@@ -97,7 +99,8 @@ namespace PelnoFen
                 var result = await api.ClearAsync(status);
                 if (!current()) return;
                 if (status >= 300) { recipient.Text = Text(result["error"], "无法读取账户邮箱。"); return; }
-                string address = Text(result["email"], "");
+                result = result["account"] as Newtonsoft.Json.Linq.JObject ?? result;
+                string address = mailbox = Text(result["email"], "");
                 if (address == "") recipient.Text = "尚未设置账户邮箱。";
                 else if (result["emailVerifiedAt"] == null || result["emailVerifiedAt"].Type == Newtonsoft.Json.Linq.JTokenType.Null) recipient.Text = "验证邮件将发送至 " + address + "。";
                 else { timer.Stop(); dialog.DialogResult = true; dialog.Close(); return; }
@@ -155,7 +158,7 @@ namespace PelnoFen
                 // 16 random bytes become a URL-safe base64 allocation id without padding: "YDR1"
                 // followed by 22 characters.
                 var entropy = new byte[16]; using (var random = System.Security.Cryptography.RandomNumberGenerator.Create()) random.GetBytes(entropy);
-                var allocation = "YDR1" + Convert.ToBase64String(entropy).Replace('+', '-').Replace('/', '_').TrimEnd('=');
+                var allocation = (string)(CashIntents[key] as Newtonsoft.Json.Linq.JObject)?["allocationId"] ?? "YDR1" + Convert.ToBase64String(entropy).Replace('+', '-').Replace('/', '_').TrimEnd('=');
                 var body = new Newtonsoft.Json.Linq.JObject { ["amountFen"] = fen, ["reason"] = submittedReason, ["allocationId"] = allocation, ["approvedAccountId"] = owner };
                 var intent = new Newtonsoft.Json.Linq.JObject { ["orderId"] = order.Id, ["allocationId"] = allocation, ["amountFen"] = fen, ["reason"] = submittedReason, ["createdAt"] = DateTimeOffset.UtcNow.ToString("O", System.Globalization.CultureInfo.InvariantCulture) };
                 // The intent is stored before the POST, so a crash or network loss still leaves
@@ -286,13 +289,13 @@ namespace PelnoFen
             if (api.Owner != owner) return null;
             // 401 returns a notice instead of an error. The caller opens the email verification
             // afterwards.
-            if (status == 401) return "需要重新确认账户邮箱；邮件验证窗口将随后打开。";
+            if (status == 401) { win.Dispatcher.BeginInvoke(new Action(() => VerifyAccountEmail(Front, owner, EmailOrigin.Wallet))); return "需要重新确认账户邮箱；邮件验证窗口将随后打开。"; }
             if (status >= 300) return result["error"] == null ? Failure(new Exception()) : result["error"].ToString();
             // A missing "changed" field counts as changed, and a missing revision counts as 0.
             long revision = result["revision"] == null ? 0 : (long)result["revision"]; bool changed = result["changed"] == null || (bool)result["changed"];
             string review = result["action"] != null ? "退款申请已经生成，仍需等待人工审核，审核结果会发送至账户邮箱。"
                 : revision != 0 ? "退款已经进入原路退回流程；渠道退回时间以微信支付或支付宝的处理结果为准。" : null;
-            return (changed ? "到账进度已经更新。" : "到账进度未产生新变化。") + "\n" + (review ?? api.RefundEvidence(result["order"], id, "paid", kind) ?? "当前支付宝尚未返回可展示的退款进度。") + "\n核对时间：" + StatementTime(result["checkedAt"]);
+            return (changed ? "到账进度已经更新。" : "到账进度未产生新变化。") + "\n" + (review ?? RefundEvidence(result["order"], id, "paid", kind) ?? "当前支付宝尚未返回可展示的退款进度。") + "\n核对时间：" + StatementTime(result["checkedAt"]);
         }
         async System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JArray> StatementRows(string path, string key, string owner, int limit)
         {
@@ -364,8 +367,8 @@ namespace PelnoFen
                         title.Text = choice.Description; amount.Text = choice.Amount; when.Text = choice.When;
                         detail.Text = choice.Detail; detail.Visibility = System.Windows.Visibility.Visible;
                         bank.Visibility = refunds && !string.IsNullOrWhiteSpace(choice.Key) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-                        bank.Content = choice.KindCode == "refund" ? "向支付宝核对退款进度" : "向支付宝核对到账进度";
-                        cancel.Visibility = refunds && choice.Withdrawable ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                        bank.Content = choice is WalletRefund ? "向支付宝核对退款进度" : "向支付宝核对到账进度";
+                        cancel.Visibility = refunds && (choice as WalletRefund)?.State == "requested" ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                         // Only the first tab uses a fixed list column: 390 px when the dialog is
                         // at least 760 wide. Otherwise it uses 186 or 130 px depending on height.
                         if (tabs.SelectedIndex != 0) first.Width = second.Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star);
@@ -380,6 +383,7 @@ namespace PelnoFen
                 foreach (System.Windows.UIElement element in new System.Windows.UIElement[] { title, amount, when, detail }) reader.Children.Add(element);
                 if (refunds) { reader.Children.Add(bank); reader.Children.Add(cancel); }
                 grid.Children.Add(list); grid.Children.Add(reader); display(null);
+                System.Windows.Controls.Grid.SetColumn(reader, 1);
                 dialog.SizeChanged += (_, _) => arrange();
                 dialog.Loaded += (_, _) => { if ((dialog.Height >= 520 || dialog.Height >= dialog.Owner.ActualHeight && dialog.Width >= 1050) && tabs.SelectedIndex == 0 && list.SelectedItem == null && list.Items.Count != 0) { list.SelectedIndex = 0; display(list.Items[0] as StatementEntry); } arrange(); };
                 var refresh = ActionButton(refunds ? "刷新退款记录" : "刷新收支记录", () => { });
@@ -418,20 +422,18 @@ namespace PelnoFen
                     if (!(list.SelectedItem is StatementEntry choice) || string.IsNullOrWhiteSpace(choice.Key)) return;
                     // kind is the part of the Key before the colon and id is the part after it. A
                     // Key is only set with a colon.
-                    int split = choice.Key.IndexOf(':'); string kind = choice.Key.Substring(0, split), order = choice.Order ?? "", id = choice.Key.Substring(split + 1);
+                    int split = choice.Key.IndexOf(':'); string kind = choice.Key.Substring(0, split), order = (choice as WalletRefund)?.OrderId ?? "", id = choice.Key.Substring(split + 1);
                     bank.IsEnabled = false; label.Text = "正在向支付宝核对…";
                     try { string result = await CheckBank(owner, order, id, kind); if (current() && result != null) label.Text = result; }
                     catch (Exception failure) { if (current()) label.Text = Failure(failure); }
                     finally { if (current()) { bank.IsEnabled = true; display(null); } }
                 };
-                cancel.Click += (_, _) =>
+                cancel.Click += async (_, _) =>
                 {
                     if (!(list.SelectedItem is StatementEntry choice) || string.IsNullOrWhiteSpace(choice.Key)) return;
-                    var order = refunds ? choice.Order ?? "" : "";
-                    var refund = new WalletRefund(order, choice.Key.Substring(choice.Key.IndexOf(':') + 1), choice.Description, "", choice.Amount, "", "", "", choice.Key);
-                    // Reloading after a withdrawal is started without being awaited. A failure
-                    // there shows in the read's own label.
-                    if (WithdrawRefund(dialog, owner, refund, out bool attempted) != null) { label.Text = "退款申请已撤回。"; _ = read(); }
+                    if (!(choice is WalletRefund refund)) return;
+                    // The message is shown after the reload, so the read's own label does not replace it.
+                    if (WithdrawRefund(dialog, owner, refund, out bool attempted) != null) { await read(); if (current()) label.Text = "退款申请已撤回。"; }
                     else if (attempted) label.Text = "上次撤回申请结果待核对，请刷新退款记录。";
                 };
                 // Only the tab control's own selection change triggers a reload. ListBox
@@ -501,89 +503,10 @@ namespace PelnoFen
             // been set. Any later change to it would no longer match its intentHash.
             return new Newtonsoft.Json.Linq.JObject { { "draft", draft }, { "append", SealWork(create) } };
         }
-        async System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JObject> SubmitFrozenWork(string owner, Newtonsoft.Json.Linq.JObject frozen, string storage)
-        {
-            var draft = (Newtonsoft.Json.Linq.JObject)frozen["draft"];
-            var home = new System.IO.FileInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName).Directory.FullName;
-            // "sandboxRef" is optional. If it is missing or not an object, the local work gets a
-            // null sandbox path.
-            var sandbox = draft["sandboxRef"] as Newtonsoft.Json.Linq.JObject == null ? null : ((Newtonsoft.Json.Linq.JObject)draft["sandboxRef"])["projectPath"]?.ToString();
-            // Each thread gets its own folder named after the draft id, under the storage root.
-            // The storage value must already end with a backslash.
-            using var work = new Work(Store.LocalWork(new Newtonsoft.Json.Linq.JObject { { "source", "cloud" }, { "revision", draft["projectRevision"] }, { "sandboxPath", sandbox }, { "sandboxRevision", draft["projectRevision"] } }, storage + (string)draft["id"] + "\\", home));
-            return await work.CreateAccountAsync((Newtonsoft.Json.Linq.JObject)frozen["append"]);
-        }
         static void WorkField(System.Windows.Controls.StackPanel panel, string name, System.Windows.FrameworkElement field)
         {
             var label = new System.Windows.Controls.Label { Content = name, Padding = new System.Windows.Thickness(0, 8, 0, 3), Target = field }; panel.Children.Add(label);
             System.Windows.Automation.AutomationProperties.SetName(field, name); panel.Children.Add(field);
-        }
-        async System.Threading.Tasks.Task WorkFromChat(string owner, string question, Newtonsoft.Json.Linq.JArray attachments)
-        {
-            var home = new System.IO.FileInfo(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName).Directory.FullName;
-            string storage = System.IO.Path.Combine(Store.Data(home), "LocalWorks") + "\\";
-            long version = api.OwnerVersion;
-            // Summary loading is best effort. A failure is logged and the dialog continues without
-            // a project.
-            Newtonsoft.Json.Linq.JObject summary = null; try { var work = new Work(storage); await work.StartAsync(); var projects = TrustedProjects(work.Projects(20), owner); summary = projects.FirstOrDefault(p => Clean(p["summaryState"]) != "unavailable") ?? projects.FirstOrDefault(); if (summary != null && Clean(summary["collaboration"]) == "online" && Clean(summary["summaryState"]) == "stale") await work.RefreshSummaryAsync((string)summary["id"]); } catch (Exception failure) { Log("workfromchat summary " + failure.Message); }
-            // If the account changed while waiting, no dialog opens.
-            if (owner != api.Owner || api.OwnerVersion != version) return;
-            var body = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(20) };
-            if (summary != null)
-            {
-                // The summary is editable only when the project is local or its summary is
-                // verified, and the title is not empty.
-                var chosen = Clean(summary["title"]); var ready = chosen != "" && (Clean(summary["collaboration"]) == "local" || Clean(summary["summaryState"]) == "verified");
-                body.Children.Add(new System.Windows.Controls.TextBlock { Text = "项目：" + Clean(summary["title"], "项目") + " · " + Clean(summary["summaryState"], "unverified"), TextWrapping = System.Windows.TextWrapping.Wrap });
-                var summaryText = new System.Windows.Controls.TextBox { Text = chosen, Height = 140, TextWrapping = System.Windows.TextWrapping.Wrap, AcceptsReturn = true, VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, MaxLength = 2000, IsReadOnly = !ready };
-                WorkField(body, "已验证的项目摘要", summaryText);
-                if (!ready) body.Children.Add(new System.Windows.Controls.TextBlock { Text = "没有已保存且可信的本地摘要。云端合作的新鲜摘要仍需人工确认身份后才能用于这里。", TextWrapping = System.Windows.TextWrapping.Wrap });
-            }
-            Newtonsoft.Json.Linq.JObject[] modelRows; try { modelRows = (await api.UsableModels(owner)).ToArray(); } catch (Exception failure) { Log("workfromchat models " + failure.Message); modelRows = null; }
-            if (owner != api.Owner || api.OwnerVersion != version) return;
-            if (modelRows == null || modelRows.Length == 0) { MessageDialog("还不能发起工作", api.BalanceNoticeText() == null ? "当前账户还没有可用模型。请先检查钱包余额、Token 包或默认模型设置。" : api.BalanceNoticeText() + " 续费后或另行取得可用模型后再试。", System.Windows.MessageBoxImage.Warning); return; }
-            var models = new System.Windows.Controls.ComboBox(); var limits = new System.Windows.Controls.ComboBox(); var web = new System.Windows.Controls.CheckBox { Content = "本次允许联网查阅资料", Margin = new System.Windows.Thickness(0, 8, 0, 0) };
-            var result = new System.Windows.Controls.TextBlock { Visibility = System.Windows.Visibility.Collapsed };
-            Action settings = () =>
-            {
-                string previous = (models.SelectedItem as Newtonsoft.Json.Linq.JObject)?["id"]?.ToString();
-                // Only models with a reasoning choice are listed. If none has one, the dialog
-                // shows the error and start stays disabled.
-                models.Items.Clear(); foreach (var item in modelRows) { if (WorkReasoningChoice(item) != null) models.Items.Add(item); }
-                if (models.Items.Count == 0) throw new System.IO.InvalidDataException("没有已配置具体推理力度的模型可供本地工作使用。");
-                int chosen = -1; for (int i = 0; i < models.Items.Count && previous != null; i++) if ((models.Items[i] as Newtonsoft.Json.Linq.JObject)?["id"]?.ToString() == previous) chosen = i; models.SelectedIndex = chosen < 0 ? 0 : chosen;
-                // The budget text uses whole numbers: 3145728 bytes shows as 3 MB and 600000 ms as
-                // 10 minutes.
-                limits.Items.Clear(); foreach (var item in WorkLimits(models.SelectedItem as Newtonsoft.Json.Linq.JObject)) limits.Items.Add(item.Label + "：" + item.ModelCalls + " 次模型调用，约 " + (item.ResultBytes / 1048576) + " MB，" + item.Milliseconds / 60000 + " 分钟（含本地工具步骤）");
-                // The "medium" level is preferred by default, or the first entry if there is no
-                // medium level.
-                limits.SelectedIndex = WorkLimits(models.SelectedItem as Newtonsoft.Json.Linq.JObject).Select((item, index) => new { index, level = item.Level }).Where(item => item.level == "medium").Select(item => item.index).DefaultIfEmpty(0).First();
-            };
-            var taskBox = new System.Windows.Controls.TextBox { Text = question, MinHeight = 96, TextWrapping = System.Windows.TextWrapping.Wrap, AcceptsReturn = true, MaxLength = 4000 };
-            WorkField(body, "任务", taskBox);
-            WorkField(body, "模型", models); WorkField(body, "推理力度与限额", limits);
-            body.Children.Add(web); body.Children.Add(result);
-            var start = ActionButton("开始本地工作", () => { }); var cancel = ActionButton("取消", () => { }); cancel.IsCancel = true;
-            var actions = new System.Windows.Controls.WrapPanel(); actions.Children.Add(start); actions.Children.Add(cancel); body.Children.Add(actions);
-            var dialog = Dialog("发起本地工作", body, 590); dialog.Owner = win;
-            start.Click += async (_, _) =>
-            {
-                var task = taskBox.Text.Trim(); if (string.IsNullOrWhiteSpace(task)) { MessageDialog("请填写任务", "描述希望本地工作完成的内容。"); return; }
-                start.IsEnabled = false; cancel.IsEnabled = false; result.Visibility = System.Windows.Visibility.Visible; result.Text = "正在保存本地草稿并开始工作…";
-                try
-                {
-                    var model = (Newtonsoft.Json.Linq.JObject)models.SelectedItem;
-                    var frozen = FreezeWork(owner, task, summary, model, (Newtonsoft.Json.Linq.JObject)WorkLimits(model).ElementAt(limits.SelectedIndex).Payload, attachments?.OfType<Newtonsoft.Json.Linq.JObject>().ToArray() ?? new Newtonsoft.Json.Linq.JObject[0], web.IsChecked == true);
-                    await SubmitFrozenWork(owner, frozen, storage);
-                    // If the account changed during submission, the dialog stays open.
-                    if (owner != api.Owner || api.OwnerVersion != version) return;
-                    dialog.Close();
-                }
-                catch (Exception failure) { start.IsEnabled = true; cancel.IsEnabled = true; start.Content = "重试"; result.Text = "本地工作未完成：" + Failure(failure); }
-            };
-            cancel.Click += (_, _) => dialog.Close();
-            dialog.Loaded += (_, _) => { try { settings(); } catch (Exception failure) { result.Visibility = System.Windows.Visibility.Visible; result.Text = Failure(failure); start.IsEnabled = false; } };
-            dialog.ShowDialog();
         }
     }
 }

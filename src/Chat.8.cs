@@ -10,6 +10,12 @@ namespace PelnoFen
 {
     internal sealed partial class Chat
     {
+        private sealed class BubbleContext
+        {
+            public Chat chat;
+            public JObject msg;
+        }
+
         private sealed class BillingErrorActions
         {
             public BubbleContext Host;
@@ -53,7 +59,7 @@ namespace PelnoFen
 
             public async void RunChatWork()
             {
-                await Host.chat.WorkFromChat(owner, (string)Host.msg["text"], Host.msg["attachments"] as JArray);
+                await Host.chat.OpenNewWork(owner, (string)Host.msg["text"], Host.msg["attachments"] as JArray);
             }
         }
 
@@ -130,7 +136,7 @@ namespace PelnoFen
 
             public async void SendDraft()
             {
-                await Menu3.Conversation.WorkFromChat(owner, Menu3.Conversation.Input.Text, new JArray(DraftFiles(Menu3.Conversation.active)));
+                await Menu3.Conversation.OpenNewWork(owner, Menu3.Conversation.Input.Text, new JArray(DraftFiles(Menu3.Conversation.active)));
             }
         }
 

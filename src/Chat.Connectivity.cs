@@ -76,9 +76,9 @@ sealed partial class Chat
             actions.Children.Add(button);
         var accountActions = new WrapPanel();
         accountActions.Children.Add(ActionButton("账户邮箱",
-            () => OpenMyAccountForm()));
+            () => VerifyAccountEmail(dialog, owner, EmailOrigin.Settings)));
         accountActions.Children.Add(ActionButton("修改密码",
-            () => OpenCurrentPasswordChange()));
+            () => ChangePassword(dialog, owner, epoch)));
         panel.Children.Add(new TextBlock
         {
             Text = "此电脑的登录",
@@ -128,6 +128,8 @@ sealed partial class Chat
             currentInfo.Text = string.Empty;
             rows.Items.Clear();
             cursor = null;
+            busy = true;
+            buttons();
             Chat.SetBusy(dialog, "正在读取");
             Announce("已开始读取");
             try
@@ -214,6 +216,8 @@ sealed partial class Chat
             // appended after the ones already listed.
             var pageEndpoint = endpoint + "&cursor=" + cursor.Value.ToString("D")
                 + "&limit=30";
+            busy = true;
+            buttons();
             Chat.SetBusy(dialog, "正在读取");
             Announce("已开始读取");
             try
@@ -268,6 +272,8 @@ sealed partial class Chat
                 rows.Focus();
                 return;
             }
+            busy = true;
+            buttons();
             Chat.SetBusy(dialog, "正在断开");
             Announce("已开始断开");
             try

@@ -248,6 +248,7 @@ namespace PelnoFen
         private void Bubble(StackPanel panel, JObject msg, JObject research, ChatSourceLines sources)
         {
             bool user = (string)msg["role"] == "user";
+            BubbleContext context = new BubbleContext { chat = this, msg = msg };
             StackPanel box = new StackPanel { Margin = new Thickness(user ? 42 : 0, 8, user ? 0 : 14, 12) };
             if (!user)
             {
@@ -277,7 +278,7 @@ namespace PelnoFen
                 Padding = new Thickness(user ? 12 : 0, 4, user ? 12 : 0, 4),
                 VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
                 IsDocumentEnabled = true,
-                Document = Reading.Document((string)msg["text"] ?? "", user ? null : (Func<string, Inline>)(t => Reading.Inline(t, null, sources.Label)), user ? null : (Func<string, string, Inline>)((url, title) => Reading.HyperlinkInline(url, title, (u, label) => Open(u), sources.Has, sources.Open)))
+                Document = Reading.Document((string)msg["text"] ?? "", user ? null : (Func<string, Inline>)(href => sources.Resolve(href, ShowSourceLine)), user ? null : (Func<string, string, Inline>)((name, label) => sources.ResolveTableRow(name, label, ShowSourceLine)))
             };
             if (user)
             {
@@ -363,7 +364,7 @@ namespace PelnoFen
                         // The summary is captured per iteration so each button keeps its own
                         // label.
                         string file_ = summary;
-                        Button attachment = ActionButton(file_, () => ShowSource(name, null, text));
+                        Button attachment = ActionButton(file_, new AttachmentContext { Host = context, name = name, text = text }.ShowTextDialog);
                         AutomationProperties.SetName(attachment, "查看附件：" + file_);
                         box.Children.Add(attachment);
                     }
@@ -398,11 +399,7 @@ namespace PelnoFen
                 // The owner is captured when the menu is built, so the launch uses the account
                 // that was active then.
                 string owner = api.Owner;
-                Item(menu, "用这条提问新建工作", () => AsyncLaunch(new LaunchOptions
-                {
-                    Prompt = Reading.Normalize((string)msg["text"]),
-                    Owner = owner
-                }));
+                Item(menu, "用这条提问新建工作", new ChatWorkContext { Host = context, owner = owner }.RunChatWork);
             }
             if (!user) Item(menu, "模型与用量", () => ShowReplyDetails(msg));
             body.ContextMenu = menu;
@@ -426,11 +423,11 @@ namespace PelnoFen
             };
             AutomationProperties.SetName(actions, "消息操作");
             actions.Opacity = 0;
-            box.MouseEnter += (s, e) => Reveal(actions, 1);
+            box.MouseEnter += (s, e) => FadeTo(actions, 1);
             // The actions button stays visible while focus is inside the message, so keyboard
             // users can still reach it.
-            box.MouseLeave += (s, e) => { if ((e.Source as DependencyObject) != null && !box.IsKeyboardFocusWithin) Reveal(actions, 0); };
-            box.IsKeyboardFocusWithinChanged += (s, e) => Reveal(actions, body.IsKeyboardFocusWithin ? 1 : 0, 35);
+            box.MouseLeave += (s, e) => { if ((e.Source as DependencyObject) != null && !box.IsKeyboardFocusWithin) FadeTo(actions, 0); };
+            box.IsKeyboardFocusWithinChanged += (s, e) => FadeTo(actions, box.IsKeyboardFocusWithin ? 1 : 0, 35);
             box.Children.Add(actions);
             panel.Children.Add(box);
             // The streaming message's body is remembered so live text can be appended to it
@@ -490,8 +487,7 @@ namespace PelnoFen
             StackPanel stack = new StackPanel { Margin = new Thickness(20) };
             Window dialog = Dialog("查看来源", stack, 360);
             stack.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
-            // url must not be null here, because the host is read without a check. Callers that
-            // pass null for attachments reach this line too.
+            // url must not be null here, because the host is read without a check.
             stack.Children.Add(new TextBlock { Text = url.Host, Margin = new Thickness(0, 4, 0, 12) });
             stack.Children.Add(new TextBox { Text = excerpt ?? "", IsReadOnly = true, TextWrapping = TextWrapping.Wrap, BorderThickness = new Thickness(0), Background = Brushes.Transparent });
             stack.Children.Add(ActionButton("打开原文", () =>

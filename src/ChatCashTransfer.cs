@@ -84,7 +84,7 @@ void Email(bool fromSettings,Action<bool> done) {
  submit.Click+=async delegate{await act("verify");};
  cancel.Click+=delegate{dialog.Close();};
  dialog.Closed+=delegate{timer.Stop();token.Clear();};
- WindowSettings.Apply(dialog);dialog.Icon=Icon(dialog);dialog.Owner=GetWindow(pane);
+ dialog.Icon=win.Icon;
  retry.Click+=async delegate{await read();};
  dialog.Loaded+=async delegate{await read();};
  dialog.ShowDialog();

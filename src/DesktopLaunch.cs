@@ -1,4 +1,6 @@
 using Microsoft.VisualBasic.ApplicationServices;
+using Microsoft.Win32;
+using System;
 using System.Linq;
 
 namespace PelnoFen
@@ -12,7 +14,25 @@ namespace PelnoFen
 
         internal DesktopLaunch() => IsSingleInstance = true;
 
-        protected override void OnRun() => Chat.RunWindow(this);
+        protected override void OnRun() { RegisterScheme(); Chat.RunWindow(this); }
+
+        /// <summary>
+        /// Registers the link scheme for the current user so a browser link starts this exe with the
+        /// link as its one argument. A key that another program owns is left alone; ours is rewritten
+        /// only when the exe moved. Registry errors do not stop the start.
+        /// </summary>
+        internal static void RegisterScheme() {
+            try {
+                string command = "\"" + System.Reflection.Assembly.GetEntryAssembly().Location + "\" \"%1\"";
+                using (RegistryKey existing = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + Scheme)) {
+                    if (existing != null && (existing.GetValue("Owner") as string != RegistrationOwner || existing.OpenSubKey(@"shell\open\command")?.GetValue("") as string == command)) return;
+                }
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + Scheme)) {
+                    key.SetValue("", "URL:" + Scheme); key.SetValue("URL Protocol", ""); key.SetValue("Owner", RegistrationOwner);
+                    using (RegistryKey open = key.CreateSubKey(@"shell\open\command")) open.SetValue("", command);
+                }
+            } catch (Exception) { }
+        }
 
         internal void Attach(Chat instance) { chat = instance; chat.ReceiveLaunch(CommandLineArgs); }
 

@@ -27,7 +27,7 @@ namespace PelnoFen {
                 if (project != null) project = projects.OfType<JObject>().FirstOrDefault(p => (string)p["id"] == (string)project["id"] && !p.Value<long?>("deletedAt").HasValue);
                 if (project != null) {
                     Command("编辑项目", () => EditProject(project));
-                    Command("已保存的对话", () => SavedChats());
+                    Command("已保存的对话", () => Load(null));
                 } else if (projectList) {
                     // Creating a project is offered only after the list has been received, which
                     // keeps the empty-state and new-project actions from appearing before data
@@ -94,33 +94,6 @@ namespace PelnoFen {
                 // Values of 1024 or more are shown in KB with at most one decimal, for example
                 // 1536 gives "1.5 KB" and 1023 gives "1023 B".
                 return bytes >= 1024 ? (bytes / 1024.0).ToString("0.#") + " KB" : bytes + " B";
-            }
-
-            async void Preview(JObject f) {
-                try {
-                    JObject open = await chat.Read("/api/files/" + WorkParam(f, "id"), null, HttpMethod.Get, TimeSpan.FromSeconds(30));
-                    // The page may have been left while the request was pending; drawing now would
-                    // overwrite whatever replaced it.
-                    if (!Current) return;
-                    Reset();
-                    Command("返回资料", () => Browse());
-                    Group((string)open["name"]);
-                    var text = new TextBox { Text = (string)open["content"], IsReadOnly = true, TextWrapping = TextWrapping.Wrap };
-                    body.Children.Add(text);
-                } catch (Exception e) { if (Current) status.Text = Error(e); }
-            }
-
-            async void SaveResource(string path, JObject request) {
-                status.Text = "正在保存…";
-                try {
-                    JObject saved = await chat.Read(path, JsonBytes(request), HttpMethod.Post);
-                    if (!Current) return;
-                    // After saving a project the returned object becomes the selection, so Load
-                    // reopens it with its new revision.
-                    if (path == "/api/projects") project = saved;
-                    projectList = false;
-                    Load();
-                } catch (Exception e) { if (Current) status.Text = Error(e); }
             }
 
             void EditProject(JObject existing) {
@@ -197,59 +170,6 @@ namespace PelnoFen {
                 } catch (Exception e) { status.Text = Error(e); }
             }
 
-            async void SavedChats(JObject snapshot = null) {
-                Reset();
-                Command("打开设置", Settings, false);
-                Command("返回资料和项目", () => Browse());
-                Command("备份资料", SaveAll);
-                Command("刷新", () => SavedChats());
-                string projectName = project == null ? null : (string)project["name"];
-                IEnumerable<JObject> saved;
-                // Both branches refetch the project so a deletion made elsewhere is noticed.
-                // Without a snapshot, the shared session list is read from chat.
-                if (project != null && snapshot == null) {
-                    JObject current = await chat.Read("/api/projects/" + WorkParam(project, "id"),
-                        null, HttpMethod.Get);
-                    if (!Current) return;
-                    if (current.Value<long?>("deletedAt").HasValue) {
-                        project = null;
-                        status.Text = "该项目已被删除，已显示全部对话。";
-                    } else project = current;
-                    projectName = project == null ? null : (string)project["name"];
-                    snapshot = chat.LatestSessions;
-                    saved = chat.saved;
-                } else {
-                    // With no snapshot and no selected project there is nothing to list yet, so
-                    // the page only reports that loading is in progress.
-                    if (snapshot == null) { status.Text = "正在读取已保存对话。"; return; }
-                    if (project != null) {
-                        JObject current = await chat.Read("/api/projects/" + WorkParam(project, "id"),
-                            null, HttpMethod.Get);
-                        if (!Current) return;
-                        if (current.Value<long?>("deletedAt").HasValue) {
-                            project = null;
-                            status.Text = "该项目已被删除，已显示全部对话。";
-                        } else project = current;
-                    }
-                    projectName = project == null ? null : (string)project["name"];
-                    saved = snapshot.OfType<JObject>().Where(t => t.Value<long?>("deletedAt") == 0);
-                }
-                Group(project == null ? "全部对话" : "项目对话");
-                int count = 0;
-                foreach (JObject t in saved.Where(t => (project == null || (string)t["projectId"] == (string)project["id"]) &&
-                    (search.Text.Trim() == "" || ((string)t["title"]).IndexOf(search.Text.Trim(), StringComparison.OrdinalIgnoreCase) >= 0))
-                    .OrderBy(t => (string)t["title"], StringComparer.OrdinalIgnoreCase)) {
-                    Row((string)t["title"], project == null ? Time(t["updatedAt"]) : projectName,
-                        () => chat.Open(t));
-                    count++;
-                }
-                if (count == 0) {
-                    status.Text = search.Text.Trim() != "" ? "没有匹配的已保存对话。" :
-                        project == null ? "你还没有已保存的对话。" :
-                        "这个项目暂时没有已保存的对话。";
-                }
-            }
-
             /// <summary>
             /// A missing file or key yields "", which every caller treats as "no folder chosen".
             /// </summary>
@@ -257,7 +177,7 @@ namespace PelnoFen {
 
             void Sources() {
                 Reset();
-                Command("返回设置", () => Settings());
+                Command("返回设置", () => DesktopAccount());
                 Group("资料来源");
                 string folder = SourceFolder;
                 Row("本机文件夹", folder == "" ? "选择一个常用资料目录" : folder, () => {
@@ -279,62 +199,6 @@ namespace PelnoFen {
                     });
                     body.Children.Add(DeskLabel("目录位置保存在这台电脑。选择文件并确认保存后，文件才会加入账号资料库。", 13, false));
                 }
-            }
-
-            async void Settings() {
-                Reset();
-                try {
-                    Group("资料来源");
-                    string folder = SourceFolder;
-                    Row("本机文件夹", folder == "" ? "选择一个常用资料目录" : folder, () => Sources());
-                    Group("文件目录");
-                    body.Children.Add(DeskLabel("导出会生成 manifest、files/ 和 projects/ 三类文件；其中文件夹名称使用受控字符，并把文件上下文放在单独文本文件里。", 13, false));
-                    var exportButton = ActionButton("导出文件目录", async () => {
-                        using (var pick = new System.Windows.Forms.FolderBrowserDialog {
-                            Description = "保存资料导出目录", ShowNewFolderButton = true }) {
-                            if (folder != "" && Directory.Exists(folder)) pick.SelectedPath = folder;
-                            if (pick.ShowDialog() != System.Windows.Forms.DialogResult.OK || !Current) return;
-                            status.Text = "正在整理备份…";
-                            try {
-                                int count = 0;
-                                foreach (JObject p in chat.projects.OfType<JObject>()) {
-                                    // Each project counts its distinct file names, so duplicate
-                                    // names within one project count once but are counted again in
-                                    // every other project that links them.
-                                    count += (p["fileIds"] as JArray ?? new JArray()).Values<string>().SelectMany(id => chat.files.OfType<JObject>().Where(f => (string)f["id"] == id)).Select(f => (string)f["name"]).Distinct().Count();
-                                }
-                                // folderIds that match no file id also count toward the
-                                // 1000-reference limit checked below.
-                                count += chat.files.OfType<JObject>().SelectMany(f => ((JArray)f["folderIds"] ?? new JArray()).Values<string>()).Count(id => !chat.files.OfType<JObject>().Any(u => (string)u["id"] == id));
-                                if (count > 1000) {
-                                    status.Text = "备份最多包含 1000 个引用项，请减少项目或文件夹。"; return;
-                                }
-                                string error = await chat.SaveResources(() => chat.BuildResources(chat.resources), pick.SelectedPath);
-                                if (!Current) return;
-                                status.Text = error == null ? "备份已保存：目录包含 manifest、files 和 projects 三部分。" : error;
-                            } catch (Exception e) { if (Current) status.Text = Error(e); }
-                        }
-                    });
-                    body.Children.Add(exportButton);
-                    body.Children.Add(ActionButton("从文件目录或备份文件恢复", () => chat.RestoreBackup(() => Browse())));
-                    Group("本机数据");
-                    body.Children.Add(DeskLabel("对话和对话文件不会上传。清除只删除这台电脑上的本地副本，数据库仍是共享账户数据。", 13, false));
-                    Group("诊断与维护");
-                    StringBuilder diagnostics = new StringBuilder();
-                    diagnostics.Append("账户：").Append(chat.Account).Append("\n设置模态框：").Append(chat.page == "设置" ? "打开" : "关闭")
-                        .Append("\n资料：文件 ").Append((chat.resources["files"] as JArray ?? new JArray()).Count)
-                        .Append("，项目 ").Append((chat.resources["projects"] as JArray ?? new JArray()).Count)
-                        .Append("\n最近同步时间：").Append(Time(chat.resources["serverTime"] ?? 0)).Append("\n\n");
-                    List<JObject> recent = chat.syncDiagnostics.OfType<JObject>().ToList();
-                    // Only the last 12 diagnostic events are shown; Math.Max guards lists shorter
-                    // than 12.
-                    foreach (JObject item in recent.Skip(Math.Max(0, recent.Count - 12))) diagnostics.Append(Time(item["at"])).Append(" · ").Append(item["event"]).Append("\n");
-                    body.Children.Add(new TextBox { Text = diagnostics.ToString(), MinHeight = 150, IsReadOnly = true, TextWrapping = TextWrapping.Wrap });
-                    body.Children.Add(ActionButton("复制诊断信息", () => Clipboard.SetText(diagnostics.ToString(), TextDataFormat.UnicodeText)));
-                    body.Children.Add(ActionButton("重建本机数据库", chat.RebuildDatabase));
-                    body.Children.Add(ActionButton("清除本机缓存", chat.ClearLocal));
-                    body.Children.Add(ActionButton("删除本机聊天和文件缓存", chat.ClearLocal).WithBrush(new SolidColorBrush(Color.FromRgb(90, 0, 0))));
-                } catch (Exception e) { if (Current) status.Text = Error(e); }
             }
 
             static string Time(JToken value) {

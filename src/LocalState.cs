@@ -35,8 +35,15 @@ internal sealed class LocalState
         return JObject.Parse(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(file), null, DataProtectionScope.CurrentUser)));
     }
 
+    static readonly object Gate = new object();
+    /// <summary>
+    /// Returns once no write is in progress, so a profile switch never reads a half-written state.
+    /// </summary>
+    internal static void WaitForWrite() { lock (Gate) { } }
+
     internal static void Write(string name, JObject value)
     {
+        lock (Gate) {
         Directory.CreateDirectory(Folder);
         // The state is written first to a randomly named file in the same folder, so the replace
         // or move stays on one volume.
@@ -58,6 +65,7 @@ internal sealed class LocalState
             // If the replace or move throws, the staged file is removed; after a successful swap
             // it no longer exists.
             if (File.Exists(staging)) File.Delete(staging);
+        }
         }
     }
 }

@@ -60,13 +60,14 @@ internal sealed partial class Chat
     private sealed partial class DesktopPage
     {
         private readonly Chat c; private readonly string page, owner;
+        private Chat chat => c;
         private readonly long accountVersion;
         private JArray? files, projects, reminders, messages;
         private JObject? project;
         private bool projectList, listing, receivedList;
         // A stale continuation must never win over the newer one after
         // switching between pages.
-        private int requestNumber, generation, version;
+        private int requestNumber, generation; private long version;
         private string query => "?expectedAccountId=" + Uri.EscapeDataString(owner);
         // Suspend a stale read even if its own revision is otherwise current.
         private bool Current => c.deskRevision == version && c.api.Owner == owner && c.api.OwnerVersion == accountVersion;
@@ -157,7 +158,7 @@ internal sealed partial class Chat
             // Build the first page before the initial network read.
             area.UpdateLayout();
             back.Focus();
-            if (page == "设置") Settings(); else LoadList(false);
+            if (page == "设置") DesktopAccount(); else Load(false);
         }
 
         private void Reset()
@@ -180,7 +181,7 @@ internal sealed partial class Chat
             // A quiet tint and weight mark the current scope.
             if (label == (projectList ? "项目" : "全部资料"))
             {
-                button.SetResourceReference(Control.BackgroundProperty, "SubtleBrush");
+                button.SetResourceReference(System.Windows.Controls.Control.BackgroundProperty, "SubtleBrush");
                 button.FontWeight = FontWeights.SemiBold;
             }
             commands.Children.Add(button);
@@ -198,7 +199,7 @@ internal sealed partial class Chat
             body.Children.Add(heading);
         }
 
-        private void Load() { LoadList(true); }
+        private void Load() { Load(true); }
 
         private void PaintList(JObject? data)
         {
@@ -212,66 +213,6 @@ internal sealed partial class Chat
             reminders = data == null ? new JArray() : (JArray)data["reminders"];
             messages = data == null ? new JArray() : (JArray)data["assistantMessages"];
             Schedule();
-        }
-
-        private async void ShowSlowRead(int ticket)
-        {
-            await Task.Delay(250);
-            // The notice appears only if no list has arrived, no newer load started, and this page
-            // is still current.
-            if (receivedList || ticket != generation || !Current) return;
-            var slow = page == "设置" ? "设置需要更久"
-                : page == "资料与项目" ? "资料库读取较久"
-                : page == "定时与提醒" ? "定时读取较久" : "页面读取较久";
-            Command(projectList ? "项目" : "全部资料", () =>
-            {
-                scope = "all"; listing = projectList = false;
-                filter.Visibility = Visibility.Collapsed;
-                files = null; LoadList(false);
-            });
-            Row(slow, page == "设置" ? "申请与扣费最多读取 30 秒。" : "不会影响当前对话。正在重新读取。", Load);
-        }
-
-        private async void LoadList(bool force)
-        {
-            Reset();
-            var label = page == "资料与项目" ? "正在读取资料与项目"
-                : page == "设置" ? "正在读取设置"
-                : page == "定时与提醒" ? "正在读取定时与提醒" : "正在读取";
-            status.Text = label + "。";
-            int ticket = generation;
-            // This 500 ms wait plus the 250 ms inside ShowSlowRead means the slow notice appears
-            // about 750 ms after a load begins.
-            _ = Task.Delay(500).ContinueWith(_ => c.win.Dispatcher.Invoke(() => ShowSlowRead(ticket)));
-            try
-            {
-                // A forced reload passes null straight to PaintList, which paints empty lists,
-                // rather than reading the graph.
-                var data = force ? null : await c.GraphCurrent(owner, accountVersion);
-                PaintList(data);
-                if (data != null)
-                {
-                    receivedList = true;
-                    status.Text = "";
-                }
-                else if (scope == "schedule" && page == "资料与项目")
-                {
-                    CommandMenu(ActionButton("刷新", Load));
-                    scope = "all"; projectList = listing = false;
-                    filter.Visibility = Visibility.Collapsed;
-                    LoadList(false);
-                }
-                else if (Current)
-                {
-                    CommandMenu(ActionButton("刷新", Load)); ShowLoadError(); return;
-                }
-                else
-                    return;
-            }
-            catch (ApiError error) { CommandMenu(ActionButton("刷新", Load)); ShowLoadError(error); return; }
-            catch (KeyNotFoundException) { CommandMenu(ActionButton("刷新", Load)); ShowLoadError(); return; }
-            catch (InvalidOperationException) { CommandMenu(ActionButton("刷新", Load)); ShowLoadError(); return; }
-            catch (JsonException) { CommandMenu(ActionButton("刷新", Load)); ShowLoadError(); return; }
         }
 
         private bool Matches(string value)

@@ -8,6 +8,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Xml;
 using System.Xml.Linq;
+using Markdig;
 
 namespace PelnoFen;
 

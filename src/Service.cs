@@ -30,7 +30,8 @@ namespace PelnoFen {
             readonly Stopwatch age = Stopwatch.StartNew();
             internal PagePreview(JObject data) { Data = data; }
         }
-        internal const string Origin = "https://app.example";
+        // The server address is a setting: PELNOFEN_ORIGIN, else the product's own origin.
+        internal static readonly string Origin = Environment.GetEnvironmentVariable("PELNOFEN_ORIGIN") ?? "https://app.example";
         readonly HttpClient http;
         readonly CookieContainer jar = new CookieContainer();
         internal readonly ConcurrentDictionary<string, PagePreview> Pages = new ConcurrentDictionary<string, PagePreview>();
@@ -84,6 +85,15 @@ namespace PelnoFen {
             var saved = (string)LocalState.Read("login").GetValue("session");
             if (!string.IsNullOrEmpty(saved)) jar.Add(http.BaseAddress, new Cookie("aurora_session", saved, "/"));
         }
+        /// <summary>
+        /// The signed-in account id, or "" when the server no longer knows the session.
+        /// </summary>
+        internal async Task<string> Identity() {
+            try { return (string)(await Json("GET", "/api/account")).SelectToken("account.id") ?? ""; }
+            catch (ResponseError e) when (e.Status == 401 || e.Status == 403) { return ""; }
+        }
+        internal void SetOwner(string account) { Owner = account; }
+        internal async Task<JArray> Models() { return (JArray)(await Json("GET", "/api/chat"))["catalog"]; }
         internal void ForgetLogin() { ClearPages(); var s = jar.GetCookies(http.BaseAddress)["aurora_session"]; if (s != null) s.Expired = true; LocalState.Write("login", new JObject()); }
         internal void Remember() { var s = jar.GetCookies(http.BaseAddress)["aurora_session"]; LocalState.Write("login", new JObject { { "session", s == null ? "" : s.Value } }); }
         HttpRequestMessage Request(string method, string path, JObject body) {
@@ -269,6 +279,34 @@ namespace PelnoFen {
             // resulting revision, not the locally edited copy.
             var read = await Workspace(); CheckOwner(expected, generation, read); return read;
         }
+        /// <summary>
+        /// Ends the server session: DELETE on the account route whose POST signs in. A session the
+        /// server no longer knows (401/403, as in Identity) is already ended.
+        /// </summary>
+        internal async Task Logout() {
+            try { await Json("DELETE", "/api/account"); }
+            catch (ResponseError e) when (e.Status == 401 || e.Status == 403) { }
+        }
+        internal Task<JObject> ActivityJsonAsync(string path) { return Json("GET", path); }
+        internal Task<JObject> AccountPostAsync(string path, string json) { return Json("POST", path, JObject.Parse(json)); }
+        JObject kept = new JObject();
+        /// <summary>
+        /// Sends without throwing on a refusal and returns the HTTP status; ClearAsync then hands
+        /// over the reply's body. A lost connection still throws.
+        /// </summary>
+        internal Task<long> PostAsync(string path, JObject body, object origin = null) { return Keep("POST", path, body); }
+        internal Task<long> GetAsync(string path) { return Keep("GET", path, null); }
+        internal Task<JObject> ClearAsync(long status) { var body = kept; kept = new JObject(); return Task.FromResult(body); }
+        async Task<long> Keep(string method, string path, JObject body) {
+            kept = new JObject();
+            using (var m = Request(method, path, body))
+            using (var res = await http.SendAsync(m)) {
+                if (res.StatusCode == HttpStatusCode.Unauthorized || res.StatusCode == HttpStatusCode.Forbidden) ClearPages();
+                try { kept = JObject.Parse(await res.Content.ReadAsStringAsync()); } catch (JsonException) { }
+                return (long)res.StatusCode;
+            }
+        }
+        internal Task<JObject> ChargesJsonAsync(string path) { return Json("GET", path); }
         void CheckOwner(string expected, long version, JObject envelope) {
             // An empty expected id always fails, so a signed-out client never accepts an envelope.
             // The envelope's accountId must also match, in addition to the local owner and

@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Imaging;
+using Newtonsoft.Json.Linq;
+using QRCoder;
+
+namespace PelnoFen;
+
+internal sealed partial class Chat
+{
+    long balanceGeneration;
+    /// <summary>The open cash review (see HandleLaunch): its window, order id and re-read; null while none is open.</summary>
+    Window activeCashWindow;
+    string activeCashId;
+    Func<Task> refreshOpenCash;
+    readonly Dictionary<string, string> captions = new Dictionary<string, string>();
+
+    void UpdateRailBalance() => RailWallet_Click(null, null);
+    /// <summary>The last caption of this kind ("member", "wallet") read for the signed-in account, shown while it reloads.</summary>
+    void RememberCaption(string kind, string text) => captions[api.Owner + "/" + kind] = text;
+    string PreviousCaption(string kind) => captions.TryGetValue(api.Owner + "/" + kind, out var text) ? text : "";
+
+    /// <summary>Checks a checkout link by CashTarget's rules; shows WeChat's code in the review (true) or opens Alipay's page (false).</summary>
+    bool ShowCashTarget(CashOrderReviewState review, string url)
+    {
+        WalletOrder order = review.order; bool wechat = order.Gateway == "wechat";
+        string target = CashTarget(order, new JObject { ["kind"] = wechat ? "qr" : "redirect", ["codeUrl"] = url, ["url"] = url, ["expiresAt"] = order.Expires });
+        if (!wechat) { Process.Start(target); return false; }
+        var image = new BitmapImage(); image.BeginInit(); image.CacheOption = BitmapCacheOption.OnLoad;
+        image.StreamSource = new MemoryStream(new PngByteQRCode(new QRCodeGenerator().CreateQrCode(target, QRCodeGenerator.ECCLevel.Q)).GetGraphic(6)); image.EndInit();
+        review.QrImage.Source = image; review.QrImage.Visibility = Visibility.Visible; return true;
+    }
+
+    Task Refresh(long? revision) => Refresh();
+    Task RefreshAccountActions() { UpdateRailBalance(); return Task.CompletedTask; }
+    void MessageDialog(string title, string text, MessageBoxImage icon = MessageBoxImage.Information) => MessageBox.Show(Front, text, title, MessageBoxButton.OK, icon);
+    /// <summary>Stores an intent under key and saves, while owner and current() hold; an intent of another allocation is replaced only with force. False: nothing stored.</summary>
+    Task<bool> RememberIntent(string key, JObject intent, string owner, Func<bool> current, bool force = false)
+    {
+        if (!current() || profile != owner || !force && CashIntents[key] is JObject saved && (string)saved["allocationId"] != (string)intent["allocationId"]) return Task.FromResult(false);
+        try { CashIntents[key] = intent; Save(); return Task.FromResult(true); }
+        catch (Exception) { CashIntents.Remove(key); return Task.FromResult(false); }
+    }
+    /// <summary>The confirmed part of a refund intent, what SaveConfirmedActionIfCurrent records.</summary>
+    static JObject RefundConfirmation(JObject intent) => new JObject { ["orderId"] = intent["orderId"], ["allocationId"] = intent["allocationId"], ["amountFen"] = intent["amountFen"], ["reason"] = intent["reason"] };
+    /// <summary>The text of a refusal whose status says more than the server's error; null: use the error.</summary>
+    static string RefundConfirmation(long status, JObject response) => status == 401 || status == 403 ? "登录状态已变化，请重新登录后核对。" : status == 409 ? "退款申请状态已经变化，请刷新后核对。" : status == 429 ? "操作过于频繁，请稍后再试。" : null;
+    static string ClassifyRefund(JObject result, long status) => RefundConfirmation(status, result);
+    /// <summary>The intent as refused by the server; kept with its allocation id, so a resubmission stays one request.</summary>
+    static JObject DeclineConfirmation(JObject intent) => new JObject(intent) { ["declinedAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+    /// <summary>Drops the pending intent of a confirmed action (key kind-orderId) and saves while the dialog is current: null. Otherwise nothing is changed and the action's id is returned for the caller to report.</summary>
+    Task<string> SaveConfirmedActionIfCurrent(string kind, string action, JObject seed, long revision, JObject extra, string owner, Func<bool> current)
+    {
+        if (!current() || profile != owner) return Task.FromResult("退款申请编号 " + (string)seed["allocationId"]);
+        CashIntents.Remove(kind + "-" + (string)seed["orderId"]); Save();
+        return Task.FromResult<string>(null);
+    }
+    static string RecordMessage(JObject page, long status) => Text(page["error"], "记录读取失败（" + status + "），请稍后刷新。");
+    static StatementEntry RefundStatement(JToken row, string owner) => new WalletRefund(row, owner);
+    /// <summary>The progress of refund (or payment review) id in a checked order, or null when the order is not in status or lists no such entry.</summary>
+    static string RefundEvidence(JToken order, string id, string status, string kind)
+    {
+        JToken entry = (order?[kind == "payment-review" ? "reviews" : "refunds"] as JArray)?.FirstOrDefault(x => (string)x["id"] == id);
+        return entry == null || (string)order["status"] != status ? null : "退款进度：" + SubscriptionProgress((string)entry["status"]) + (string.IsNullOrEmpty((string)entry["channelNotice"]) ? "" : "\n" + (string)entry["channelNotice"]);
+    }
+
+    private sealed partial class MembershipDialogState
+    {
+        sealed class OrderSelection
+        {
+            public MembershipDialogState Owner8; public SubscriptionRow row;
+            /// <summary>True for a ready offer of the selected order's price.</summary>
+            public bool IsReadyForPrice(JToken offer) => row != null && (string)offer.SelectToken("price.id") == row.PriceId && (bool?)offer.SelectToken("readiness.ready") == true;
+        }
+        sealed class BankCheckHandler
+        {
+            public OrderSelection Matcher; public MembershipDialogState Owner9; public string id, kind, order;
+            public async void OnBankCheckClick(object s, RoutedEventArgs e) => await Owner9.checkBank(order, id, kind);
+        }
+    }
+
+    /// <summary>The state of one statement tab (the locals of WalletStatement's loop); nothing creates it.</summary>
+    private sealed partial class LedgerView
+    {
+        public sealed class StatementFlags { public bool refunds; }
+        public sealed class StatementDialog { public Chat Host; public string owner; public Func<bool> current; public Window dialog; public TabControl tabs; }
+        public StatementFlags Flags; public StatementDialog Dialog13;
+        public ListBox list; public bool loadingRows, loaded; public Button refresh, cancel; public TextBlock label; public string wanted;
+        public Action<StatementEntry> display; public Func<Task> read; public UIElement body; public TabItem tab;
+        StatementEntry ToRefund(JToken row) => new WalletRefund(row, Dialog13.owner);
+        bool MatchesWanted(StatementEntry entry) => entry.Key == wanted;
+    }
+}

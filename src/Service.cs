@@ -280,12 +280,16 @@ namespace PelnoFen {
             var read = await Workspace(); CheckOwner(expected, generation, read); return read;
         }
         /// <summary>
-        /// Ends the server session: DELETE on the account route whose POST signs in. A session the
-        /// server no longer knows (401/403, as in Identity) is already ended.
+        /// Ends this device's server session through the login-sessions routes: the session the
+        /// server marks current is disconnected. A session the server no longer knows (401/403, as
+        /// in Identity) is already ended.
         /// </summary>
         internal async Task Logout() {
-            try { await Json("DELETE", "/api/account"); }
-            catch (ResponseError e) when (e.Status == 401 || e.Status == 403) { }
+            try {
+                var list = await Json("GET", "/api/account/sessions?expectedAccountId=" + Uri.EscapeDataString(Owner) + "&limit=5");
+                foreach (JObject session in list["sessions"] as JArray ?? new JArray())
+                    if ((string)session["is_current"] == "true") { await Json("POST", "/api/account/sessions/disconnect", new JObject { { "sessionId", session["id"] } }); return; }
+            } catch (ResponseError e) when (e.Status == 401 || e.Status == 403) { }
         }
         internal Task<JObject> ActivityJsonAsync(string path) { return Json("GET", path); }
         internal Task<JObject> AccountPostAsync(string path, string json) { return Json("POST", path, JObject.Parse(json)); }

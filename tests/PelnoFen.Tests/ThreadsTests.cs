@@ -10,9 +10,9 @@ public class ThreadsTests
     public async Task SignOut_EndsTheServerSessionAndTakesAGoneSessionAsEnded()
     {
         string seen = null;
-        Routes((m, p, b) => { seen = m + " " + p; return Json(200, "{}"); });
+        Routes((m, p, b) => { if (m == "POST") seen = p + " " + b; return Json(200, "{\"sessions\":[{\"id\":\"s1\",\"is_current\":\"false\"},{\"id\":\"s2\",\"is_current\":\"true\"}]}"); });
         await new Service { Owner = "a1" }.Logout();
-        Assert.Equal("DELETE /api/account", seen);
+        Assert.Equal("/api/account/sessions/disconnect {\"sessionId\":\"s2\"}", seen);
         Routes((m, p, b) => Json(401, "{\"error\":\"x\"}"));
         await new Service { Owner = "a1" }.Logout();
         Routes((m, p, b) => Json(500, "{\"error\":\"x\"}"));

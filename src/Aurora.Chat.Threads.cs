@@ -187,7 +187,7 @@ namespace PelnoFen
                     } catch (HttpRequestException) {
                         entries = await api.Models();
                     }
-                    catalog = entries; Toast("会员模型信息已更新");
+                    catalog = entries; UpdateCost(); Toast("会员模型信息已更新");
                 } catch (Exception error) { Toast(Describe(error)); return; }
                 // This dialog closes before Choose runs so the picker does not stack on it. If
                 // models are still unavailable, Choose reopens this dialog.
@@ -205,7 +205,6 @@ namespace PelnoFen
         {
             if (Busy) return;
             if (MemberModelsUnavailable()) { ShowPausedMemberModels(); return; }
-            // The same fallback is used in ChangeMetadata, so both entry points route users alike.
             if (!Ready().Any())
             {
                 // Signed-in users need a model connection, not a second sign-in

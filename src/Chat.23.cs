@@ -46,6 +46,7 @@ var path_=path+"&artifact=share-status";var status=await api.Json("GET",path_);c
 if(!parent.IsVisible||owner!=api.Owner||current==null)return;
 var panel=new StackPanel{Margin=new Thickness(20)};dialog=Dialog("分享成果",panel,430);dialog.Owner=parent;panel.Children.Add(new TextBlock{Text=ResultName(snapshot),FontSize=18,TextWrapping=TextWrapping.Wrap});
 note=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,10,0,10)};panel.Children.Add(note);
+var qr=new Image{Width=180,Height=180,HorizontalAlignment=HorizontalAlignment.Left,Visibility=Visibility.Collapsed};var scan=new TextBlock{Text="若仍无法扫码，请使用「复制链接」，在电脑浏览器订阅 Yonder Works。",TextWrapping=TextWrapping.Wrap,Visibility=Visibility.Collapsed};panel.Children.Add(qr);panel.Children.Add(scan);
 var actions=new WrapPanel();panel.Children.Add(actions);
 primary=ActionButton("创建分享链接",()=>{});stop=ActionButton("停止分享",()=>{});
 actions.Children.Add(primary);actions.Children.Add(stop);
@@ -58,6 +59,7 @@ if(!Regex.IsMatch(token,"^[A-Za-z0-9_-]{43}$")){note.Text="分享链接无效。
 // SetText throws ExternalException when another process holds the clipboard.
 try{Clipboard.SetText("https://results.example/shared-result#"+token);note.Text="链接已复制。";}catch(ExternalException){note.Text="剪贴板暂时忙，请再次复制。";}};
 stop.Click+=async(s,e)=>await change(false);
+var paint=render;render=()=>{paint();string t=current["token"]?.Type==JTokenType.String?(string)current["token"]:null;bool shown=t!=null&&Regex.IsMatch(t,"^[A-Za-z0-9_-]{43}$");qr.Source=shown?WorkQr("https://results.example/shared-result#"+t):null;qr.Visibility=scan.Visibility=shown?Visibility.Visible:Visibility.Collapsed;};
 render();dialog.ShowDialog();}
 
 sealed class ReportDialogState {

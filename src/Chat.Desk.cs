@@ -45,6 +45,8 @@ namespace PelnoFen {
 
         sealed partial class DesktopPage {
             void Write(JObject request) => SaveAccount(request);
+            /// <summary>The project a save names; the next received list opens it.</summary>
+            string reopen;
         }
     }
 }

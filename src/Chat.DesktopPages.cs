@@ -110,7 +110,8 @@ namespace PelnoFen {
                 request["expectedAccountId"] = owner;
                 try {
                     try {
-                        await chat.api.Json("POST", path + query, request);
+                        JObject saved = await chat.api.Json("POST", path + query, request);
+                        if (path == "/api/projects") reopen = (string)(request["id"] ?? saved.SelectToken("project.id") ?? saved["id"]);
                         if (Current && generation == this.generation) { if (page == "设置") chat.OpenDesk("资料与项目"); else Load(); }
                     } catch (Exception error) {
                         // A failed request may still have been applied, so the user is offered a

@@ -427,7 +427,7 @@ namespace PelnoFen
             // The actions button stays visible while focus is inside the message, so keyboard
             // users can still reach it.
             box.MouseLeave += (s, e) => { if ((e.Source as DependencyObject) != null && !box.IsKeyboardFocusWithin) FadeTo(actions, 0); };
-            box.IsKeyboardFocusWithinChanged += (s, e) => FadeTo(actions, box.IsKeyboardFocusWithin ? 1 : 0, 35);
+            box.IsKeyboardFocusWithinChanged += (s, e) => FadeTo(actions, box.IsKeyboardFocusWithin || box.IsMouseOver ? 1 : 0, 35);
             box.Children.Add(actions);
             panel.Children.Add(box);
             // The streaming message's body is remembered so live text can be appended to it

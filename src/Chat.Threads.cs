@@ -18,7 +18,7 @@ internal sealed partial class Chat {
     }
     private void Toast(string text) => Note(text);
     private static string Describe(Exception error) => Error(error);
-    private static string When(long at) => DateTimeOffset.FromUnixTimeMilliseconds(at).LocalDateTime.ToString("yyyy-MM-dd HH:mm");
+    private static string When(long at) => StatementTime(at);
     private static bool Conflict(Exception error) => error is Service.ResponseError response && response.Status == 409;
     private void RenderThreadList() => History();
     private static MenuItem AccountDestination(ContextMenu menu, string label, Action open) { Item(menu, label, open); return (MenuItem)menu.Items[menu.Items.Count - 1]; }

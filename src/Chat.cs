@@ -146,7 +146,7 @@ using System; using System.Collections.Generic; using System.Collections.Special
         // An identity change reloads the local profile and clears the model catalog and remote
         // rows from the old account.
         try{var owner=await api.Identity();if(api.Owner!=owner||owner==""&&profile!="guest"){if(saveTimer.IsEnabled)Save();api.SetOwner(owner);LocalState.Write("last-owner",new JObject{{"id",owner}});LoadOwnerProfile(owner);catalog=new JArray();remote=new JObject();Render();_=Address();}}catch{}
-        try{if(api.Owner!=""){var ws=(JObject)(await api.Workspace())["workspace"];try{ws["accountAppearance"]=await ReadAppearance(api.Owner);}catch{}Merge(ws);}}catch(Exception e){Note(Error(e));return;}
+        try{if(api.Owner!=""){var ws=(await api.Workspace())["workspace"] as JObject??new JObject();try{ws["accountAppearance"]=await ReadAppearance(api.Owner);}catch{}Merge(ws);}}catch(Exception e){Note(Error(e));return;}
         // A failed catalog fetch is reported only when the conversation has an explicit model
         // chosen.
         try{catalog=await api.Models();}catch(Exception e){if(!string.IsNullOrEmpty((string)active["modelId"]))Note(Error(e));}

@@ -208,6 +208,7 @@ internal sealed partial class Chat
             {
                 files = data == null ? new JArray() : (JArray)data["files"];
                 projects = data == null ? new JArray() : (JArray)data["projects"];
+                if (data != null && reopen != null) { project = new JObject { { "id", reopen } }; reopen = null; }
                 Browse(); return;
             }
             reminders = data == null ? new JArray() : (JArray)data["reminders"];

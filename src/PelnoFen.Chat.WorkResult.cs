@@ -101,7 +101,7 @@ internal sealed partial class Chat
         if (readOnly) { links.Children.Remove(deliver); links.Children.Remove(share); }
         share.Click += a.OnShareClick;
         read.Click += async (_, _) => await a.LoadPreview();
-        deliver.Click += (_, _) => a.DeliverArtifact();
+        deliver.Click += async (_, _) => { deliver.IsEnabled = false; try { if (await EnsureMembership(dialog)) a.DeliverArtifact(); } catch (Exception ex) { info.Text = Error(ex); } finally { deliver.IsEnabled = true; } };
         if ((string)task["status"] == "succeeded")
             dialog.Loaded += async (_, _) => await a.LoadPreview();
         else

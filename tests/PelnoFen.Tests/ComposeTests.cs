@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -20,6 +22,18 @@ public class ComposeTests
         Chat.StoreDraftFiles(thread, new List<JObject>());
         Assert.Null(thread["file"]);
         Assert.Empty(Chat.DraftFiles(thread));
+    }
+
+    [Fact]
+    public async Task Send_PostsTheRequestWithItsImagesToTheChatRoute()
+    {
+        var image = new JObject { { "width", 1 }, { "height", 1 }, { "dataUrl", "data:image/png;base64,AA==" } };
+        var request = new JObject { { "modelId", "m1" }, { "messages", new JArray(new JObject { { "role", "user" }, { "content", "看图" }, { "images", new JArray(image) } }) }, { "systemPrompt", "" }, { "webResearch", "off" } };
+        string seen = null;
+        Routes((m, p, b) => { seen = m + " " + p + " " + b; return Bytes("application/x-ndjson", Encoding.UTF8.GetBytes("{\"type\":\"done\"}\n")); });
+        await new Service { Owner = "a1" }.Stream(request, e => Task.CompletedTask, CancellationToken.None);
+        Assert.Equal("POST /api/chat " + request.ToString(Newtonsoft.Json.Formatting.None), seen);
+        Assert.Equal("1", Headers["X-Yonder-Media"]);
     }
 
     [Fact]

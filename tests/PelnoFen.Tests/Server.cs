@@ -33,6 +33,7 @@ internal static class Server
     static async Task Answer(HttpListenerContext context)
     {
         string body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+        Headers = context.Request.Headers;
         Reply reply;
         try { reply = await route(context.Request.HttpMethod, context.Request.Url.PathAndQuery, body); }
         catch (Exception e) { reply = Json(500, "{\"error\":\"" + e.Message + "\"}"); }
@@ -43,6 +44,8 @@ internal static class Server
     /// <summary>Answers every request with <paramref name="answer"/>(method, path and query, body).</summary>
     internal static void Routes(Func<string, string, string, Task<Reply>> answer) => route = answer;
     internal static void Routes(Func<string, string, string, Reply> answer) => route = (m, p, b) => Task.FromResult(answer(m, p, b));
+    /// <summary>The headers of the last request.</summary>
+    internal static System.Collections.Specialized.NameValueCollection Headers;
     internal static Reply Json(int status, string json) => new(status, "application/json", Encoding.UTF8.GetBytes(json));
     internal static Reply Bytes(string type, byte[] body) => new(200, type, body);
 }

@@ -38,6 +38,7 @@ namespace PelnoFen
             Action controls = () =>
             {
                 send.IsEnabled = ready && !delivery && DateTime.UtcNow >= resendAt;
+                if (!delivery) send.Content = sent ? "重新发送" : "发送验证邮件";
                 token.IsEnabled = ready && !pending;
                 submit.IsEnabled = ready && !pending && token.SecurePassword.Length != 0;
             };
@@ -103,6 +104,7 @@ namespace PelnoFen
                 string address = mailbox = Text(result["email"], "");
                 if (address == "") recipient.Text = "尚未设置账户邮箱。";
                 else if (result["emailVerifiedAt"] == null || result["emailVerifiedAt"].Type == Newtonsoft.Json.Linq.JTokenType.Null) recipient.Text = "验证邮件将发送至 " + address + "。";
+                else if (fromSettings) { recipient.Text = "账户邮箱 " + address + " 已验证。"; send.Visibility = label.Visibility = token.Visibility = submit.Visibility = retry.Visibility = System.Windows.Visibility.Collapsed; cancel.Focus(); return; }
                 else { timer.Stop(); dialog.DialogResult = true; dialog.Close(); return; }
                 ready = true; resendAt = DateTime.MinValue; send.Content = "发送验证邮件"; send.Visibility = System.Windows.Visibility.Visible; retry.Visibility = System.Windows.Visibility.Collapsed; controls();
             };
@@ -287,8 +289,7 @@ namespace PelnoFen
             var result = await api.ClearAsync(status);
             // When the account has changed, null is returned so the caller shows nothing.
             if (api.Owner != owner) return null;
-            // 401 returns a notice instead of an error. The caller opens the email verification
-            // afterwards.
+            // 401 returns a notice instead of an error; the email verification opens right after.
             if (status == 401) { win.Dispatcher.BeginInvoke(new Action(() => VerifyAccountEmail(Front, owner, EmailOrigin.Wallet))); return "需要重新确认账户邮箱；邮件验证窗口将随后打开。"; }
             if (status >= 300) return result["error"] == null ? Failure(new Exception()) : result["error"].ToString();
             // A missing "changed" field counts as changed, and a missing revision counts as 0.

@@ -28,13 +28,13 @@ internal sealed partial class Chat
         return string.IsNullOrEmpty(text) ? fallback : text;
     }
 
-    /// <summary>Throws unless the file holds one JSON object of the owner's account.</summary>
+    /// <summary>Throws unless the file is one JSON object whose top-level accountId (as in every account reply) is the owner's; read as a stream.</summary>
     internal static void VerifyAccountExport(string path, string owner)
     {
+        string account = null;
         using (var reader = new JsonTextReader(File.OpenText(path)))
-        {
-            var data = JToken.ReadFrom(reader) as JObject;
-            if (data == null || reader.Read() || (string)(data["accountId"] ?? data.SelectToken("account.id")) != owner) throw new InvalidDataException("导出的文件不属于当前账号。");
-        }
+            if (reader.Read() && reader.TokenType == JsonToken.StartObject)
+                while (reader.Read()) if (reader.Depth == 1 && reader.TokenType == JsonToken.PropertyName && (string)reader.Value == "accountId") account = reader.ReadAsString();
+        if (account != owner) throw new InvalidDataException("导出的文件不属于当前账号。");
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -26,15 +27,17 @@ internal sealed partial class Chat
     void RememberCaption(string kind, string text) => captions[api.Owner + "/" + kind] = text;
     string PreviousCaption(string kind) => captions.TryGetValue(api.Owner + "/" + kind, out var text) ? text : "";
 
-    /// <summary>Checks a checkout link by CashTarget's rules; shows WeChat's code in the review (true) or opens Alipay's page (false).</summary>
-    bool ShowCashTarget(CashOrderReviewState review, string url)
+    /// <summary>Opens the checkout link of a pending order by CashTarget's rules: WeChat's code in the review, or (null) Alipay's page for the order this device's saved intent names. Otherwise the text to show.</summary>
+    string ShowCashTarget(CashOrderReviewState review, WalletOrder order, string url)
     {
-        WalletOrder order = review.order; bool wechat = order.Gateway == "wechat";
-        string target = CashTarget(order, new JObject { ["kind"] = wechat ? "qr" : "redirect", ["codeUrl"] = url, ["url"] = url, ["expiresAt"] = order.Expires });
-        if (!wechat) { Process.Start(target); return false; }
+        if (order.Status != "pending") return order.Status == "paid" ? "充值已到账。" : order.PaidOrClosed ? "订单已结束。" : "账单已刷新。";
+        bool wechat = order.Gateway == "wechat"; string target;
+        try { target = CashTarget(order, new JObject { ["kind"] = wechat ? "qr" : "redirect", ["codeUrl"] = url, ["url"] = url, ["expiresAt"] = order.Expires }); if (!wechat && (string)(CashIntents["alipay-" + order.Fen.ToString(CultureInfo.InvariantCulture)] as JObject)?["order"] != order.Id) throw new IOException("订单状态已变化，请重新核对。"); }
+        catch (IOException e) { return e.Message; }
+        if (!wechat) { Process.Start(target); return null; }
         var image = new BitmapImage(); image.BeginInit(); image.CacheOption = BitmapCacheOption.OnLoad;
         image.StreamSource = new MemoryStream(new PngByteQRCode(new QRCodeGenerator().CreateQrCode(target, QRCodeGenerator.ECCLevel.Q)).GetGraphic(6)); image.EndInit();
-        review.QrImage.Source = image; review.QrImage.Visibility = Visibility.Visible; return true;
+        review.QrImage.Source = image; review.QrImage.Visibility = Visibility.Visible; return "请使用手机微信扫码付款；扫码并输入密码后，Yonder Works 会自动刷新到账结果。";
     }
 
     Task Refresh(long? revision) => Refresh();

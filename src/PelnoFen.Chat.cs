@@ -336,7 +336,7 @@ sealed partial class Chat
                 {
                     try
                     {
-                        if (Host.ShowCashTarget(this, (string)reply["url"])) message.Text = "请使用手机微信扫码付款；扫码并输入密码后，Yonder Works 会自动刷新到账结果。"; else
+                        if (Host.ShowCashTarget(this, fresh, (string)reply["url"]) is string shown) message.Text = shown; else
                         message.Text = "支付页面已打开。返回后点“刷新状态”或等待自动确认。";
                     }
                     catch (System.Exception)

@@ -293,21 +293,21 @@ namespace PelnoFen {
         }
         internal Task<JObject> ActivityJsonAsync(string path) { return Json("GET", path); }
         internal Task<JObject> AccountPostAsync(string path, string json) { return Json("POST", path, JObject.Parse(json)); }
-        JObject kept = new JObject();
+        readonly ConcurrentQueue<JObject> kept = new ConcurrentQueue<JObject>();
         /// <summary>
         /// Sends without throwing on a refusal and returns the HTTP status; ClearAsync then hands
-        /// over the reply's body. A lost connection still throws.
+        /// over the reply's body, in the order the replies arrived, so overlapping calls (the
+        /// statement's two tabs) each get their own. A lost connection still throws.
         /// </summary>
         internal Task<long> PostAsync(string path, JObject body, object origin = null) { return Keep("POST", path, body); }
         internal Task<long> GetAsync(string path) { return Keep("GET", path, null); }
-        internal Task<JObject> ClearAsync(long status) { var body = kept; kept = new JObject(); return Task.FromResult(body); }
+        internal Task<JObject> ClearAsync(long status) { return Task.FromResult(kept.TryDequeue(out var body) ? body : new JObject()); }
         async Task<long> Keep(string method, string path, JObject body) {
-            kept = new JObject();
             using (var m = Request(method, path, body))
             using (var res = await http.SendAsync(m)) {
                 if (res.StatusCode == HttpStatusCode.Unauthorized || res.StatusCode == HttpStatusCode.Forbidden) ClearPages();
-                try { kept = JObject.Parse(await res.Content.ReadAsStringAsync()); } catch (JsonException) { }
-                return (long)res.StatusCode;
+                var reply = new JObject(); try { reply = JObject.Parse(await res.Content.ReadAsStringAsync()); } catch (JsonException) { }
+                kept.Enqueue(reply); return (long)res.StatusCode;
             }
         }
         internal Task<JObject> ChargesJsonAsync(string path) { return Json("GET", path); }

@@ -35,7 +35,7 @@ public class AccountTests
 
     [Theory]
     [InlineData("{\"accountId\":\"a1\",\"sessions\":[]}", true)]
-    [InlineData("{\"account\":{\"id\":\"a1\"}}", true)]
+    [InlineData("{\"rows\":[{\"accountId\":\"a1\"}]}", false)]
     [InlineData("{\"accountId\":\"a2\"}", false)]
     [InlineData("{\"accountId\":\"a1\"} {}", false)]
     [InlineData("[]", false)]

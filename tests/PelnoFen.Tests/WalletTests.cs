@@ -16,4 +16,14 @@ public class WalletTests
         Assert.Equal("GET /api/account/charges?expectedAccountId=a1&limit=30&requestId=r1", asked);
         Assert.Equal("settled", (string)reply["charges"][0]["status"]);
     }
+
+    [Fact]
+    public async Task KeptReplies_OfOverlappingCalls_EachReachTheirOwnCaller()
+    {
+        Routes(async (m, p, b) => { if (p.StartsWith("/api/account/ledger")) await Task.Delay(300); return Json(200, "{\"path\":\"" + p + "\"}"); });
+        var api = new Service { Owner = "a1" };
+        await Task.WhenAll(api.GetAsync("/api/account/ledger"), api.GetAsync("/api/account/refunds/history"));
+        Assert.Equal("/api/account/refunds/history", (string)(await api.ClearAsync(200))["path"]);
+        Assert.Equal("/api/account/ledger", (string)(await api.ClearAsync(200))["path"]);
+    }
 }

@@ -383,6 +383,7 @@ namespace PelnoFen
                     // Sign-out ends the local login and loads the guest profile before
                     // the UI is redrawn.
                     EndLocalLogin();
+                    _ = Refresh(); // reads the guest's model list
                     win.Title = "极光Ⅱ · 远行集"; RenderThreadList();
                     Render();
                     Toast("已退出当前账号");

@@ -120,7 +120,7 @@ internal sealed partial class Chat
         picker.dialog = Dialog("账号资料库", panel, 480);
         picker.current = picker.IsCurrent;
         picker.show = picker.RenderFiles;
-        picker.search.SetResourceReference(FrameworkElement.StyleProperty, "DialogField");
+        picker.search.Style = (Style)win.FindResource("DialogField");
         AutomationProperties.SetName(picker.search, "搜索文件");
         picker.search.TextChanged += picker.OnSearchChanged;
         picker.dialog.Loaded += picker.OnOpenFile;

@@ -40,14 +40,16 @@ public class ServiceTests
         Assert.Equal(applied, count);
     }
 
-    [Fact]
-    public async Task ErrorAnswer_BecomesResponseErrorAndDropsCachedPagesOnLostSession()
+    [Theory]
+    [InlineData(401)]
+    [InlineData(403)]
+    public async Task ErrorAnswer_BecomesResponseErrorAndDropsCachedPagesOnLostSession(int status)
     {
-        Routes((m, p, b) => Json(403, "{\"error\":\"请重新登录\",\"code\":\"signed_out\"}"));
+        Routes((m, p, b) => Json(status, "{\"error\":\"请重新登录\",\"code\":\"signed_out\"}"));
         var api = SignedIn();
         api.Pages["设置"] = new Service.PagePreview(new JObject());
         var error = await Assert.ThrowsAsync<Service.ResponseError>(() => api.Json("GET", "/api/account/hub"));
-        Assert.Equal((403, "signed_out", "请重新登录"), (error.Status, error.Code, error.Message));
+        Assert.Equal((status, "signed_out", "请重新登录"), (error.Status, error.Code, error.Message));
         Assert.Empty(api.Pages);
         Routes((m, p, b) => Json(500, "not json"));
         Assert.Equal(500, (await Assert.ThrowsAsync<Service.ResponseError>(() => api.Json("GET", "/api/chat"))).Status);

@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using Newtonsoft.Json.Linq;
-using QRCoder;
 
 namespace PelnoFen;
 
@@ -35,9 +34,7 @@ internal sealed partial class Chat
         try { target = CashTarget(order, new JObject { ["kind"] = wechat ? "qr" : "redirect", ["codeUrl"] = url, ["url"] = url, ["expiresAt"] = order.Expires }); if (!wechat && (string)(CashIntents["alipay-" + order.Fen.ToString(CultureInfo.InvariantCulture)] as JObject)?["order"] != order.Id) throw new IOException("订单状态已变化，请重新核对。"); }
         catch (IOException e) { return e.Message; }
         if (!wechat) { Process.Start(target); return null; }
-        var image = new BitmapImage(); image.BeginInit(); image.CacheOption = BitmapCacheOption.OnLoad;
-        image.StreamSource = new MemoryStream(new PngByteQRCode(new QRCodeGenerator().CreateQrCode(target, QRCodeGenerator.ECCLevel.Q)).GetGraphic(6)); image.EndInit();
-        review.QrImage.Source = image; review.QrImage.Visibility = Visibility.Visible; return "请使用手机微信扫码付款；扫码并输入密码后，Yonder Works 会自动刷新到账结果。";
+        review.QrImage.Source = WorkQr(target); review.QrImage.Visibility = Visibility.Visible; return "请使用手机微信扫码付款；扫码并输入密码后，Yonder Works 会自动刷新到账结果。";
     }
 
     Task Refresh(long? revision) => Refresh();

@@ -190,7 +190,9 @@ namespace PelnoFen
                     catalog = entries; UpdateCost(); Toast("会员模型信息已更新");
                 } catch (Exception error) { Toast(Describe(error)); return; }
                 // This dialog closes before Choose runs so the picker does not stack on it. If
-                // models are still unavailable, Choose reopens this dialog.
+                // models are still unavailable, Choose reopens this dialog. A dialog closed during
+                // the read is left as it is.
+                if (!dialog.IsVisible) return;
                 dialog.DialogResult = true;
                 try { Choose(); } catch { Toast("会员模型仍不可用"); }
             };
@@ -340,7 +342,7 @@ namespace PelnoFen
             dialog.ShowDialog();
         }
 
-        private static void Launch(string path) => System.Diagnostics.Process.Start(Uri.IsWellFormedUriString(path, UriKind.Absolute) ? path : Service.Origin + path);
+        private static void Launch(string path) => System.Diagnostics.Process.Start("https://works.pelnofen.example" + path);
 
         private void Account()
         {

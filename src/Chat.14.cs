@@ -154,7 +154,7 @@ internal sealed partial class Chat
   panel.IsEnabled=false;status.Text="正在向支付宝核对…";
   try
   {
-   string message=await Host.CheckBank(owner,order,id,kind);
+   string message=await Host.CheckBank(owner,order,id,kind,EmailOrigin.Subscription);
    if(!current())return;
    await load(order);
    if(current())status.Text=message;

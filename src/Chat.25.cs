@@ -106,8 +106,8 @@ namespace PelnoFen {
             dialog.PreviewMouseDown += (_, __) => focusSelection = false;
             CancelEventHandler closing = null;
             // While a save is running, closing is cancelled and retried after waiting up to 3 s
-            // for the preference write. The handler is removed first so that the dialog.Close()
-            // call here does not re-enter it. It is re-added when the wait result is not null.
+            // for the PUT. The handler is removed first so that the dialog.Close() call here does
+            // not re-enter it. It is re-added when the PUT finished first.
             closing = async (_, data) => { if (!writing) return; data.Cancel = true; dialog.Closing -= closing; if (await Task.WhenAny(putting, Task.Delay(TimeSpan.FromSeconds(3))) != putting) dialog.Close(); else dialog.Closing += closing; };
             dialog.Closing += closing;
             dialog.Loaded += async (_, __) => await read();
@@ -230,17 +230,17 @@ namespace PelnoFen {
             var review = new CashOrderReviewState { Host = this, owner = owner, order = order, window = window, info = info, QrImage = qr, message = message, actions = actions, pay = pay, query = query, attempted = order.CheckoutStarted, resumable = order.CheckoutStarted && order.Expires - Now() >= 10000 };
             // After payment has started, leaving the window explains what to do. Querying is
             // disabled while busy, and also once the window has already been left.
-            window.Deactivated += (_, __) => { if (attempted && order.Status == "pending") { query.IsEnabled = busy ? false : !leftOrderWindow; message.Text = leftOrderWindow ? "正在等待跳转或完成支付；到账是权威结果。" : "已离开当前付款页。返回后可核对是否到账。"; message.Foreground = leftOrderWindow ? (System.Windows.Media.Brush)win.Resources["MutedBrush"] : (System.Windows.Media.Brush)win.Resources["StatusBrush"]; message.Visibility = Visibility.Visible; } };
+            window.Deactivated += (_, __) => { if (review.attempted && review.order.Status == "pending") { query.IsEnabled = review.busy ? false : !review.leftOrderWindow; message.Text = review.leftOrderWindow ? "正在等待跳转或完成支付；到账是权威结果。" : "已离开当前付款页。返回后可核对是否到账。"; message.Foreground = review.leftOrderWindow ? (System.Windows.Media.Brush)win.Resources["MutedBrush"] : (System.Windows.Media.Brush)win.Resources["StatusBrush"]; message.Visibility = Visibility.Visible; } };
             bool reading = false;
             Func<Task> readFresh = null;
             // Coming back to the window re-reads the order, but only when no checkout or read is
             // already running.
-            window.Activated += async (_, __) => { if (attempted && order.Status == "pending" && !busy && !reading) await readFresh(); };
+            window.Activated += async (_, __) => { if (review.attempted && review.order.Status == "pending" && !review.busy && !review.reading) await readFresh(); };
             Func<bool, Task> run = null;
             refresh = review.refresh = review.RefreshView;
             accept = review.accept = review.ApplyFreshOrder;
-            // The fresh copy is applied only if this order is still the pending one and its expiry
-            // did not change during the read.
+            // The fresh copy is applied only if no newer read or run started and the order's
+            // amount, product, gateway and expiry did not change.
             readFresh = review.readFresh = review.RefreshOrderAsync;
             review.run = review.RunAsync; pay.Click += review.OnPayClicked; query.Click += review.OnQueryClicked;
             window.Deactivated += review.OnWindowLeft; window.Activated += review.OnActivated;
@@ -253,7 +253,7 @@ namespace PelnoFen {
             window.Closed += (_, __) => expiry.Stop();
             // Once payment has started on a pending order, the window may close and takes its
             // owned windows with it. Otherwise, closing is blocked while a request is running.
-            window.Closing += (_, e) => { if (attempted && order.Status == "pending") { foreach (Window owned in window.OwnedWindows) owned.Close(); return; } if (!busy) return; e.Cancel = true; };
+            window.Closing += (_, e) => { if (review.attempted && review.order.Status == "pending") { foreach (Window owned in window.OwnedWindows) owned.Close(); return; } if (!review.busy) return; e.Cancel = true; };
             refresh(); window.ShowDialog();
         }
         private T Get<T>(string name) where T : class { return (T)win.FindName(name); }

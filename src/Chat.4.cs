@@ -282,7 +282,7 @@ namespace PelnoFen
                 When = StatementTime(row["createdAt"]), Key = string.IsNullOrEmpty(recordId) ? null : type + ":" + recordId,
                 Detail = details.Count == 0 ? "这条历史记录没有关联编号。" : string.Join(Environment.NewLine + Environment.NewLine, details) };
         }
-        async System.Threading.Tasks.Task<string> CheckBank(string owner, string order, string id, string kind)
+        async System.Threading.Tasks.Task<string> CheckBank(string owner, string order, string id, string kind, EmailOrigin origin = EmailOrigin.Wallet)
         {
             var body = new Newtonsoft.Json.Linq.JObject { ["kind"] = kind, ["orderId"] = order, ["detailId"] = id };
             long status = await api.PostAsync("/api/account/refund-actions/check", body);
@@ -290,7 +290,7 @@ namespace PelnoFen
             // When the account has changed, null is returned so the caller shows nothing.
             if (api.Owner != owner) return null;
             // 401 returns a notice instead of an error; the email verification opens right after.
-            if (status == 401) { win.Dispatcher.BeginInvoke(new Action(() => VerifyAccountEmail(Front, owner, EmailOrigin.Wallet))); return "需要重新确认账户邮箱；邮件验证窗口将随后打开。"; }
+            if (status == 401) { win.Dispatcher.BeginInvoke(new Action(() => VerifyAccountEmail(Front, owner, origin))); return "需要重新确认账户邮箱；邮件验证窗口将随后打开。"; }
             if (status >= 300) return result["error"] == null ? Failure(new Exception()) : result["error"].ToString();
             // A missing "changed" field counts as changed, and a missing revision counts as 0.
             long revision = result["revision"] == null ? 0 : (long)result["revision"]; bool changed = result["changed"] == null || (bool)result["changed"];

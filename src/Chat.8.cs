@@ -200,8 +200,10 @@ namespace PelnoFen
             if (snapshot != state || profile != api.Owner) return;
             remote[id] = proposed;
             // The pending entry is cleared only if the conversation was not edited during the
-            // sync; otherwise it stays so the newer edits are pushed later.
+            // sync; otherwise it stays, with what was just written as its baseline, so the newer
+            // edits are pushed later.
             if (JToken.DeepEquals(local, CloudThread(active))) document.Remove(id);
+            else document[id] = proposed.DeepClone();
             Save();
         }
     }

@@ -32,8 +32,9 @@ internal sealed partial class Chat
     /// <summary>Fades to the opacity (at once when animations are off); the final value is also the base value.</summary>
     static void FadeTo(FrameworkElement element, double opacity, int milliseconds = 120)
     {
+        double from = element.Opacity;
         element.Opacity = opacity;
-        element.BeginAnimation(UIElement.OpacityProperty, !SystemParameters.ClientAreaAnimation || SystemParameters.HighContrast ? null : new DoubleAnimation(opacity, TimeSpan.FromMilliseconds(milliseconds)));
+        element.BeginAnimation(UIElement.OpacityProperty, !SystemParameters.ClientAreaAnimation || SystemParameters.HighContrast ? null : new DoubleAnimation(from, opacity, TimeSpan.FromMilliseconds(milliseconds)));
     }
 
     void Copy(string text)

@@ -50,7 +50,7 @@ internal sealed partial class Chat
     /// <summary>The confirmed part of a refund intent, what SaveConfirmedActionIfCurrent records.</summary>
     static JObject RefundConfirmation(JObject intent) => new JObject { ["orderId"] = intent["orderId"], ["allocationId"] = intent["allocationId"], ["amountFen"] = intent["amountFen"], ["reason"] = intent["reason"] };
     /// <summary>The text of a refusal whose status says more than the server's error; null: use the error.</summary>
-    static string RefundConfirmation(long status, JObject response) => status == 401 || status == 403 ? "登录状态已变化，请重新登录后核对。" : status == 409 ? "退款申请状态已经变化，请刷新后核对。" : status == 429 ? "操作过于频繁，请稍后再试。" : null;
+    static string RefundConfirmation(long status, JObject response) => status == 401 || status == 403 ? "登录状态已变化，请重新登录后核对。" : status == 409 ? "状态已经变化，请刷新后核对。" : status == 429 ? "操作过于频繁，请稍后再试。" : null;
     static string ClassifyRefund(JObject result, long status) => RefundConfirmation(status, result);
     /// <summary>The intent as refused by the server; kept with its allocation id, so a resubmission stays one request.</summary>
     static JObject DeclineConfirmation(JObject intent) => new JObject(intent) { ["declinedAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };

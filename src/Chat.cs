@@ -14,8 +14,8 @@ using System; using System.Collections.Generic; using System.Collections.Special
     private bool loading, selecting, launchReady;
     private RichTextBox liveBody;
     private string renderedThread, inputProfile, inputThread;
-    private int launchSequence;
-    private long updateToken, deskRevision;
+    private int launchSequence, deskRevision;
+    private long updateToken;
     private ExternalTarget pendingLaunch;
     private Window waitingOn;
     private Action<string> openSubscriptionPayment=url=>Process.Start(url);
@@ -151,5 +151,6 @@ using System; using System.Collections.Generic; using System.Collections.Special
         // chosen.
         try{catalog=await api.Models();}catch(Exception e){if(!string.IsNullOrEmpty((string)active["modelId"]))Note(Error(e));}
         UpdateCost();
+        UpdateRailBalance();
     }
 }}

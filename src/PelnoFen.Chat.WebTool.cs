@@ -67,7 +67,7 @@ internal sealed partial class Chat
         private bool projectList, listing, receivedList;
         // A stale continuation must never win over the newer one after
         // switching between pages.
-        private int requestNumber, generation; private long version;
+        private int requestNumber, generation, version;
         private string query => "?expectedAccountId=" + Uri.EscapeDataString(owner);
         // Suspend a stale read even if its own revision is otherwise current.
         private bool Current => c.deskRevision == version && c.api.Owner == owner && c.api.OwnerVersion == accountVersion;

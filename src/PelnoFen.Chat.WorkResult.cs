@@ -105,7 +105,7 @@ internal sealed partial class Chat
         if ((string)task["status"] == "succeeded")
             dialog.Loaded += async (_, _) => await a.LoadPreview();
         else
-            BindWorkExecution(dialog, owner, task, ordinal, status, r.showContent, info, links, a.ApplyPreview);
+            BindWorkExecution(dialog, owner, task, ordinal, status, r.showContent, info, links, a.ApplyPreview, readOnly);
         download.Click += (_, _) => a.DownloadArtifact();
         dialog.ShowDialog();
     }

@@ -170,7 +170,7 @@ namespace PelnoFen
                 }
                 try
                 {
-                    JArray ids = (JArray)selectedProject.Value["fileIds"];
+                    JArray ids = selectedProject.Value["fileIds"] as JArray ?? new JArray();
                     List<JObject> projectFiles = this.metadata.OfType<JObject>().Where(f => ids.Any(id => (string)id == (string)f["id"])).ToList();
                     ILookup<string, JObject> filesByName = projectFiles.ToLookup(GetFileName, StringComparer.OrdinalIgnoreCase);
                     foreach (JObject file in projectFiles)

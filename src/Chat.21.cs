@@ -112,9 +112,9 @@ namespace PelnoFen
                         AutomationProperties.SetName(entry, (string)file["name"] + "，" + description(file));
                         files.Items.Add(entry);
                     }
-                    // Fewer listed entries than referenced ids means some files can no longer be
-                    // seen; duplicate ids also count toward the expected total.
-                    notice.Text = files.Items.Count < ids.Length ? "部分原资料现已无法查看。" : "";
+                    // Fewer listed entries than distinct referenced ids means some files can no
+                    // longer be seen.
+                    notice.Text = files.Items.Count < ids.Distinct().Count() ? "部分原资料现已无法查看。" : "";
                 }
                 catch (Exception)
                 {

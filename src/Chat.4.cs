@@ -131,8 +131,8 @@ namespace PelnoFen
             var amount = new System.Windows.Controls.TextBox { MaxLength = 24 };
             var reason = new System.Windows.Controls.TextBox { MaxLength = 200 };
             // A stored intent fills in the earlier amount and reason. Amounts are fen, so 1250
-            // shows as "12.50", using invariant formatting.
-            if (intent != null) { amount.Text = ((decimal)(long)intent["amountFen"] / 100m).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture); reason.Text = (string)intent["reason"]; }
+            // shows as "12.50", in the current culture that submit parses with.
+            if (intent != null) { amount.Text = ((decimal)(long)intent["amountFen"] / 100m).ToString("0.00", System.Globalization.CultureInfo.CurrentCulture); reason.Text = (string)intent["reason"]; }
             body.Children.Add(new System.Windows.Controls.Label { Content = "申请金额（元）", Target = amount }); body.Children.Add(amount);
             body.Children.Add(new System.Windows.Controls.Label { Content = "退款原因", Target = reason }); body.Children.Add(reason);
             System.Windows.Automation.AutomationProperties.SetName(amount, "申请金额（元）"); System.Windows.Automation.AutomationProperties.SetName(reason, "退款原因");
@@ -148,8 +148,9 @@ namespace PelnoFen
             Action validate = () => send.IsEnabled = !busy && decimal.TryParse(amount.Text.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out decimal yuan) && 1 < reason.Text.Trim().Length;
             amount.TextChanged += (_, _) => validate(); reason.TextChanged += (_, _) => validate();
             // While a request is in flight the dialog cannot be closed, so the result handling
-            // always runs against a visible window.
-            window.Closing += (_, args) => { if (busy) args.Cancel = true; };
+            // always runs against a visible window; once the account session changed, its result
+            // is dropped and the dialog may close.
+            window.Closing += (_, args) => { if (busy && current()) args.Cancel = true; };
             send.Click += async (_, _) =>
             {
                 if (busy || !decimal.TryParse(amount.Text.Trim(), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out decimal yuan)) return;
@@ -213,7 +214,7 @@ namespace PelnoFen
             var actions = new System.Windows.Controls.WrapPanel(); actions.Children.Add(back); actions.Children.Add(confirm); body.Children.Add(actions);
             bool busy = false, submitted = false; string receipt = null;
             Func<bool> current = () => window.IsVisible && api.Owner == owner && api.OwnerVersion == visit;
-            window.Closing += (_, args) => { if (busy) args.Cancel = true; };
+            window.Closing += (_, args) => { if (busy && current()) args.Cancel = true; };
             confirm.Click += async (_, _) =>
             {
                 if (busy) return; busy = true; back.IsEnabled = false; confirm.IsEnabled = false; submitted = true; note.Text = "正在撤回退款申请…";

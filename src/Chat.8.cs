@@ -153,7 +153,7 @@ namespace PelnoFen
                 if (Menu4.Conversation.api.Owner != owner || Menu4.Conversation.profile != owner) return;
                 try
                 {
-                    Clipboard.SetText("https://chat-links.example/?mode=chat&session=" + sessionId + "&account=" + owner);
+                    Clipboard.SetText("https://chat-links.example/?mode=chat&session=" + Uri.EscapeDataString(sessionId) + "&account=" + Uri.EscapeDataString(owner));
                     Menu4.Conversation.Note("对话链接已复制，仅保存它的账号可以打开。");
                 }
                 catch (ExternalException) { Menu4.Conversation.Note("无法复制，请再试一次。"); }

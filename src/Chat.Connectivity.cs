@@ -223,6 +223,8 @@ sealed partial class Chat
             try
             {
                 var document = await api.ActivityJsonAsync(pageEndpoint);
+                if (!live())
+                    return;
                 var sessions = (JArray)(document["sessions"] ?? new JArray());
                 var returned = 0;
                 // The current session is compared by reference with the object from the earlier
@@ -245,6 +247,8 @@ sealed partial class Chat
             }
             catch (Exception failure)
             {
+                if (!live())
+                    return;
                 cursor = null;
                 status.Text = Chat.WalletFailure(failure);
                 Announce(status.Text);

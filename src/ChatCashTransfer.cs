@@ -18,14 +18,14 @@ void Email(bool fromSettings,Action<bool> done) {
  Label label=Control<Label>("label");
  PasswordBox token=Control<PasswordBox>("password");
  Button send=Control<Button>("send"),submit=Control<Button>("submit"),cancel=Control<Button>("cancel"),retry=Control<Button>("retry");
- string endpoint=api.Owner==null?"":api.Owner+"/email";
+ string endpoint=api.Owner==null?"":"/api/account/email?expectedAccountId="+Uri.EscapeDataString(api.Owner);
  DispatcherTimer timer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};
  DateTime resendAt=DateTime.MinValue;
  bool ready=false,delivery=false,pending=false,sent=false;
  // A reply is applied only while the dialog is open, the account is still the one captured at open
  // and no later Email call has bumped emailVisit; every await below re-checks this before touching
  // the UI.
- Func<bool> current=delegate{return dialog.IsVisible && api.Owner==owner && api.OwnerVersion==visit;};
+ Func<bool> current=delegate{return dialog.IsVisible && api.Owner==owner && emailVisit==visit;};
  Action controls=delegate{
   // Remaining wait rounds up, so 0.2 s left still shows "1 秒"; once it reaches 0 the timer stops
   // itself.

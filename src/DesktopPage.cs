@@ -108,7 +108,7 @@ namespace PelnoFen {
                 Group("关联资料");
                 // The id set is shared by the checkbox handlers below and is read when Save is
                 // pressed, so it always reflects the boxes as they are at that moment.
-                var ids = new HashSet<string>(existing == null ? Enumerable.Empty<string>() : ((JArray)existing["fileIds"]).Values<string>());
+                var ids = new HashSet<string>(existing == null ? Enumerable.Empty<string>() : (existing["fileIds"] as JArray ?? new JArray()).Values<string>());
                 foreach (JObject f in files.OfType<JObject>()) {
                     string id = (string)f["id"];
                     var box = new CheckBox { Content = (string)f["name"], IsChecked = ids.Contains(id),

@@ -158,8 +158,11 @@ internal static class Reading
                 {
                     var paragraph = new Paragraph(new Run(name == "ul" ? "•  " : $"{no++}.  "))
                     { Margin = new Thickness(depth * 12, 3, 0, 3) };
-                    foreach (var r in item.Nodes()) paragraph.Inlines.Add(SpanOf(r, source));
+                    foreach (var r in item.Nodes())
+                        if (r is not XElement { Name.LocalName: "ul" or "ol" }) paragraph.Inlines.Add(SpanOf(r, source));
                     doc.Blocks.Add(paragraph);
+                    // A nested list follows its item as a list of its own, one level deeper.
+                    Blocks(doc, new XElement("li", item.Elements().Where(x => x.Name.LocalName is "ul" or "ol")), depth + 1, source, tableSource);
                 }
             }
             else if (name == "table")

@@ -222,7 +222,7 @@ namespace PelnoFen {
         }
         internal async Task<JObject> Workspace() {
             string expected = Owner; long generation = OwnerVersion;
-            var result = await Json("GET", "/api/workspace?sync=1&expectedAccountId=" + expected);
+            var result = await Json("GET", "/api/workspace?sync=1&expectedAccountId=" + Uri.EscapeDataString(expected));
             CheckOwner(expected, generation, result);
             return result;
         }

@@ -130,6 +130,8 @@ namespace PelnoFen
                 return;
             }
             if (reader != null) {
+                // The old view's scroll position is kept for the new view, as Message does.
+                offset = reader.VerticalOffset;
                 page.Children.Remove(reader);
             }
             // Only names ending in .md are rendered as Markdown; everything else is shown as one

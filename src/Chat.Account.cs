@@ -22,7 +22,7 @@ internal sealed partial class Chat
     /// <summary>The sign-in and sign-up dialog of AccountAccess; afterSignIn runs once signed in.</summary>
     void SignInOrRegister(Action afterSignIn = null)
     {
-        var s = new AccountAccess { Owner20 = this, afterSignIn = afterSignIn, panel = new StackPanel { Margin = new Thickness(22) } };
+        var s = new AccountAccess { Host = this, afterSignIn = afterSignIn, panel = new StackPanel { Margin = new Thickness(22) } };
         s.dialog = Dialog("登录 Yonder Works", s.panel, 410);
         s.email = new TextBox { MaxLength = 254, MinHeight = 34 }; s.password = new PasswordBox { MaxLength = 256, MinHeight = 34 };
         s.passwordLabel = new TextBlock { Margin = new Thickness(0, 10, 0, 3) }; AutomationProperties.SetLabeledBy(s.password, s.passwordLabel);
@@ -102,14 +102,14 @@ internal sealed partial class Chat
     static JObject LoginSummary(JObject s) => new LoginRow(s);
     static string DisconnectSummary(JObject s) => LoginText(s) + Environment.NewLine + "断开后，这个登录需要重新输入密码。";
     sealed class LoginRow : JObject { internal LoginRow(JObject s) : base(s) { } public override string ToString() => LoginText(this); }
-    sealed class AxAssist
+    sealed class WarningPrompt
     {
-        internal static readonly AxAssist Self = new AxAssist();
+        internal static readonly WarningPrompt Self = new WarningPrompt();
         internal bool Ask(Chat chat, string title, string message) => MessageBox.Show(chat.Front, message, title, MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
     }
     sealed class ConfirmDialogHandlers
     {
-        public DeviceActions owner2; public Window confirm; public Button cancel;
+        public DeviceActions actions; public Window confirm; public Button cancel;
         public void CloseConfirm() => confirm.Close();
         public void ConfirmAction() => confirm.DialogResult = true;
         public void FocusCancel(object sender, RoutedEventArgs e) => cancel.Focus();

@@ -27,7 +27,7 @@ namespace PelnoFen {
             public string challenge;
             public Action<bool> mode;
             public Action<bool> working;
-            public Chat Owner20;
+            public Chat Host;
             public Action afterSignIn;
             /// <summary>
             /// Switching mode also drops any issued code and challenge, so a code requested for one
@@ -56,7 +56,7 @@ namespace PelnoFen {
                 SetBusy(true);
                 status.Text = "正在验证…";
                 try {
-                    string address = Owner20.NormalizedEmail(email.Text);
+                    string address = Host.NormalizedEmail(email.Text);
                     string secret = password.Password;
                     // A sign-up code is only accepted for the exact normalised address it was sent
                     // to. Editing the email after requesting a code forces a new request.
@@ -64,11 +64,11 @@ namespace PelnoFen {
                         status.Text = "请先获取验证码"; SetBusy(false); email.Focus(); return;
                     }
                     JObject result = signup
-                        ? await Owner20.api.Json("POST", "/api/auth/register", new JObject { ["email"] = address, ["password"] = secret,
+                        ? await Host.api.Json("POST", "/api/auth/register", new JObject { ["email"] = address, ["password"] = secret,
                             ["challenge"] = challenge, ["code"] = code.Text.Trim() }, default(System.Threading.CancellationToken))
-                        : await Owner20.api.Json("POST", "/api/auth/login", new JObject { ["email"] = address, ["password"] = secret },
+                        : await Host.api.Json("POST", "/api/auth/login", new JObject { ["email"] = address, ["password"] = secret },
                             default(System.Threading.CancellationToken));
-                    Owner20.SignedIn(result);
+                    Host.SignedIn(result);
                     // Must clear pending before Close, otherwise OnClosing would cancel the close.
                     SetBusy(false);
                     dialog.Close();
@@ -87,8 +87,8 @@ namespace PelnoFen {
                 SetBusy(true);
                 status.Text = "正在发送…";
                 try {
-                    string address = Owner20.NormalizedEmail(email.Text);
-                    JObject result = await Owner20.api.Json("POST", "/api/auth/signup-code", new JObject { ["email"] = address },
+                    string address = Host.NormalizedEmail(email.Text);
+                    JObject result = await Host.api.Json("POST", "/api/auth/signup-code", new JObject { ["email"] = address },
                         default(System.Threading.CancellationToken));
                     // Records the address the challenge belongs to, for the check in
                     // OnSubmitClick.

@@ -34,7 +34,7 @@ internal sealed partial class Chat
             working(true);
             try
             {
-                var response = await Owner20.api.Json("POST", "/api/account/access", new JObject { ["action"] = "signup-code", ["email"] = address });
+                var response = await Host.api.Json("POST", "/api/account/access", new JObject { ["action"] = "signup-code", ["email"] = address });
                 // Any code typed for an earlier challenge is cleared so it cannot be sent with the
                 // new one.
                 challenge = (string)response["challenge"]; issuedFor = address; code.Clear(); request.Content = "重新获取验证码"; status.Text = "请填写邮件中的验证码。";
@@ -56,21 +56,21 @@ internal sealed partial class Chat
             {
                 if (signup)
                 {
-                    await Owner20.api.Json("POST", "/api/account/access", new JObject { ["action"] = "signup", ["email"] = address, ["password"] = password.Password, ["challenge"] = challenge, ["code"] = code.Text });
+                    await Host.api.Json("POST", "/api/account/access", new JObject { ["action"] = "signup", ["email"] = address, ["password"] = password.Password, ["challenge"] = challenge, ["code"] = code.Text });
                     mode(false);
                     status.Text = "账号已创建，正在登录…";
                 }
                 // After a signup succeeds, the same credentials sign in at once. A sign-in failure
                 // leaves the account created and the form switched to sign-in mode.
-                await Owner20.api.Json("POST", "/api/account", new JObject { ["email"] = address, ["password"] = password.Password });
-                Owner20.api.Remember();
+                await Host.api.Json("POST", "/api/account", new JObject { ["email"] = address, ["password"] = password.Password });
+                Host.api.Remember();
                 password.Clear();
                 // Re-enabled before closing the dialog. The finally block calling working(false)
                 // again is harmless.
                 working(false);
                 dialog.Close();
-                await Owner20.Refresh();
-                Owner20.Input.Focus();
+                await Host.Refresh();
+                Host.Input.Focus();
                 if (afterSignIn != null) afterSignIn();
             }
             catch (Exception exception) { status.Text = Error(exception); }

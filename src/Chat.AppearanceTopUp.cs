@@ -38,15 +38,15 @@ namespace PelnoFen {
         /// switch.
         /// </summary>
         internal static void ApplyPalette(bool dark) {
-            Pick("CanvasBrush", "#FFFEFC", "#171513", dark); Pick("InkBrush", "#27231F", "#F4EFE9", dark);
-            Pick("ControlInkBrush", "#332E29", "#EBE5DC", dark); Pick("PanelBrush", "#FFFFFF", "#24211F", dark);
-            Pick("SubtleBrush", "#F3EFE9", "#302C29", dark); Pick("HoverBrush", "#F4F0EB", "#37332F", dark);
-            Pick("SelectionBrush", "#EFE8DE", "#493B30", dark); Pick("LineBrush", "#EAE5DF", "#3A3531", dark);
-            Pick("FieldLineBrush", "#C8C7C4", "#68615B", dark); Pick("MutedBrush", "#665D53", "#C3BAB0", dark);
-            Pick("HintBrush", "#77716A", "#B6ADA4", dark); Pick("AccentBrush", "#995632", "#EDA982", dark);
-            Pick("NoticeBrush", "#8B4B24", "#F0B58F", dark); Pick("PrimaryBrush", "#272728", "#E9E0D5", dark);
-            Pick("OnPrimaryBrush", "#FFFFFF", "#25211D", dark); Pick("BubbleBrush", "#F1EBE3", "#342F2A", dark);
-            Pick("CodeBrush", "#F6F2EC", "#2B2724", dark);
+            SetThemeBrush("CanvasBrush", "#FFFEFC", "#171513", dark); SetThemeBrush("InkBrush", "#27231F", "#F4EFE9", dark);
+            SetThemeBrush("ControlInkBrush", "#332E29", "#EBE5DC", dark); SetThemeBrush("PanelBrush", "#FFFFFF", "#24211F", dark);
+            SetThemeBrush("SubtleBrush", "#F3EFE9", "#302C29", dark); SetThemeBrush("HoverBrush", "#F4F0EB", "#37332F", dark);
+            SetThemeBrush("SelectionBrush", "#EFE8DE", "#493B30", dark); SetThemeBrush("LineBrush", "#EAE5DF", "#3A3531", dark);
+            SetThemeBrush("FieldLineBrush", "#C8C7C4", "#68615B", dark); SetThemeBrush("MutedBrush", "#665D53", "#C3BAB0", dark);
+            SetThemeBrush("HintBrush", "#77716A", "#B6ADA4", dark); SetThemeBrush("AccentBrush", "#995632", "#EDA982", dark);
+            SetThemeBrush("NoticeBrush", "#8B4B24", "#F0B58F", dark); SetThemeBrush("PrimaryBrush", "#272728", "#E9E0D5", dark);
+            SetThemeBrush("OnPrimaryBrush", "#FFFFFF", "#25211D", dark); SetThemeBrush("BubbleBrush", "#F1EBE3", "#342F2A", dark);
+            SetThemeBrush("CodeBrush", "#F6F2EC", "#2B2724", dark);
         }
         private void KeepAppearance(JObject appearance) {
             string theme = appearance == null ? "light" : (string)appearance["theme"];
@@ -101,7 +101,7 @@ namespace PelnoFen {
             // to Back. Arrow keys move within the options without wrapping and check the option
             // they land on. If nothing is focused or there is no neighbour, the key is passed
             // through.
-            dialog.PreviewKeyDown += (_, data) => { if (data.Key == Key.Tab) { data.Handled = true; var shift = (Keyboard.Modifiers & ModifierKeys.Shift) != 0; var current = Keyboard.FocusedElement as DependencyObject; if (shift && (again.IsKeyboardFocusWithin || back.IsKeyboardFocusWithin || current == choices || current == save)) { RadioButton focus = RadioToFocus(choices, selected); (focus == null ? (UIElement)back : focus).Focus(); } else if (save.IsKeyboardFocusWithin) { if (save.IsEnabled) save.Focus(); else { RadioButton focus = RadioToFocus(choices, selected); (shift ? (focus == null ? (UIElement)back : focus) : (UIElement)back).Focus(); } } else if (current == back) (shift ? save.IsEnabled ? (UIElement)save : RadioToFocus(choices, selected) : again).Focus(); else if (again.IsKeyboardFocusWithin) (shift ? back : save.IsEnabled ? (UIElement)save : RadioToFocus(choices, selected)).Focus(); else { RadioButton focus = RadioToFocus(choices, selected); (focus == null ? (UIElement)back : focus).Focus(); } return; } if (data.Key != Key.Left && data.Key != Key.Right && data.Key != Key.Up && data.Key != Key.Down) return; RadioButton current2 = Keyboard.FocusedElement as RadioButton, next = BoundedRadio(choices, current2, data.Key == Key.Down || data.Key == Key.Right ? 1 : -1); if (current2 == null || next == null) return; data.Handled = true; next.Focus(); next.IsChecked = true; };
+            dialog.PreviewKeyDown += (_, data) => { if (data.Key == Key.Tab) { data.Handled = true; var shift = (Keyboard.Modifiers & ModifierKeys.Shift) != 0; var current = Keyboard.FocusedElement as DependencyObject; if (shift && (again.IsKeyboardFocusWithin || back.IsKeyboardFocusWithin || current == choices || current == save)) { RadioButton focus = RadioToFocus(choices, selected); (focus == null ? (UIElement)back : focus).Focus(); } else if (save.IsKeyboardFocusWithin) { if (save.IsEnabled) save.Focus(); else { RadioButton focus = RadioToFocus(choices, selected); (shift ? (focus == null ? (UIElement)back : focus) : (UIElement)back).Focus(); } } else if (current == back) (shift ? save.IsEnabled ? (UIElement)save : RadioToFocus(choices, selected) : again).Focus(); else if (again.IsKeyboardFocusWithin) (shift ? back : save.IsEnabled ? (UIElement)save : RadioToFocus(choices, selected)).Focus(); else { RadioButton focus = RadioToFocus(choices, selected); (focus == null ? (UIElement)back : focus).Focus(); } return; } if (data.Key != Key.Left && data.Key != Key.Right && data.Key != Key.Up && data.Key != Key.Down) return; RadioButton focused = Keyboard.FocusedElement as RadioButton, next = BoundedRadio(choices, focused, data.Key == Key.Down || data.Key == Key.Right ? 1 : -1); if (focused == null || next == null) return; data.Handled = true; next.Focus(); next.IsChecked = true; };
             // A mouse press stops the first Checked event from stealing focus back to a radio.
             dialog.PreviewMouseDown += (_, __) => focusSelection = false;
             CancelEventHandler closing = null;
@@ -174,7 +174,7 @@ namespace PelnoFen {
             // running. The min and max limits are checked on click, not here.
             bool busy = false; Action validate = () => next.IsEnabled = CashFen(amount.Text) != 0 && !busy;
             var top = new AmountDialog { OwnerChat = this, parent = parent, owner = owner, window = window, amount = amount, minimum = min, maximum = max, custom = custom, presets = presets, hint = hint, choices = choices, method = method, feedback = feedback, next = next }; top.validate = top.RefreshValidity;
-            for (int index = 0; index < methods.Length; index++) ((RadioButton)choices.Children[index]).Checked += new GatewaySelector { Dialog4 = top, GatewayId = methods[index] }.OnGatewayClicked;
+            for (int index = 0; index < methods.Length; index++) ((RadioButton)choices.Children[index]).Checked += new GatewaySelector { Dialog = top, GatewayId = methods[index] }.OnGatewayClicked;
             amount.TextChanged += top.OnAmountChanged;
             // Closing is refused while an order is being created, so the result always has a
             // window to open from.

@@ -130,20 +130,20 @@ sealed partial class Chat
     }
     private sealed class PresetAmountHandler
     {
-        public AmountDialog Dialog3;
+        public AmountDialog Dialog;
         public string display;
         public void ApplyDisplay()
         {
-            Dialog3.amount.Text = display;
+            Dialog.amount.Text = display;
         }
     }
     private sealed class GatewaySelector
     {
-        public AmountDialog Dialog4;
+        public AmountDialog Dialog;
         public string GatewayId;
         public void OnGatewayClicked(object s, System.Windows.RoutedEventArgs e)
         {
-            Dialog4.method = GatewayId;
+            Dialog.method = GatewayId;
         }
     }
     async Task<WalletOrder> ReadCashOrder(string owner, string id)

@@ -48,14 +48,14 @@ internal sealed partial class Chat
     {
         var more = Get<Button>("More");
         var menu = new ContextMenu { PlacementTarget = more };
-        var scope = new ChatMenuScope { Menu2 = menu, more = more, Conversation = this };
+        var scope = new ChatMenuScope { menu = menu, more = more, chat = this };
         more.ContextMenu = menu;
         menu.Closed += scope.OnMenuClosed;
         string id = (string)active["id"];
         bool pending = ((JObject)state["pending"]).Property(id) != null;
         Item(menu, "刷新", RefreshCommand);
-        if (api.Owner != "" && !string.IsNullOrWhiteSpace(Input.Text)) Item(menu, "用草稿新建工作", new SendDraftContext { Menu3 = scope, owner = api.Owner }.SendDraft);
-        if (api.Owner != "" && remote[id] != null) Item(menu, "复制对话链接", new ShareLinkContext { Menu4 = scope, sessionId = id, owner = api.Owner }.CopyShareLink);
+        if (api.Owner != "" && !string.IsNullOrWhiteSpace(Input.Text)) Item(menu, "用草稿新建工作", new SendDraftContext { scope = scope, owner = api.Owner }.SendDraft);
+        if (api.Owner != "" && remote[id] != null) Item(menu, "复制对话链接", new ShareLinkContext { scope = scope, sessionId = id, owner = api.Owner }.CopyShareLink);
         if (api.Owner != "" && pending) { Item(menu, "重试同步", RetrySyncCommand); Item(menu, "将本机版本另存为新对话", SaveConflictCommand); }
         if (api.Owner != "" && remote[id] != null && !pending) Item(menu, "重命名", RenameDialog);
         if (Service.Find(Sessions, id) != null) Item(menu, "删除对话", Delete);

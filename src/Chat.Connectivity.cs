@@ -270,7 +270,7 @@ sealed partial class Chat
             if (rows.SelectedItem is not JObject session)
                 return;
             var message = DisconnectSummary(session);
-            if (!AxAssist.Self.Ask(this, "断开这条登录连接",
+            if (!WarningPrompt.Self.Ask(this, "断开这条登录连接",
                 message))
             {
                 rows.Focus();

@@ -12,7 +12,7 @@ using Newtonsoft.Json.Linq;
 internal sealed partial class Chat {
 	private sealed partial class DeviceActions {
 		async void Unbind(object sender, RoutedEventArgs arguments) {
-			ConfirmDialogHandlers handlers = new ConfirmDialogHandlers { owner2 = this };
+			ConfirmDialogHandlers handlers = new ConfirmDialogHandlers { actions = this };
 			var token = rows.SelectedItem as DeviceLogin;
 			// The current device is never offered for disconnection, and a second request is
 			// refused while one is running.

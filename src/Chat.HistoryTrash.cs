@@ -142,7 +142,7 @@ namespace PelnoFen
             public Chat chat;
 
             public void CloseWindow() { window.Close(); }
-            public void VerifyAccountEmail2() { if (chat.api.Owner == owner && chat.api.OwnerVersion == epoch) chat.VerifyAccountEmail(window, owner, EmailOrigin.Settings); }
+            public void VerifyAccountEmail() { if (chat.api.Owner == owner && chat.api.OwnerVersion == epoch) chat.VerifyAccountEmail(window, owner, EmailOrigin.Settings); }
             public void ChangeOwnerPassword() { if (chat.api.Owner == owner && chat.api.OwnerVersion == epoch) chat.ChangePassword(window, owner, epoch); }
             /// <summary>
             /// Owner plus OwnerVersion pins the window to one sign-in; a re-login as the same

@@ -77,7 +77,7 @@ sealed partial class Chat
         public void OnConfirm(object s, RoutedEventArgs e) => ConfirmOrder();
     }
 
-    sealed partial class ReadStateMachines
+    sealed partial class WalletDialog
     {
         public void OnDetailClicked(object s, RoutedEventArgs e) => OnReloadClicked(s, e);
         public void OnWindowLoaded(object s, RoutedEventArgs e) => OnReloadClicked(s, e);
@@ -86,16 +86,16 @@ sealed partial class Chat
     /// <summary>The wallet's "继续核对上次订单": reviews the cash order saved as open, then reloads the wallet.</summary>
     private sealed class RestoreCashDialog
     {
-        public ReadStateMachines Steps;
+        public WalletDialog Steps;
         public Button resume;
 
         public async void ResumeClick(object s, RoutedEventArgs e)
         {
             string failure = null;
             resume.IsEnabled = false;
-            await Steps.billing.CheckOpenCashOrder(Steps.dialog, t => failure = t);
+            await Steps.Host.CheckOpenCashOrder(Steps.dialog, t => failure = t);
             resume.IsEnabled = true;
-            resume.Visibility = WorkId((string)Steps.billing.state["openCashOrder"]) ? Visibility.Visible : Visibility.Collapsed;
+            resume.Visibility = WorkId((string)Steps.Host.state["openCashOrder"]) ? Visibility.Visible : Visibility.Collapsed;
             if (!Steps.dialog.IsVisible) return;
             await Steps.read();
             if (failure != null && Steps.dialog.IsVisible) Steps.message.Text = failure;

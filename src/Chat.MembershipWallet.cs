@@ -426,8 +426,8 @@ internal sealed partial class Chat
 
     private void OpenWallet()
     {
-        var wallet = new ReadStateMachines();
-        wallet.billing = this;
+        var wallet = new WalletDialog();
+        wallet.Host = this;
         wallet.owner = api.Owner;
         if (string.IsNullOrEmpty(wallet.owner)) return;
         var panel = new StackPanel { Margin = new Thickness(20) };

@@ -117,32 +117,32 @@ namespace PelnoFen
 
         private sealed class ChatMenuScope
         {
-            public ContextMenu Menu2;
+            public ContextMenu menu;
             public Button more;
-            public Chat Conversation;
+            public Chat chat;
 
             public void OnMenuClosed(object sender, RoutedEventArgs e)
             {
                 // The menu is detached only if it is still the one on the button, so a newer menu
                 // set meanwhile is left in place.
-                if (more.ContextMenu == Menu2) more.ContextMenu = null;
+                if (more.ContextMenu == menu) more.ContextMenu = null;
             }
         }
 
         private sealed class SendDraftContext
         {
-            public ChatMenuScope Menu3;
+            public ChatMenuScope scope;
             public string owner;
 
             public async void SendDraft()
             {
-                await Menu3.Conversation.OpenNewWork(owner, Menu3.Conversation.Input.Text, new JArray(DraftFiles(Menu3.Conversation.active)));
+                await scope.chat.OpenNewWork(owner, scope.chat.Input.Text, new JArray(DraftFiles(scope.chat.active)));
             }
         }
 
         private sealed class ShareLinkContext
         {
-            public ChatMenuScope Menu4;
+            public ChatMenuScope scope;
             public string sessionId;
             public string owner;
 
@@ -150,13 +150,13 @@ namespace PelnoFen
             {
                 // The link carries the account, so it is copied only while both the API owner and
                 // the profile still match the account captured when the menu was built.
-                if (Menu4.Conversation.api.Owner != owner || Menu4.Conversation.profile != owner) return;
+                if (scope.chat.api.Owner != owner || scope.chat.profile != owner) return;
                 try
                 {
                     Clipboard.SetText("https://chat-links.example/?mode=chat&session=" + Uri.EscapeDataString(sessionId) + "&account=" + Uri.EscapeDataString(owner));
-                    Menu4.Conversation.Note("对话链接已复制，仅保存它的账号可以打开。");
+                    scope.chat.Note("对话链接已复制，仅保存它的账号可以打开。");
                 }
-                catch (ExternalException) { Menu4.Conversation.Note("无法复制，请再试一次。"); }
+                catch (ExternalException) { scope.chat.Note("无法复制，请再试一次。"); }
             }
         }
 

@@ -18,7 +18,7 @@ namespace PelnoFen {
         /// </summary>
         private async Task Send(JObject interrupted) {
             ReplyContext context = new ReplyContext();
-            context.Owner5 = this;
+            context.Host = this;
             if (Busy) {
                 return;
             }

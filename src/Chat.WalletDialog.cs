@@ -70,7 +70,7 @@ namespace PelnoFen {
             }
         }
 
-        sealed partial class ReadStateMachines {
+        sealed partial class WalletDialog {
             public string owner;
             public Window dialog;
             public string[] methods;
@@ -89,18 +89,18 @@ namespace PelnoFen {
             public Button refresh;
             public Func<Task> read;
             public Button close;
-            public Chat billing;
+            public Chat Host;
 
             public async Task LoadWalletAsync() {
         // The selected id is kept so the same order can be reselected after the list is rebuilt.
         var selected = orders.SelectedItem == null ? null : ((WalletOrder)orders.SelectedItem).Id;
         refresh.IsEnabled = false; verifyEmail.Visibility = collect.Visibility = Visibility.Collapsed;
         // The last known balance caption stays visible while the wallet reloads.
-        channelNote.Text = ""; balance.Text = billing.PreviousCaption("wallet"); message.Text = ""; orders.ItemsSource = null; orders.Visibility = detail.Visibility = Visibility.Collapsed;
+        channelNote.Text = ""; balance.Text = Host.PreviousCaption("wallet"); message.Text = ""; orders.ItemsSource = null; orders.Visibility = detail.Visibility = Visibility.Collapsed;
         try {
-            var payload = await billing.api.Json("GET", "/api/payments/cash?expectedAccountId=" + Uri.EscapeDataString(owner));
+            var payload = await Host.api.Json("GET", "/api/payments/cash?expectedAccountId=" + Uri.EscapeDataString(owner));
             if (!dialog.IsVisible) return;
-            if (billing.api.Owner != owner || (string)payload["accountId"] != owner) throw new InvalidDataException("账号已变化，请重新打开账单。");
+            if (Host.api.Owner != owner || (string)payload["accountId"] != owner) throw new InvalidDataException("账号已变化，请重新打开账单。");
             var wallet = payload["wallet"] as JObject;
             var rows = payload["orders"] as JArray;
             // More than 100 rows is treated as an unconfirmed reply.
@@ -112,15 +112,15 @@ namespace PelnoFen {
             var data = rows.Select(row => new WalletOrder(row, owner)).ToList();
             // The loop does not stop at the first match, so every closed intent is forgotten, and
             // the state is saved only once.
-            bool drafted = false; foreach (var row in data) if (billing.ForgetClosedIntent(row)) drafted = true;
-            if (drafted) billing.Save();
+            bool drafted = false; foreach (var row in data) if (Host.ForgetClosedIntent(row)) drafted = true;
+            if (drafted) Host.Save();
             methods = DesktopChannels(payload); verified = payload.Value<bool>("emailVerified"); limits = payload["amountRange"] as JObject;
             refundsEnabled = payload.Value<bool?>("refundsEnabled") == true;
             channelNote.Text = methods.Length == 0 ? "此设备暂无可用的充值方式" : verified ? "" : "充值前请先验证账户邮箱。";
             verifyEmail.Visibility = methods.Length > 0 && !verified ? Visibility.Visible : Visibility.Collapsed;
             collect.Visibility = methods.Length > 0 && verified ? Visibility.Visible : Visibility.Collapsed;
             // Micros are divided by 1,000,000 to get yuan, so 3,500,000 shows as 3.5.
-            balance.Text = "可用余额 " + Yuan(available / 1000000m); billing.RememberCaption("wallet", balance.Text);
+            balance.Text = "可用余额 " + Yuan(available / 1000000m); Host.RememberCaption("wallet", balance.Text);
             message.Text = data.Count == 0 ? "暂无充值订单" : "最近充值订单";
             orders.ItemsSource = data;
             // If the earlier selection is gone, the first order is selected.
@@ -137,36 +137,36 @@ namespace PelnoFen {
             }
 
             public async void OnVerifyEmailClicked(object s, RoutedEventArgs e) {
-        if (!billing.VerifyAccountEmail(dialog, owner, EmailOrigin.Wallet)) return;
+        if (!Host.VerifyAccountEmail(dialog, owner, EmailOrigin.Wallet)) return;
         await read(); if (dialog.IsVisible && verified && collect.IsVisible) collect.Focus();
             }
             public void OnCloseClicked() {
         dialog.Close();
             }
             public void OnStatementClicked() {
-        billing.WalletStatement(dialog, owner);
+        Host.WalletStatement(dialog, owner);
             }
 
             public async void OnRefreshClicked(object s, RoutedEventArgs e) {
         await read();
             }
             public void OnChooseTopUp() {
-        billing.ChooseTopUp(dialog, owner, methods, limits);
+        Host.ChooseTopUp(dialog, owner, methods, limits);
             }
 
             public async void OnRefundClicked(object s, RoutedEventArgs e) {
-        var row = orders.SelectedItem as WalletOrder; if (row == null || billing.api.Owner != owner) return;
-        var result = billing.RequestOrderRefund(dialog, owner, row);
+        var row = orders.SelectedItem as WalletOrder; if (row == null || Host.api.Owner != owner) return;
+        var result = Host.RequestOrderRefund(dialog, owner, row);
         // The wallet reloads whether or not a refund was made. The result text is shown only if
         // the dialog is open and the account has not changed.
-        await read(); if (result != null && dialog.IsVisible && billing.api.Owner == owner) message.Text = result;
+        await read(); if (result != null && dialog.IsVisible && Host.api.Owner == owner) message.Text = result;
             }
             public void OnReviewOrder() {
-        var row = orders.SelectedItem as WalletOrder; if (row != null) billing.ReviewCashOrder(dialog, owner, row);
+        var row = orders.SelectedItem as WalletOrder; if (row != null) Host.ReviewCashOrder(dialog, owner, row);
             }
             public void OnOrderSelectionChanged(object s, SelectionChangedEventArgs e) {
         var row = orders.SelectedItem as WalletOrder;
-        var pending = row != null && billing.CashIntents["refund-" + row.Id] is JObject;
+        var pending = row != null && Host.CashIntents["refund-" + row.Id] is JObject;
         // A pending refund intent keeps the button visible even when refunds are disabled or
         // nothing is refundable, so it can still be checked.
         refund.Visibility = row != null && row.Status == "paid" && (pending || refundsEnabled && row.RefundAvailable > 0) ? Visibility.Visible : Visibility.Collapsed;

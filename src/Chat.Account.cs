@@ -92,7 +92,6 @@ internal sealed partial class Chat
         UIElementAutomationPeer.CreatePeerForElement(window)?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
     }
     static string Failure(Exception e) => e.GetType() == typeof(Exception) ? "操作未完成，请稍后重试。" : Error(e);
-    static string WalletFailure(Exception e) => Failure(e);
     static Task<bool> ConfirmCurrentChoice(Window owner, string action) =>
         Task.FromResult(MessageBox.Show(owner, "确定要" + action + "吗？", action, MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes);
     static string CurrentDeviceName() => Environment.MachineName;

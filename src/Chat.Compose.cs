@@ -17,11 +17,6 @@ namespace PelnoFen;
 
 internal sealed partial class Chat
 {
-    Task SaveRemote() => ApplyThroughStore();
-    Task RetrySync() => Sync();
-    Task SaveConflictCopy() => Resync();
-    /// <summary>The catalog may have changed: the picker label and send state are drawn again.</summary>
-    void UpdateCost() => Render();
     void JumpToLatest() => Get<ScrollViewer>("Scroll").ScrollToEnd();
     void ReaderScrolled(object sender, ScrollChangedEventArgs e)
     {

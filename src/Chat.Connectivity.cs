@@ -192,7 +192,7 @@ sealed partial class Chat
                 {
                     currentInfo.Text = "请重新登录详情读取失败。";
                     cursor = null;
-                    status.Text = Chat.WalletFailure(failure);
+                    status.Text = Chat.Failure(failure);
                     Announce(status.Text);
                 }
             }
@@ -250,7 +250,7 @@ sealed partial class Chat
                 if (!live())
                     return;
                 cursor = null;
-                status.Text = Chat.WalletFailure(failure);
+                status.Text = Chat.Failure(failure);
                 Announce(status.Text);
             }
             finally
@@ -308,7 +308,7 @@ sealed partial class Chat
             {
                 if (live())
                 {
-                    status.Text = Chat.WalletFailure(failure);
+                    status.Text = Chat.Failure(failure);
                     Announce(status.Text);
                 }
             }

@@ -44,7 +44,6 @@ namespace PelnoFen {
         }
 
         sealed partial class DesktopPage {
-            void Write(JObject request) => SaveAccount(request);
             /// <summary>The project a save names; the next received list opens it.</summary>
             string reopen;
         }

@@ -59,8 +59,7 @@ internal sealed partial class Chat
 
     private sealed partial class DesktopPage
     {
-        private readonly Chat c; private readonly string page, owner;
-        private Chat chat => c;
+        private readonly Chat chat; private readonly string page, owner;
         private readonly long accountVersion;
         private JArray? files, projects, reminders, messages;
         private JObject? project;
@@ -70,7 +69,7 @@ internal sealed partial class Chat
         private int requestNumber, generation, version;
         private string query => "?expectedAccountId=" + Uri.EscapeDataString(owner);
         // Suspend a stale read even if its own revision is otherwise current.
-        private bool Current => c.deskRevision == version && c.api.Owner == owner && c.api.OwnerVersion == accountVersion;
+        private bool Current => chat.deskRevision == version && chat.api.Owner == owner && chat.api.OwnerVersion == accountVersion;
         private readonly DockPanel layout = new() { Margin = new Thickness(24, 16, 24, 18) };
         private readonly StackPanel body = new();
         private readonly Grid filter = new();
@@ -90,24 +89,24 @@ internal sealed partial class Chat
 
         public DesktopPage(Chat chat, string name)
         {
-            c = chat;
+            this.chat = chat;
             page = name;
-            owner = c.api.Owner;
-            accountVersion = c.api.OwnerVersion;
+            owner = chat.api.Owner;
+            accountVersion = chat.api.OwnerVersion;
         }
 
         public void Show()
         {
-            c.CloseDesk();
+            chat.CloseDesk();
             // Taking a new revision makes every earlier page's Current false, so their late reads
             // stop painting.
-            version = ++c.deskRevision;
+            version = ++chat.deskRevision;
             string hitArea = page == "资料与项目" ? "LibraryNav"
                 : page == "设置" ? "SettingsNav" : "ScheduleNav";
-            c.Get<Button>(hitArea).Background = new SolidColorBrush(Color.FromRgb(65, 66, 68));
-            var area = c.Get<ContentControl>("DeskPane");
+            chat.Get<Button>(hitArea).Background = new SolidColorBrush(Color.FromRgb(65, 66, 68));
+            var area = chat.Get<ContentControl>("DeskPane");
             area.Content = layout;
-            c.Get<Grid>("ChatPane").Visibility = Visibility.Collapsed;
+            chat.Get<Grid>("ChatPane").Visibility = Visibility.Collapsed;
             area.Visibility = Visibility.Visible;
             var header = new StackPanel();
             DockPanel.SetDock(header, Dock.Top);
@@ -117,8 +116,8 @@ internal sealed partial class Chat
             header.Children.Add(top);
             var back = ActionButton("返回对话", () =>
             {
-                c.CloseDesk();
-                c.Input.Focus();
+                chat.CloseDesk();
+                chat.Input.Focus();
             });
             DockPanel.SetDock(back, Dock.Right);
             top.Children.Add(back);

@@ -132,7 +132,7 @@ namespace PelnoFen {
                 body.Children.Add(ActionButton("保存更改", delegate {
                     long when; if (!Due(d, t, out when)) return;
                     if (string.IsNullOrWhiteSpace(text.Text)) { status.Text = "请填写提醒内容。"; return; }
-                    Write(new JObject { { "action", "reminder-edit" }, { "id", r["id"] }, { "text", text.Text.Trim() },
+                    SaveAccount(new JObject { { "action", "reminder-edit" }, { "id", r["id"] }, { "text", text.Text.Trim() },
                         { "dueAt", when }, { "expectedDueAt", r["dueAt"] }, { "revision", ((JToken)r).Value<long>("editRevision") } });
                 })); text.Focus();
             }
@@ -159,7 +159,7 @@ namespace PelnoFen {
                         // a due time of Now()+90000 gives an afterMs of 90000.
                         long dueAt; if (!Due(d, t, out dueAt)) return; after = dueAt - Now();
                     } else after = new[] { 600000L, 3600000L, 86400000L }[when.SelectedIndex];
-                    Write(new JObject { { "action", "reminder-create" }, { "id", id }, { "text", text.Text.Trim() },
+                    SaveAccount(new JObject { { "action", "reminder-create" }, { "id", id }, { "text", text.Text.Trim() },
                         { "original", text.Text.Trim() }, { "afterMs", after },
                         { "intervalMs", new[] { 0L, 86400000L, 604800000L }[repeat.SelectedIndex] } });
                 }));

@@ -97,7 +97,7 @@ namespace PelnoFen
                 // shows a fixed notice instead of a date.
                 string label = (string)entry["title"] + "\n" +
                     (entry.Value<long?>("purgeAfter") > 0
-                        ? "永久删除：" + When(entry.Value<long>("purgeAfter"))
+                        ? "永久删除：" + StatementTime(entry.Value<long>("purgeAfter"))
                         : "旧版本占位保留期未知");
                 var item = ActionButton(label, () =>
                 {
@@ -140,7 +140,7 @@ namespace PelnoFen
             }
             catch (Exception error) when (Conflict(error))
             { MessageBox.Show("该线已在其他设备更改。请刷新后重试。", "回收站"); return; }
-            catch (Exception error) { MessageBox.Show(Describe(error), "回收站"); return; }
+            catch (Exception error) { MessageBox.Show(Error(error), "回收站"); return; }
             // Refresh runs only after success, because both catch branches return.
             await Refresh();
         }
@@ -187,14 +187,14 @@ namespace PelnoFen
                     } catch (HttpRequestException) {
                         entries = await api.Models();
                     }
-                    catalog = entries; UpdateCost(); Toast("会员模型信息已更新");
-                } catch (Exception error) { Toast(Describe(error)); return; }
+                    catalog = entries; Render(); Note("会员模型信息已更新");
+                } catch (Exception error) { Note(Error(error)); return; }
                 // This dialog closes before Choose runs so the picker does not stack on it. If
                 // models are still unavailable, Choose reopens this dialog. A dialog closed during
                 // the read is left as it is.
                 if (!dialog.IsVisible) return;
                 dialog.DialogResult = true;
-                try { Choose(); } catch { Toast("会员模型仍不可用"); }
+                try { Choose(); } catch { Note("会员模型仍不可用"); }
             };
             var bar = new WrapPanel { Margin = new Thickness(0, 16, 0, 0) };
             bar.Children.Add(models);
@@ -369,8 +369,8 @@ namespace PelnoFen
                 wallet.InputGestureText = "Ctrl+B";
                 account.Opened += (_, __) =>
                 {
-                    ReadAccountDestination(account, membership, vaultOwner, vaultVersion, true);
-                    ReadAccountDestination(account, wallet, vaultOwner, vaultVersion, false);
+                    ShowAccountSummary(account, membership, vaultOwner, vaultVersion, true);
+                    ShowAccountSummary(account, wallet, vaultOwner, vaultVersion, false);
                 };
                 account.Items.Add(new Separator());
                 Item(account, "模型连接", ConfigureModel);
@@ -381,14 +381,14 @@ namespace PelnoFen
                 account.Items.Add(new Separator());
                 Item(account, "退出当前账号", async () =>
                 {
-                    try { await api.Logout(); } catch (Exception error) { Toast(Describe(error)); return; }
+                    try { await api.Logout(); } catch (Exception error) { Note(Error(error)); return; }
                     // Sign-out ends the local login and loads the guest profile before
                     // the UI is redrawn.
                     EndLocalLogin();
                     _ = Refresh(); // reads the guest's model list
-                    win.Title = "极光Ⅱ · 远行集"; RenderThreadList();
+                    win.Title = "极光Ⅱ · 远行集"; History();
                     Render();
-                    Toast("已退出当前账号");
+                    Note("已退出当前账号");
                     SignInOrRegister();
                 });
                 var accountButton = Get<Button>("Account");

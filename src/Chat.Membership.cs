@@ -110,7 +110,7 @@ sealed partial class Chat
                 if (current())
                 {
                     entries.Children.Clear();
-                    status.Text = WalletFailure(error);
+                    status.Text = Failure(error);
                     Announce(status.Text);
                 }
             }

@@ -174,7 +174,7 @@ namespace PelnoFen
 
         async void RetrySyncCommand()
         {
-            await RetrySync();
+            await Sync();
         }
 
         async void SaveConflictCommand()
@@ -182,7 +182,7 @@ namespace PelnoFen
             await SaveConflictCopy();
         }
 
-        async Task ApplyThroughStore()
+        async Task SaveRemote()
         {
             var id = (string)active["id"];
             // The state reference is taken before the await; if it or the owner changes during the

@@ -24,7 +24,7 @@ internal sealed partial class Chat {
                     string projectId = WorkParam(project, "id");
                     string endpoint = "/api/project-conversations" + query
                         + (snapshot == null ? "&projectId=" + projectId : "&id=" + WorkParam(snapshot, "id"));
-                    JObject state = await c.api.Json("GET", endpoint);
+                    JObject state = await chat.api.Json("GET", endpoint);
                     // Stale or navigated-away loads are discarded silently.
                     if (!Current || expected != generation) { return; }
                     status.Text = "";

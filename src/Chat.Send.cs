@@ -298,7 +298,7 @@ namespace PelnoFen {
             }
             await win.Dispatcher.InvokeAsync(new Action(context.FinishSync));
         }
-        private async Task OpenLaunch(ExternalTarget target, long ticket, string owner) {
+        private async Task OpenLinkedSession(ExternalTarget target, long ticket, string owner) {
             JObject current = active;
             try {
                 JObject response = await api.Workspace();

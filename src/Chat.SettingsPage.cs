@@ -61,22 +61,22 @@ namespace PelnoFen {
                     return;
                 }
                 Group("使用偏好");
-                Row("外观", "主题随账户同步", delegate { c.ChooseAppearance(); });
-                Row("模型连接", "添加或核对个人模型服务", delegate { c.ConfigureModel(); });
+                Row("外观", "主题随账户同步", delegate { chat.ChooseAppearance(); });
+                Row("模型连接", "添加或核对个人模型服务", delegate { chat.ConfigureModel(); });
                 Group("会员与用量");
-                var membershipButton = PelnoFen.Chat.DeskRow("会员与订阅订单", "查看会员权益和订单", delegate { c.OpenMembership(); });
+                var membershipButton = PelnoFen.Chat.DeskRow("会员与订阅订单", "查看会员权益和订单", delegate { chat.OpenMembership(); });
                 body.Children.Add(membershipButton);
-                var walletButton = PelnoFen.Chat.DeskRow("余额与账单", "查看余额和收支明细", delegate { c.OpenWallet(); });
+                var walletButton = PelnoFen.Chat.DeskRow("余额与账单", "查看余额和收支明细", delegate { chat.OpenWallet(); });
                 body.Children.Add(walletButton);
                 Group("账户与数据");
                 Row("资料来源", "管理本机常用目录和文件导入", delegate { Sources(); });
-                Row("登录与设备", "查看登录会话及设备", delegate { c.OpenLoginSessions(); });
-                Row("导出账户数据", "保存账户资料副本", delegate { c.OpenAccountExport(); });
+                Row("登录与设备", "查看登录会话及设备", delegate { chat.OpenLoginSessions(); });
+                Row("导出账户数据", "保存账户资料副本", delegate { chat.OpenAccountExport(); });
                 // Both summaries are fetched at once. Index 0 is the membership detail (true) and
                 // index 1 the wallet detail (false), matching the rows below.
                 var snapshot = await Task.WhenAll(
-                    c.AccountSummary(owner, true),
-                    c.AccountSummary(owner, false));
+                    chat.AccountSummary(owner, true),
+                    chat.AccountSummary(owner, false));
                 // The user may have left this page during the await, so the results are dropped
                 // rather than written into a page that is gone.
                 if (!Current) { return; }
@@ -104,7 +104,7 @@ namespace PelnoFen {
                 body.IsEnabled = commands.IsEnabled = false;
                 status.Text = "正在保存…";
                 try {
-                    await c.api.Json("POST", "/api/account/hub", request);
+                    await chat.api.Json("POST", "/api/account/hub", request);
                     // Reloads from the server on success instead of trusting local edits.
                     if (Current && expected == generation) { Load(); }
                 } catch (Exception ex) {

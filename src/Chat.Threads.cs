@@ -16,13 +16,8 @@ internal sealed partial class Chat {
         int dark = dialog.TryFindResource("CanvasBrush") is SolidColorBrush canvas && canvas.Color.R + canvas.Color.G + canvas.Color.B < 384 ? 1 : 0;
         DwmSetWindowAttribute(new WindowInteropHelper(dialog).Handle, 20, ref dark, sizeof(int));
     }
-    private void Toast(string text) => Note(text);
-    private static string Describe(Exception error) => Error(error);
-    private static string When(long at) => StatementTime(at);
     private static bool Conflict(Exception error) => error is Service.ResponseError response && response.Status == 409;
-    private void RenderThreadList() => History();
     private static MenuItem AccountDestination(ContextMenu menu, string label, Action open) { Item(menu, label, open); return (MenuItem)menu.Items[menu.Items.Count - 1]; }
-    private void ReadAccountDestination(ContextMenu menu, MenuItem item, string owner, long version, bool subscription) => ShowAccountSummary(menu, item, owner, version, subscription);
     /// <summary>
     /// Marks the active thread as changed on this device. The first mark keeps the server copy it
     /// started from (JSON null when the server has none) as the baseline a later sync writes over.

@@ -150,7 +150,7 @@ using System; using System.Collections.Generic; using System.Collections.Special
         // A failed catalog fetch is reported only when the conversation has an explicit model
         // chosen.
         try{catalog=await api.Models();}catch(Exception e){if(!string.IsNullOrEmpty((string)active["modelId"]))Note(Error(e));}
-        UpdateCost();
+        Render();
         UpdateRailBalance();
     }
 }}

@@ -239,7 +239,7 @@ namespace PelnoFen {
                 if (r.Value<long>("intervalMs") > 0) {
                     if (state == "active" || state == "paused") {
                         bool pause = state == "active";
-                        Command(pause ? "暂停" : "恢复", () => Write(new JObject {
+                        Command(pause ? "暂停" : "恢复", () => SaveAccount(new JObject {
                             { "action", "routine-state" }, { "id", id }, { "command", pause ? "pause" : "resume" },
                             { "revision", r.Value<long>("routineRevision") } }));
                     }
@@ -252,7 +252,7 @@ namespace PelnoFen {
                 if (state == "active" && r.Value<long>("intervalMs") == 0 &&
                     r.Value<long>("dueAt") > Now()) Command("导出到日历", () => ExportReminder(r));
                 if (state == "active" || state == "paused") {
-                    Command("取消提醒", () => Write(new JObject {
+                    Command("取消提醒", () => SaveAccount(new JObject {
                         { "action", "reminder-cancel" }, { "id", id } }));
                 }
                 Group("送达记录");

@@ -33,10 +33,10 @@ namespace PelnoFen
                 {
                     try
                     {
-                        JArray rows = await Dialog13.Host.StatementRows(Flags.refunds ? "/api/payments/refunds" : "/api/account/commerce", Flags.refunds ? "refunds" : "ledger", Dialog13.owner, Flags.refunds ? 100 : 50);
+                        JArray rows = await Statement.Host.StatementRows(Flags.refunds ? "/api/payments/refunds" : "/api/account/commerce", Flags.refunds ? "refunds" : "ledger", Statement.owner, Flags.refunds ? 100 : 50);
                         // The dialog may have been closed, or the account switched, while the
                         // request was running. In that case the result is dropped.
-                        if (!Dialog13.current())
+                        if (!Statement.current())
                             return;
                         if (Flags.refunds)
                             list.ItemsSource = rows.Select(ToRefund).ToArray();
@@ -66,7 +66,7 @@ namespace PelnoFen
                     }
                     catch (Exception error)
                     {
-                        if (Dialog13.current())
+                        if (Statement.current())
                         {
                             label.Text = (Flags.refunds ? "退款记录读取失败。" : "收支明细读取失败。") + Error(error);
                             refresh.Content = Flags.refunds ? "重新读取退款记录" : "重新读取收支记录";
@@ -92,7 +92,7 @@ namespace PelnoFen
             private async void CheckBank()
             {
                 WalletRefund refund = list.SelectedItem as WalletRefund;
-                if (refund == null || !refund.CanCheckBank || !Dialog13.current() || !loaded || loadingRows)
+                if (refund == null || !refund.CanCheckBank || !Statement.current() || !loaded || loadingRows)
                     return;
                 body.IsEnabled = false;
                 label.Text = "正在向支付宝核对…";
@@ -100,18 +100,18 @@ namespace PelnoFen
                 {
                     try
                     {
-                        string message = await Dialog13.Host.CheckBank(Dialog13.owner, refund.OrderId, refund.Id, "wallet");
-                        if (!Dialog13.current())
+                        string message = await Statement.Host.CheckBank(Statement.owner, refund.OrderId, refund.Id, "wallet");
+                        if (!Statement.current())
                             return;
                         // The provider's message is shown only after a successful reload, so the
                         // reload's own label does not overwrite it.
                         await read();
-                        if (Dialog13.current() && loaded)
+                        if (Statement.current() && loaded)
                             label.Text = message;
                     }
                     catch (Exception error)
                     {
-                        if (Dialog13.current())
+                        if (Statement.current())
                             label.Text = Error(error);
                     }
                 }
@@ -121,21 +121,21 @@ namespace PelnoFen
                 }
             }
 
-            private async void RefreshDetail()
+            private async void WithdrawSelectedRefund()
             {
                 WalletRefund refund = list.SelectedItem as WalletRefund;
-                if (refund == null || refund.State != "requested" || !Dialog13.current() || !loaded || loadingRows)
+                if (refund == null || refund.State != "requested" || !Statement.current() || !loaded || loadingRows)
                     return;
                 bool withdrawn;
                 // WithdrawRefund is synchronous here and reports success through withdrawn.
                 // Nothing is reloaded when the withdrawal did not happen.
-                string message = Dialog13.Host.WithdrawRefund(Dialog13.dialog, Dialog13.owner, refund, out withdrawn);
+                string message = Statement.Host.WithdrawRefund(Statement.dialog, Statement.owner, refund, out withdrawn);
                 if (!withdrawn)
                     return;
                 await read();
                 // The message is shown only if the dialog is still open, the same owner is logged
                 // in, and the reload succeeded.
-                if (message != null && Dialog13.dialog.IsVisible && Dialog13.Host.api.Owner == Dialog13.owner && loaded)
+                if (message != null && Statement.dialog.IsVisible && Statement.Host.api.Owner == Statement.owner && loaded)
                     label.Text = message;
             }
 
@@ -144,7 +144,7 @@ namespace PelnoFen
                 // SelectionChanged bubbles up from inner controls such as the list. Only changes
                 // raised by the tab control itself count, and the tab loads only once until loaded
                 // is reset.
-                if (!ReferenceEquals(e.OriginalSource, Dialog13.tabs) || !tab.IsSelected || !Dialog13.dialog.IsVisible || loaded)
+                if (!ReferenceEquals(e.OriginalSource, Statement.tabs) || !tab.IsSelected || !Statement.dialog.IsVisible || loaded)
                     return;
                 await read();
             }
@@ -211,10 +211,10 @@ namespace PelnoFen
             // A null attachments array is treated as empty. An attachment without a name is shown
             // as "附件".
             string[] fileNames = (attachments ?? new JArray()).OfType<JObject>().Select(f => (string)f["name"] ?? "附件").ToArray();
-            JObject workDialog = NewWorkDialog(win, owner, question, (string)active["projectId"], fileNames);
-            if (workDialog == null)
+            JObject task = NewWorkDialog(win, owner, question, (string)active["projectId"], fileNames);
+            if (task == null)
                 return;
-            await OpenKnownWork(win, owner, workDialog, null);
+            await OpenKnownWork(win, owner, task, null);
         }
 
         private sealed partial class WorkDialog

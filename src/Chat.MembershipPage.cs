@@ -14,27 +14,26 @@ sealed partial class Chat
     Action<string> navigateMembership;
 
     /// <summary>
-    /// Event joins for OpenMembershipPage: each name is the one Chat.3.cs attaches, and each forwards
-    /// to the body written for that event or button.
+    /// The handlers OpenMembershipPage attaches; each forwards to the body for its event or button.
     /// </summary>
     private sealed partial class MembershipDialogState
     {
-        internal Task SelectOrderAsync(string order) => loadOrders(order);
+        internal Task LoadOrdersAsync(string order) => loadOrders(order);
         internal Task CheckBankAsync(string order, string id, string kind) => resume(order, id, kind);
-        internal Task LoadOrderAsync(string id) => confirmPayment(id);
-        internal void OnSubmitClick(object s, RoutedEventArgs e) => LoadInitialOrder();
-        internal void OnLoadClick(object s, RoutedEventArgs e) => QuerySelectedOrder();
-        internal void OnWindowClosing(object s, EventArgs e) => ContinueSubscriptionCheckout();
+        internal Task ConfirmPaymentAsync(string id) => confirmPayment(id);
+        internal void OnDialogLoaded(object s, RoutedEventArgs e) => LoadInitialOrder();
+        internal void OnVerifyPaymentClick(object s, RoutedEventArgs e) => QuerySelectedOrder();
+        internal void OnDialogActivated(object s, EventArgs e) => ContinueSubscriptionCheckout();
         internal void MarkLeftForPayment(object s, EventArgs e) { if (awaitingReturn) leftForPayment = true; }
-        internal void OnNextPageClick(object s, RoutedEventArgs e) => ApplySubscriptionOffer();
-        internal void OnPreviousPageClick(object s, RoutedEventArgs e) => ManageSubscription();
-        internal void OnSelectionChanged(object s, RoutedEventArgs e) => ReloadSelectedOrder();
-        internal void OnRefreshClick(object s, RoutedEventArgs e) => CancelOrRefundOrder();
+        internal void OnPurchaseClick(object s, RoutedEventArgs e) => ApplySubscriptionOffer();
+        internal void OnCheckoutClick(object s, RoutedEventArgs e) => ManageSubscription();
+        internal void OnRefreshClick(object s, RoutedEventArgs e) => ReloadSelectedOrder();
+        internal void OnCancelOrRefundClick(object s, RoutedEventArgs e) => CancelOrRefundOrder();
         internal void OnOrderSelectionChanged(object s, SelectionChangedEventArgs e) => selection();
-        internal void RefreshAsync() => ApplyQueuedOrder();
+        internal void OpenQueuedOrder() => ApplyQueuedOrder();
         internal void QueueOrder(string order) { queuedOrder = order ?? ""; openQueued(); }
         internal void OnIsEnabledChanged(object s, DependencyPropertyChangedEventArgs e) { if ((bool)e.NewValue) openQueued(); }
-        internal async void OnActionClick(object s, RoutedEventArgs e) => await toList();
+        internal async void OnBackToListClick(object s, RoutedEventArgs e) => await toList();
 
         internal async void OnEarlierClick(object s, RoutedEventArgs e)
         {
@@ -51,7 +50,7 @@ sealed partial class Chat
         }
 
         /// <summary>Leaves the order page for the list (reloading it if it was scoped to one order) and focuses the order left.</summary>
-        internal async Task RefreshOrdersAsync()
+        internal async Task ReturnToListAsync()
         {
             returnRow = (orders.SelectedItem as SubscriptionRow)?.Id ?? wanted;
             wanted = ""; orders.SelectedItem = null;

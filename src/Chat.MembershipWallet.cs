@@ -175,32 +175,32 @@ internal sealed partial class Chat
         sheet.earlier.Click += sheet.OnEarlierClick;
         sheet.newer.Click += sheet.OnNewerClick;
         sheet.orders.SelectionChanged += sheet.OnOrderSelectionChanged;
-        sheet.toList = sheet.RefreshOrdersAsync;
-        sheet.backToList.Click += sheet.OnActionClick;
+        sheet.toList = sheet.ReturnToListAsync;
+        sheet.backToList.Click += sheet.OnBackToListClick;
         sheet.dialog.PreviewKeyDown += sheet.OnOrdersKeyDown;
         // Delegates are assigned after every control exists, because the handlers read these
         // fields as soon as events fire.
-        sheet.load = sheet.SelectOrderAsync;
+        sheet.load = sheet.LoadOrdersAsync;
         sheet.checkBank = sheet.CheckBankAsync;
-        sheet.queryOrder = sheet.LoadOrderAsync;
-        sheet.verifyPayment.Click += sheet.OnLoadClick;
+        sheet.queryOrder = sheet.ConfirmPaymentAsync;
+        sheet.verifyPayment.Click += sheet.OnVerifyPaymentClick;
         // Leaving the window counts as going away to pay. Reactivation then re-checks the payment
         // on return.
         sheet.dialog.Deactivated += sheet.MarkLeftForPayment;
-        sheet.dialog.Activated += sheet.OnWindowClosing;
-        sheet.purchase.Click += sheet.OnNextPageClick;
-        sheet.checkout.Click += sheet.OnPreviousPageClick;
-        refresh.Click += sheet.OnSelectionChanged;
-        sheet.action.Click += sheet.OnRefreshClick;
+        sheet.dialog.Activated += sheet.OnDialogActivated;
+        sheet.purchase.Click += sheet.OnPurchaseClick;
+        sheet.checkout.Click += sheet.OnCheckoutClick;
+        refresh.Click += sheet.OnRefreshClick;
+        sheet.action.Click += sheet.OnCancelOrRefundClick;
         sheet.queuedOrder = null;
-        sheet.openQueued = sheet.RefreshAsync;
+        sheet.openQueued = sheet.OpenQueuedOrder;
         // These hooks let other parts of the chat route to this window while it is open. The
         // finally block clears them even if ShowDialog throws, so no stale window is targeted
         // afterwards.
         activeMembershipWindow = sheet.dialog;
         navigateMembership = sheet.QueueOrder;
         sheet.panel.IsEnabledChanged += sheet.OnIsEnabledChanged;
-        sheet.dialog.Loaded += sheet.OnSubmitClick;
+        sheet.dialog.Loaded += sheet.OnDialogLoaded;
         try
         {
             sheet.dialog.ShowDialog();

@@ -90,10 +90,10 @@ internal sealed partial class Chat
     {
         public sealed class StatementFlags { public bool refunds; }
         public sealed class StatementDialog { public Chat Host; public string owner; public Func<bool> current; public Window dialog; public TabControl tabs; }
-        public StatementFlags Flags; public StatementDialog Dialog13;
+        public StatementFlags Flags; public StatementDialog Statement;
         public ListBox list; public bool loadingRows, loaded; public Button refresh, cancel; public TextBlock label; public string wanted;
         public Action<StatementEntry> display; public Func<Task> read; public UIElement body; public TabItem tab;
-        StatementEntry ToRefund(JToken row) => new WalletRefund(row, Dialog13.owner);
+        StatementEntry ToRefund(JToken row) => new WalletRefund(row, Statement.owner);
         bool MatchesWanted(StatementEntry entry) => entry.Key == wanted;
     }
 }

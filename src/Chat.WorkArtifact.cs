@@ -43,7 +43,7 @@ namespace PelnoFen{
             /// The new task must be stored before refresh so that the refresh reads its id and
             /// revision.
             /// </summary>
-            public async Task ApplyPreview(JObject updated){Report.task=updated;await refresh();}
+            public async Task ShowResult(JObject updated){Report.task=updated;await refresh();}
         }
     }
 }

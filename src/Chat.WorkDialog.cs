@@ -22,32 +22,32 @@ namespace PelnoFen
         {
             public void RefreshSubmitState()
             {
-                Newtonsoft.Json.Linq.JObject[] objArray = this.selectedFiles();
-                Chat.WorkItem selectedItem = this.models.SelectedItem as Chat.WorkItem;
-                this.cost.Text = selectedItem == null ? "" : (string)selectedItem.Value["consumption"];
+                Newtonsoft.Json.Linq.JObject[] files = this.selectedFiles();
+                Chat.WorkItem model = this.models.SelectedItem as Chat.WorkItem;
+                this.cost.Text = model == null ? "" : (string)model.Value["consumption"];
                 // At most 5 files whose sizes add up to no more than 16000. With no files selected
                 // the sum is 0 and the check passes.
-                bool flag = objArray.Length <= 5 && objArray.Sum(f => (int)f["size"]) <= 16000;
+                bool filesWithinLimit = files.Length <= 5 && files.Sum(f => (int)f["size"]) <= 16000;
                 // Text can be longer than MaxLength, for example after a restore. Such a goal
                 // blocks submit, and the hint says the text is kept.
-                bool flag1 = this.goal.Text.Length > this.goal.MaxLength;
-                this.lengthHint.Visibility = (flag1 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
-                this.lengthHint.Text = (flag1 ? "请将工作目标缩短到 1000 字以内，原提问会保留。" : "");
-                bool flag4;
+                bool goalTooLong = this.goal.Text.Length > this.goal.MaxLength;
+                this.lengthHint.Visibility = (goalTooLong ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
+                this.lengthHint.Text = (goalTooLong ? "请将工作目标缩短到 1000 字以内，原提问会保留。" : "");
+                bool canSubmit;
                 if (this.busy)
                 {
-                    flag4 = false;
+                    canSubmit = false;
                 }
                 else if (this.frozen.HasValues)
                 {
-                    flag4 = true;
+                    canSubmit = true;
                 }
                 else
                 {
-                    flag4 = this.OwnerChat.api.Owner == this.owner && !flag1 && !string.IsNullOrWhiteSpace(this.goal.Text) && this.projects.SelectedItem != null && this.models.SelectedItem != null && this.limits != null && this.consent.IsChecked == true && flag;
+                    canSubmit = this.OwnerChat.api.Owner == this.owner && !goalTooLong && !string.IsNullOrWhiteSpace(this.goal.Text) && this.projects.SelectedItem != null && this.models.SelectedItem != null && this.limits != null && this.consent.IsChecked == true && filesWithinLimit;
                 }
-                this.submit.IsEnabled = flag4;
-                if (!flag)
+                this.submit.IsEnabled = canSubmit;
+                if (!filesWithinLimit)
                 {
                     this.status.Text = "最多选择 5 份资料，合计不超过 16000 字节。";
                 }
@@ -80,11 +80,11 @@ namespace PelnoFen
                     try
                     {
                         string accountQuery = "expectedAccountId=" + Uri.EscapeDataString(this.owner);
-                        JObject accountInfo = await this.OwnerChat.api.Json("GET", "/api/agent/tasks?catalog=1&" + accountQuery, null, new System.Threading.CancellationToken());
-                        bool? workbenchEnabled = (bool?)accountInfo["workbenchEnabled"];
+                        JObject catalog = await this.OwnerChat.api.Json("GET", "/api/agent/tasks?catalog=1&" + accountQuery, null, new System.Threading.CancellationToken());
+                        bool? workbenchEnabled = (bool?)catalog["workbenchEnabled"];
                         // The reply has to be for the account that was asked about and must allow
                         // the workbench. Otherwise loading stops with the error shown.
-                        if ((string)accountInfo["accountId"] != this.owner || workbenchEnabled != true)
+                        if ((string)catalog["accountId"] != this.owner || workbenchEnabled != true)
                         {
                             throw new System.IO.IOException("当前账户可查看工作记录，创建工作需要工作台权益。");
                         }
@@ -97,11 +97,11 @@ namespace PelnoFen
                         {
                             return;
                         }
-                        this.automaticWeb = (bool?)accountInfo["automaticWeb"] == true;
+                        this.automaticWeb = (bool?)catalog["automaticWeb"] == true;
                         this.metadata = (JArray)fileList["files"];
                         this.models.Items.Clear();
                         this.projects.Items.Clear();
-                        foreach (JObject model in ((JArray)accountInfo["planningModels"]).OfType<JObject>().Where(IsReady))
+                        foreach (JObject model in ((JArray)catalog["planningModels"]).OfType<JObject>().Where(IsReady))
                         {
                             this.models.Items.Add(new Chat.WorkItem()
                             {
@@ -175,13 +175,13 @@ namespace PelnoFen
                     ILookup<string, JObject> filesByName = projectFiles.ToLookup(GetFileName, StringComparer.OrdinalIgnoreCase);
                     foreach (JObject file in projectFiles)
                     {
-                        string item = (string)file["name"];
-                        IEnumerable<JObject> sameName = filesByName[item];
+                        string label = (string)file["name"];
+                        IEnumerable<JObject> sameName = filesByName[label];
                         // Only files whose name clashes, ignoring case, get the upload time, size
                         // and id prefix appended, so entries that look alike can still be told
                         // apart.
-                        bool count = sameName.Count() > 1;
-                        if (count)
+                        bool nameClash = sameName.Count() > 1;
+                        if (nameClash)
                         {
                             string fileId = (string)file["id"];
                             int length = Math.Min(4, fileId.Length);
@@ -194,24 +194,24 @@ namespace PelnoFen
                                 length++;
                             }
                             DateTimeOffset dateTimeOffset = DateTimeOffset.FromUnixTimeMilliseconds((long)file["createdAt"]).ToLocalTime();
-                            item = string.Concat(new object[] { item, " · ", dateTimeOffset.ToString("yyyy-MM-dd HH:mm"), " · ", (long)file["size"], " 字节 · ", fileId.Substring(0, length) });
+                            label = string.Concat(new object[] { label, " · ", dateTimeOffset.ToString("yyyy-MM-dd HH:mm"), " · ", (long)file["size"], " 字节 · ", fileId.Substring(0, length) });
                         }
                         System.Windows.Controls.CheckBox checkBox = new System.Windows.Controls.CheckBox();
                         checkBox.Tag = file;
-                        if (!count)
+                        if (!nameClash)
                         {
-                            checkBox.Content = item;
+                            checkBox.Content = label;
                         }
                         else
                         {
                             checkBox.Content = new System.Windows.Controls.TextBlock()
                             {
-                                Text = item,
+                                Text = label,
                                 TextWrapping = System.Windows.TextWrapping.Wrap
                             };
                         }
                         checkBox.Margin = new System.Windows.Thickness(0, 2, 0, 2);
-                        System.Windows.Automation.AutomationProperties.SetName(checkBox, item);
+                        System.Windows.Automation.AutomationProperties.SetName(checkBox, label);
                         checkBox.Click += this.OnFileSelectionClicked;
                         this.filesPanel.Children.Add(checkBox);
                     }
@@ -281,12 +281,12 @@ namespace PelnoFen
                         // unchanged, with the same request number.
                         if (!this.frozen.HasValues)
                         {
-                            JObject jObject = ((Chat.WorkItem)this.models.SelectedItem).Value;
+                            JObject model = ((Chat.WorkItem)this.models.SelectedItem).Value;
                             // Automatic web use is switched on only when the account allows it,
                             // the model id does not start with "mock-", and the limits allow at
                             // least 2 model calls and 3 tool steps.
-                            bool flag = this.automaticWeb && !((string)jObject["id"]).StartsWith("mock-") && (int)this.limits["modelCalls"] >= 2 && (int)this.limits["toolSteps"] >= 3;
-                            this.frozen = Chat.FreezeWork(this.owner, this.goal.Text.Trim(), ((Chat.WorkItem)this.projects.SelectedItem).Value, jObject, this.limits, this.selectedFiles(), flag);
+                            bool web = this.automaticWeb && !((string)model["id"]).StartsWith("mock-") && (int)this.limits["modelCalls"] >= 2 && (int)this.limits["toolSteps"] >= 3;
+                            this.frozen = Chat.FreezeWork(this.owner, this.goal.Text.Trim(), ((Chat.WorkItem)this.projects.SelectedItem).Value, model, this.limits, this.selectedFiles(), web);
                             LocalState.Write(this.storage, this.frozen);
                         }
                         this.status.Text = "正在提交原工作…";

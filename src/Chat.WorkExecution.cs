@@ -22,7 +22,7 @@ namespace PelnoFen
     {
         private sealed partial class WorkDialog
         {
-            public async void Jobs()
+            public async void Start()
             {
                 if (frozen.HasValues) { recover(); return; }
                 await load();
@@ -128,9 +128,9 @@ namespace PelnoFen
                     queuedJob = read["job"] as JObject != null;
                     // The account is re-read every time, and the task counts as actionable only
                     // when the server reports the same account with the workbench enabled.
-                    JObject owner = await Host.api.Json("GET", "/api/agent/tasks?catalog=1&expectedAccountId=" + Uri.EscapeDataString(this.owner), null, CancellationToken.None);
+                    JObject catalog = await Host.api.Json("GET", "/api/agent/tasks?catalog=1&expectedAccountId=" + Uri.EscapeDataString(this.owner), null, CancellationToken.None);
                     if (!active()) return;
-                    allowed = (string)owner["accountId"] == this.owner && ((bool?)owner["workbenchEnabled"]).GetValueOrDefault();
+                    allowed = (string)catalog["accountId"] == this.owner && ((bool?)catalog["workbenchEnabled"]).GetValueOrDefault();
                     info.Text = "";
                     await render();
                 }
@@ -153,14 +153,14 @@ namespace PelnoFen
                     bool approve = (string)current["status"] == "awaiting_approval";
                     // An approval run allows one approve plus up to seven run or step calls, so
                     // both paths make at most seven execution calls per press.
-                    for (int points = 0; points < (approve ? 8 : 7); points++)
+                    for (int pass = 0; pass < (approve ? 8 : 7); pass++)
                     {
                         pending.Token.ThrowIfCancellationRequested();
                         string status = (string)current["status"];
                         // Only the first pass of an approval run sends "approve"; every later
                         // pass, and every pass of a plain continue, goes on only while the task is
                         // still queued or running.
-                        bool first = approve && points == 0;
+                        bool first = approve && pass == 0;
                         if (!first && status != "queued" && status != "running") break;
                         string operation = first ? "approve" : current["execution"] is JObject ? "run" : "step";
                         info.Text = first ? "正在提交确认…" : "正在执行…";

@@ -153,8 +153,8 @@ namespace PelnoFen
                 }
                 else await open();
             }
-            async void loadAsync() { await load(); }
-            async void adaptAndLoadAsync()
+            async void Reload() { await load(); }
+            async void AdaptAndLoad()
             {
                 adapt();
                 await load();

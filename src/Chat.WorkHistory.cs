@@ -30,17 +30,17 @@ JObject draft = fresh.SelectToken("view.draft") as JObject;
 // else throws.
 if(draft == null || (string)draft["accountId"] != owner || WorkParam(draft, "id") != WorkParam(view, "draftRecordId") || draft["draft"] == null || draft["draft"].Type != JTokenType.String) throw new InvalidDataException("这份草稿已变化，请返回工作记录重新选择。");
 Host.WorkTextDialog(dialog, "工作草稿", (string)draft["draft"], Host.WorkBackLabel(dialog)); }
-public async Task LoadFirstPage() { if(loadingPage) return; string request = cursor; long epoch = Host.api.OwnerVersion; bool load = history && !earlier && request == null;
+public async Task LoadPage() { if(loadingPage) return; string request = cursor; long epoch = Host.api.OwnerVersion; bool firstHistoryPage = history && !earlier && request == null;
 // On the first history page a cached preview renders at once; only a stale one goes on to fetch
 // from the server.
-Service.PagePreview old = null; if(load && Host.api.Pages.TryGetValue("work", out old)) { renderPage(old.Data, true); if(old.Fresh) return; } loadingPage = true; page.IsEnabled = false; try {
+Service.PagePreview old = null; if(firstHistoryPage && Host.api.Pages.TryGetValue("work", out old)) { renderPage(old.Data, true); if(old.Fresh) return; } loadingPage = true; page.IsEnabled = false; try {
 string url = (earlier ? "/api/work-records?expectedAccountId=" : WorkThreadsUrl) + Uri.EscapeDataString(owner); if(!history) url += "&id=" + WorkParam(thread, "id") + "&runs=1";
 if(request != null) url += "&cursor=" + Uri.EscapeDataString(request);
 JObject data = await Host.api.Json("GET", url);
 // A reply that arrives after the dialog closed or the account changed is neither rendered nor
 // cached.
 if(!dialog.IsVisible || Host.api.Owner != owner || Host.api.OwnerVersion != epoch) return;
-renderPage(data, load); if(load) Host.api.Pages["work"] = new Service.PagePreview(data); }
+renderPage(data, firstHistoryPage); if(firstHistoryPage) Host.api.Pages["work"] = new Service.PagePreview(data); }
 catch(Exception e) { if(!dialog.IsVisible || Host.api.Owner != owner || Host.api.OwnerVersion != epoch) return; Service.ResponseError rejection = e as Service.ResponseError;
 // On 401 or 403 the list and the cached preview are cleared, so the fallback message is not shown
 // over records the account may no longer reach.
@@ -49,9 +49,9 @@ if(rejection != null && (rejection.Status == 401 || rejection.Status == 403)) { 
 cursor = request; info.Text = old == null? Error(e): "未能同步，显示上次的工作记录。"; page.Content = "重试"; page.Visibility = Visibility.Visible; }
 finally { loadingPage = false; page.IsEnabled = true; } }
 public async void OnNewWorkClicked(object s, RoutedEventArgs e) {
-if(!loadingPage && Host.api.Owner == owner) { JObject selection = Host.NewWorkDialog(dialog, owner, "", null, null);
+if(!loadingPage && Host.api.Owner == owner) { JObject task = Host.NewWorkDialog(dialog, owner, "", null, null);
 // After creating work the list reloads from the first page, so the new record appears.
-if(selection != null) { await Host.OpenKnownWork(dialog, owner, selection, null); cursor = null; list.Items.Clear(); await loadPage(); } } }
+if(task != null) { await Host.OpenKnownWork(dialog, owner, task, null); cursor = null; list.Items.Clear(); await loadPage(); } } }
 public async void OpenSelectedWork(object sender, RoutedEventArgs e) { WorkItem selection = list.SelectedItem as WorkItem; if(selection == null || opening) return; opening = true; info.Text = "";
 // Earlier records open by task when they have a taskId; otherwise the draft is fetched and shown
 // only if it belongs to the account.
@@ -62,7 +62,7 @@ else await Host.OpenKnownWork(dialog, owner, selection.Value, selection.Ordinal)
 catch(Exception f) { if(dialog.IsVisible && owner == Host.api.Owner) info.Text = Error(f); } finally { opening = false; if(dialog.IsVisible && ReferenceEquals(list.SelectedItem, selection)) { ListBoxItem item = list.ItemContainerGenerator.ContainerFromItem(selection) as ListBoxItem; if(item != null) item.Focus(); } } }
 public async void OnReadDraftClicked(object s, RoutedEventArgs e) { if(opening) return; opening = true; try { await readDraft(thread, false); }
 catch(Exception f) { if(dialog.IsVisible && owner == Host.api.Owner) info.Text = Error(f); } finally { opening = false; } }
-public async void OnRefreshClicked(object s, RoutedEventArgs e) { await loadPage(); }
+public async void OnPageClicked(object s, RoutedEventArgs e) { await loadPage(); }
 public async void OnReloadAndFocusClicked(object s, RoutedEventArgs e) { await loadPage(); if(list.HasItems) list.Focus(); else if(dialog.IsVisible) back.Focus(); }
 public void OnSelectionChanged(object s, SelectionChangedEventArgs e) { open.IsEnabled = list.SelectedItem != null; }
 public void CloseDialog() { dialog.Close(); }
@@ -77,13 +77,13 @@ public void OnKeyDown(object s, KeyEventArgs e) { if(e.Key != Key.Return || Keyb
 public void OnMouseDown(object s, MouseButtonEventArgs e) { DependencyObject origin = e.OriginalSource as DependencyObject; ListBoxItem item = origin == null? null: ItemsControl.ContainerFromElement(list, origin) as ListBoxItem; if(e.ChangedButton != MouseButton.Left || item == null || !item.IsSelected || !open.IsEnabled) return; e.Handled=true; open.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); }
 }
 private sealed class HistoryActions {
-public WorkListContext ownerPanel;
+public WorkListContext context;
 public Button create;
-public async void OnCreateClicked(object s, RoutedEventArgs e) {
-try { JObject data = await ownerPanel.Host.api.Json("GET", "/api/agent/tasks?catalog=1&expectedAccountId=" + Uri.EscapeDataString(ownerPanel.owner));
+public async void OnDialogLoaded(object s, RoutedEventArgs e) {
+try { JObject data = await context.Host.api.Json("GET", "/api/agent/tasks?catalog=1&expectedAccountId=" + Uri.EscapeDataString(context.owner));
 // Create is shown only when the reply matches the current account and reports workbench enabled; a
 // failed request leaves it hidden.
-if(ownerPanel.Host.api.Owner == ownerPanel.owner && (string)data["accountId"] == ownerPanel.owner && (bool?)data["workbenchEnabled"] == true) create.Visibility = Visibility.Visible; }
+if(context.Host.api.Owner == context.owner && (string)data["accountId"] == context.owner && (bool?)data["workbenchEnabled"] == true) create.Visibility = Visibility.Visible; }
 catch(Exception) { } }
 }
 }

@@ -31,19 +31,19 @@ namespace PelnoFen
                 WorkMissing(parent, owner);
                 return;
             }
-            var links = new LinkQuery { query = HttpUtility.ParseQueryString(target.Query) };
+            var linkQuery = new LinkQuery { query = HttpUtility.ParseQueryString(target.Query) };
             var names = new[] { "workThread", "workRun", "workProject", "workTask" };
             // A repeated key makes the id ambiguous, so any of the four parameters appearing more
             // than once rejects the whole link.
-            if (names.Any(links.HasMultipleValues))
+            if (names.Any(linkQuery.HasMultipleValues))
             {
                 WorkMissing(parent, owner);
                 return;
             }
-            var thread = links.query["workThread"];
-            var run = links.query["workRun"];
-            var project = links.query["workProject"];
-            var task = links.query["workTask"];
+            var thread = linkQuery.query["workThread"];
+            var run = linkQuery.query["workRun"];
+            var project = linkQuery.query["workProject"];
+            var task = linkQuery.query["workTask"];
             // Only two shapes are accepted: a thread with an optional run and no project or task,
             // or a project plus task with no thread or run. Mixed or partial sets fall through to
             // missing.
@@ -134,7 +134,7 @@ namespace PelnoFen
         }
         sealed partial class FilePanel
         {
-            public Window dialog; public string[] ids; public ColumnDefinition LeftColumn, right; public DockPanel listPane; public TextBlock notice; public Button reload, retry; public ListBox files; public DockPanel preview; public TextBlock title, metadata; public TextBox body;
+            public Window dialog; public string[] ids; public ColumnDefinition left, right; public DockPanel listPane; public TextBlock notice; public Button reload, retry; public ListBox files; public DockPanel preview; public TextBlock title, metadata; public TextBox body;
             public bool reading; public int generation; public long accountGeneration; public string currentKey; public Dictionary<string, double> offsets; public Action remember, adapt; public Func<JObject, string> description;
             public Button back; public Action toList; public string query; public Func<Task> load; public Func<Task> open; public Chat Host; public string owner;
             public void SaveScrollOffset()
@@ -169,7 +169,7 @@ namespace PelnoFen
                 // the preview takes the list's column and only one of them shows, chosen by
                 // reading.
                 var twoPane = dialog.ActualWidth >= 680;
-                LeftColumn.Width = new GridLength(twoPane ? .4 : 1d, GridUnitType.Star);
+                left.Width = new GridLength(twoPane ? .4 : 1d, GridUnitType.Star);
                 right.Width = twoPane ? new GridLength(.6, GridUnitType.Star) : new GridLength(0);
                 Grid.SetColumn(preview, twoPane ? 1 : 0);
                 preview.Margin = new Thickness(twoPane ? 18 : 0, 0, 0, 0);

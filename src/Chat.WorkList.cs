@@ -53,8 +53,8 @@ internal sealed partial class Chat
         list.BorderThickness = new Thickness(0);
         list.ItemContainerStyle = (Style)win.FindResource("ModelRow");
         AutomationProperties.SetName(list, dialog.Title);
-        var empty = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        AutomationProperties.SetLiveSetting(empty, AutomationLiveSetting.Polite);
+        var info = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        AutomationProperties.SetLiveSetting(info, AutomationLiveSetting.Polite);
         var actions = new WrapPanel();
         var open = ActionButton(history ? "查看工作" : "查看轮次", () => { });
         WorkPrimary(open);
@@ -66,8 +66,8 @@ internal sealed partial class Chat
         // Captured once so a page that arrives after an account switch is dropped instead of
         // mixing another owner's works into this list.
         long epoch = api.OwnerVersion;
-        var c = new WorkListContext { Host = this, owner = owner, thread = thread, earlier = earlier, history = history, dialog = dialog, list = list, info = empty, open = open, page = page, epoch = epoch };
-        c.readDraft = c.LoadDraft; c.renderPage = c.ApplyPage; c.loadPage = c.LoadFirstPage; open.Click += c.OpenSelectedWork;
+        var c = new WorkListContext { Host = this, owner = owner, thread = thread, earlier = earlier, history = history, dialog = dialog, list = list, info = info, open = open, page = page, epoch = epoch };
+        c.readDraft = c.LoadDraft; c.renderPage = c.ApplyPage; c.loadPage = c.LoadPage; open.Click += c.OpenSelectedWork;
         if (history)
         {
             if (!earlier)
@@ -77,14 +77,14 @@ internal sealed partial class Chat
             create.Visibility = Visibility.Collapsed;
             // The create button stays collapsed until the permission check answers, so it never
             // flashes for owners who cannot create work.
-            dialog.Loaded += new HistoryActions { ownerPanel = c, create = create }.OnCreateClicked;
+            dialog.Loaded += new HistoryActions { context = c, create = create }.OnDialogLoaded;
             create.Click += c.OnNewWorkClicked;
             WorkPrimary(create);
             toolbar.Children.Add(create);
         }
         else if (thread["draftRecordId"] != null)
             actions.Children.Add(ActionButton("查看当前草稿", () => c.OnReadDraftClicked(null, null)));
-        page.Click += c.OnRefreshClicked;
+        page.Click += c.OnPageClicked;
 
         list.SelectionChanged += c.OnSelectionChanged;
         list.SelectionChanged += async (_, _) =>
@@ -112,7 +112,7 @@ internal sealed partial class Chat
         actions.Children.Add(page);
         footer.Children.Add(actions);
         panel.Children.Add(list);
-        panel.Children.Add(empty);
+        panel.Children.Add(info);
         panel.Children.Add(footer);
         dialog.Loaded += async (_, _) =>
         {

@@ -80,7 +80,7 @@ internal sealed partial class Chat
         footer.Children.Add(links);
         var r = new ReportDialogState { Host = this, owner = owner, task = task, project = project, dialog = dialog, reportArea = reportArea, info = info, basePath = basePath };
         var a = new ArtifactView { Report = r };
-        links.Children.Add(ActionButton("原项目与资料", r.ReloadSources));
+        links.Children.Add(ActionButton("原项目与资料", r.ShowSources));
         var read = ActionButton("重新读取成果", () => { });
         var download = ActionButton("下载成果", () => { });
         var deliver = ActionButton("确认保存到项目", () => { });
@@ -105,7 +105,7 @@ internal sealed partial class Chat
         if ((string)task["status"] == "succeeded")
             dialog.Loaded += async (_, _) => await a.LoadPreview();
         else
-            BindWorkExecution(dialog, owner, task, ordinal, status, r.showContent, info, links, a.ApplyPreview, readOnly);
+            BindWorkExecution(dialog, owner, task, ordinal, status, r.showContent, info, links, a.ShowResult, readOnly);
         download.Click += (_, _) => a.DownloadArtifact();
         dialog.ShowDialog();
     }

@@ -76,7 +76,7 @@ VerticalScrollBarVisibility=ScrollBarVisibility.Disabled};
 viewer.Document=markdown?Reading.Document(body):new FlowDocument(new Paragraph(new Run(body))){PagePadding=new Thickness(0),FontSize=15};
 viewer.Document.SetResourceReference(FlowDocument.ForegroundProperty,"InkBrush");
 AutomationProperties.SetName(viewer,"工作内容");reportArea.Content=viewer;if(markdown)Reading.LayoutTables(viewer);}
-public void ReloadSources(){Host.WorkSources(dialog,owner,task,project);}
+public void ShowSources(){Host.WorkSources(dialog,owner,task,project);}
 public void CloseDialog(){dialog.Close();}
 }
 

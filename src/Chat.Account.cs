@@ -126,7 +126,7 @@ internal sealed partial class Chat
 
     static readonly Dictionary<string, string> FormCaptions = new Dictionary<string, string> { { "label", "邮件中的一次性验证凭据" }, { "submit", "验证" }, { "cancel", "返回" }, { "retry", "重新读取" }, { "resume", "继续核对" } };
     /// <summary>A named part of the form being built: "window" starts a new form, other parts are added to it on first use.</summary>
-    T Control<T>(string name) where T : FrameworkElement, new()
+    T FormPart<T>(string name) where T : FrameworkElement, new()
     {
         if (name == "window") { formPanel = new StackPanel { Margin = new Thickness(20) }; form = Dialog("", formPanel, 350); return (T)(object)form; }
         var part = formPanel.Children.OfType<T>().FirstOrDefault(x => x.Name == name);

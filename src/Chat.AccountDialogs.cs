@@ -267,7 +267,7 @@ internal sealed partial class Chat
             show();
         }
 
-        public async void OnOpenFile(object sender, RoutedEventArgs e)
+        public async void OnDialogLoaded(object sender, RoutedEventArgs e)
         {
             try
             {

@@ -12,9 +12,9 @@ namespace PelnoFen
 {
     internal sealed partial class Chat
     {
-        private async void RailWallet_Click(object sender, RoutedEventArgs e)
+        private async void UpdateRailBalance()
         {
-            // Each click takes a new generation number, so only the latest click may write the
+            // Each update takes a new generation number, so only the latest update may write the
             // caption. An older request finishing late is dropped.
             long generation = ++balanceGeneration;
             var button = Get<Button>("RailWallet");
@@ -26,7 +26,7 @@ namespace PelnoFen
             // is reset to the bare label before the await.
             if (railVersion != epoch) { button.Content = "余额与账单"; railVersion = epoch; }
             string text = await AccountSummary(actor, false);
-            // Writes the result only if no newer click started and the owner and owner version are
+            // Writes the result only if no newer update started and the owner and owner version are
             // unchanged since the request began.
             if (generation == balanceGeneration && api.Owner == actor && api.OwnerVersion == epoch) button.Content = "钱包 · " + text;
         }

@@ -276,11 +276,11 @@ namespace PelnoFen {
             } catch (Exception error) { MessageBox.Show(error.GetBaseException().Message, "Yonder Works"); }
         }
         internal static void RunWindow(DesktopLaunch launcher) {
-            bool owner;
+            bool createdNew;
             // The named mutex is per session. Holding it for the whole run keeps a second copy
             // from starting.
-            using (new Mutex(true, @"Local\YonderNativeChat", out owner)) {
-                if (!owner) { MessageBox.Show("Yonder Works 已在运行。"); return; }
+            using (new Mutex(true, @"Local\YonderNativeChat", out createdNew)) {
+                if (!createdNew) { MessageBox.Show("Yonder Works 已在运行。"); return; }
                 try { Application application = new Application(); Chat chat = new Chat(); if (launcher != null) launcher.Attach(chat); application.Run(chat.win); }
                 catch (Exception error) { MessageBox.Show(error.GetBaseException().Message, "Yonder Works"); }
             }

@@ -119,7 +119,7 @@ internal sealed partial class Chat
         picker.search.Style = (Style)win.FindResource("DialogField");
         AutomationProperties.SetName(picker.search, "搜索文件");
         picker.search.TextChanged += picker.OnSearchChanged;
-        picker.dialog.Loaded += picker.OnOpenFile;
+        picker.dialog.Loaded += picker.OnDialogLoaded;
         panel.Children.Add(picker.search);
         panel.Children.Add(picker.notice);
         panel.Children.Add(picker.files);

@@ -101,9 +101,9 @@ internal sealed partial class Chat
             // Taking a new revision makes every earlier page's Current false, so their late reads
             // stop painting.
             version = ++chat.deskRevision;
-            string hitArea = page == "资料与项目" ? "LibraryNav"
+            string nav = page == "资料与项目" ? "LibraryNav"
                 : page == "设置" ? "SettingsNav" : "ScheduleNav";
-            chat.Get<Button>(hitArea).Background = new SolidColorBrush(Color.FromRgb(65, 66, 68));
+            chat.Get<Button>(nav).Background = new SolidColorBrush(Color.FromRgb(65, 66, 68));
             var area = chat.Get<ContentControl>("DeskPane");
             area.Content = layout;
             chat.Get<Grid>("ChatPane").Visibility = Visibility.Collapsed;

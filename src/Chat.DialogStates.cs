@@ -13,12 +13,12 @@ internal sealed partial class Chat {
 	private sealed partial class DeviceActions {
 		async void Unbind(object sender, RoutedEventArgs arguments) {
 			ConfirmDialogHandlers handlers = new ConfirmDialogHandlers { actions = this };
-			var token = rows.SelectedItem as DeviceLogin;
+			var login = rows.SelectedItem as DeviceLogin;
 			// The current device is never offered for disconnection, and a second request is
 			// refused while one is running.
-			if (busy || !live() || token == null || token.Current) return;
+			if (busy || !live() || login == null || login.Current) return;
 			// Assumes the id has at least 8 characters; a shorter id throws here.
-			string device = token.Id.Substring(0, 8).ToUpperInvariant();
+			string device = login.Id.Substring(0, 8).ToUpperInvariant();
 			StackPanel body = new StackPanel { Margin = new Thickness(20) };
 			handlers.confirm = chat.Dialog("断开设备连接", body, 250);
 			handlers.confirm.Owner = window;
@@ -37,7 +37,7 @@ internal sealed partial class Chat {
 			buttons();
 			try {
 				JObject response = await chat.api.Json("POST", endpoint, new JObject {
-					{ "id", token.Id }, { "index", token.Index }
+					{ "id", login.Id }, { "index", login.Index }
 				});
 				if (!live()) return;
 				// Success is accepted only when the reply names this owner and marks the
@@ -91,7 +91,7 @@ internal sealed partial class Chat {
 				if ((string)response["accountId"] != owner || charges == null || charges.Count > 50) throw new InvalidDataException();
 				// With a request id, at most one charge may come back and it must carry that same
 				// id; any other row rejects the whole response.
-				if (requestId != null && ((string)response["requestId"] != requestId || charges.Count > 1 || charges.Any(MatchesRequest)))
+				if (requestId != null && ((string)response["requestId"] != requestId || charges.Count > 1 || charges.Any(DiffersFromRequest)))
 					throw new InvalidDataException();
 				if (requestId != null && (response["turnReceipt"] != null || response["planningCharge"] != null)) {
 					string planning = (string)response.SelectToken("planningCharge.requestId");
@@ -129,7 +129,7 @@ internal sealed partial class Chat {
 		/// True for a row whose request id differs from the one asked for, so Any finds a
 		/// mismatched row.
 		/// </summary>
-		public bool MatchesRequest(JToken row) => (string)row["requestId"] != requestId;
+		public bool DiffersFromRequest(JToken row) => (string)row["requestId"] != requestId;
 	}
 	private sealed partial class MembershipDialogState {
 		public string owner;

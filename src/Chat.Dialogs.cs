@@ -352,8 +352,8 @@ namespace PelnoFen
                 var account = new ContextMenu();
                 // The owner and version are captured when the menu is built, so the destination
                 // readers check against the account that opened this menu.
-                string vaultOwner = api.Owner;
-                long vaultVersion = api.OwnerVersion;
+                string menuOwner = api.Owner;
+                long menuVersion = api.OwnerVersion;
                 var identity = new MenuItem
                 {
                     Header = address, IsEnabled = false, Focusable = false,
@@ -369,8 +369,8 @@ namespace PelnoFen
                 wallet.InputGestureText = "Ctrl+B";
                 account.Opened += (_, __) =>
                 {
-                    ShowAccountSummary(account, membership, vaultOwner, vaultVersion, true);
-                    ShowAccountSummary(account, wallet, vaultOwner, vaultVersion, false);
+                    ShowAccountSummary(account, membership, menuOwner, menuVersion, true);
+                    ShowAccountSummary(account, wallet, menuOwner, menuVersion, false);
                 };
                 account.Items.Add(new Separator());
                 Item(account, "模型连接", ConfigureModel);

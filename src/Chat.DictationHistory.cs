@@ -29,7 +29,7 @@ internal sealed partial class Chat {
     /// </summary>
     private void Dictate() {
         if (Busy) return;
-        var target = Input.Text;
+        var draftText = Input.Text;
         var threadId = (string?)active["id"];
         var owner = profile;
         var ownerVersion = api.OwnerVersion;
@@ -167,7 +167,7 @@ internal sealed partial class Chat {
         if (!confirmed) return;
         // Any change while the modal was open makes the saved caret index unreliable. In that case
         // nothing is inserted.
-        if (owner != profile || ownerVersion != api.OwnerVersion || threadId != (string?)active["id"] || target != Input.Text) {
+        if (owner != profile || ownerVersion != api.OwnerVersion || threadId != (string?)active["id"] || draftText != Input.Text) {
             Note("草稿或账号已变化，请在当前输入框重新听写。");
             return;
         }

@@ -53,23 +53,23 @@ namespace PelnoFen
                 if (seconds <= 0) { timer.Stop(); delivery = false; controls(); }
             };
             token.PasswordChanged += (_, _) => controls();
-            Func<string, System.Threading.Tasks.Task> act = async address =>
+            Func<string, System.Threading.Tasks.Task> act = async ticket =>
             {
                 Newtonsoft.Json.Linq.JObject response;
-                if (address != null)
+                if (ticket != null)
                 {
-                    long status = await api.PostAsync(endpoint, new Newtonsoft.Json.Linq.JObject { ["ticket"] = address }, origin);
-                    var result = await api.ClearAsync(status);
+                    long status = await api.PostAsync(endpoint, new Newtonsoft.Json.Linq.JObject { ["ticket"] = ticket }, origin);
+                    var result = await api.TakeReplyAsync(status);
                     if (!current()) return;
                     if (status < 300 && Text(result["error"], "") == "") { complete(); return; }
                     pending = false; controls();
-                    message.Text = RefundConfirmation(status, result) ?? Text(result["error"], "验证失败，请重新取得邮件凭据。");
+                    message.Text = RefusalText(status, result) ?? Text(result["error"], "验证失败，请重新取得邮件凭据。");
                     return;
                 }
-                long delivered = await api.PostAsync(endpoint, new Newtonsoft.Json.Linq.JObject { ["email"] = mailbox }, origin);
-                response = await api.ClearAsync(delivered);
+                long sendStatus = await api.PostAsync(endpoint, new Newtonsoft.Json.Linq.JObject { ["email"] = mailbox }, origin);
+                response = await api.TakeReplyAsync(sendStatus);
                 if (!current()) return;
-                if (delivered >= 300) { delivery = false; controls(); message.Text = Text(response["error"], "验证邮件发送失败，请稍后重试。"); return; }
+                if (sendStatus >= 300) { delivery = false; controls(); message.Text = Text(response["error"], "验证邮件发送失败，请稍后重试。"); return; }
                 resendAt = DateTime.UtcNow.AddSeconds(60);
                 sent = true; token.IsEnabled = true; send.Content = "重新发送"; controls(); token.Focus();
                 message.Text = "如果这个账户能够接收邮件，验证邮件已经发出；如果没有收到，可以稍后重发。";
@@ -97,7 +97,7 @@ namespace PelnoFen
             Func<System.Threading.Tasks.Task> read = async () =>
             {
                 long status = await api.GetAsync("/api/account");
-                var result = await api.ClearAsync(status);
+                var result = await api.TakeReplyAsync(status);
                 if (!current()) return;
                 if (status >= 300) { recipient.Text = Text(result["error"], "无法读取账户邮箱。"); return; }
                 result = result["account"] as Newtonsoft.Json.Linq.JObject ?? result;
@@ -167,17 +167,17 @@ namespace PelnoFen
                 // The intent is stored before the POST, so a crash or network loss still leaves
                 // the allocation id to retry with. If storing fails, nothing is sent.
                 if (!await RememberIntent(key, intent, owner, current)) return;
-                var confirmorSeed = RefundConfirmation(intent); busy = true; back.IsEnabled = false; validate(); note.Text = "正在提交申请…";
+                var confirmation = RefundConfirmation(intent); busy = true; back.IsEnabled = false; validate(); note.Text = "正在提交申请…";
                 try
                 {
-                    long status = await api.PostAsync("/api/account/refunds", body, window); var response = await api.ClearAsync(status);
+                    long status = await api.PostAsync("/api/account/refunds", body, window); var response = await api.TakeReplyAsync(status);
                     if (!current()) return;
                     if (status < 300)
                     {
                         var revision = (long)response["revision"]; var record = response["refund"];
                         receipt = "退款申请已提交：" + Text(record?["description"], "退款申请") + "，金额已预留。";
-                        var persisted = await SaveConfirmedActionIfCurrent("refund", "create", confirmorSeed, revision, null, owner, current);
-                        if (persisted != null) MessageDialog("已保存此前已提交的结果", persisted + "\n最新应用内快照暂时读取失败。请返回应用后再次查看退款状态；如果状态仍未显示，请联系客服核对。", System.Windows.MessageBoxImage.Warning);
+                        var unsavedReference = await SaveConfirmedActionIfCurrent("refund", "create", confirmation, revision, null, owner, current);
+                        if (unsavedReference != null) MessageDialog("已保存此前已提交的结果", unsavedReference + "\n最新应用内快照暂时读取失败。请返回应用后再次查看退款状态；如果状态仍未显示，请联系客服核对。", System.Windows.MessageBoxImage.Warning);
                         else if (current()) { await Refresh(revision); await RefreshAccountActions(); }
                         // busy is cleared before Close, because the Closing handler would cancel
                         // the close while busy is still set.
@@ -187,7 +187,7 @@ namespace PelnoFen
                     // Status 0 means the outcome is unknown. The intent is kept (not declined) and
                     // handled by the catch below.
                     if (status == 0) throw new InvalidOperationException("网络中断，尚未确定申请是否已到达；请重新打开钱包核对。");
-                    string message = RefundConfirmation(status, response) ?? Text(response["error"], "申请未提交。请重新确认原订单、金额和退款原因。");
+                    string message = RefusalText(status, response) ?? Text(response["error"], "申请未提交。请重新确认原订单、金额和退款原因。");
                     // Only a definite server refusal replaces the stored intent with its declined
                     // form. The force flag allows overwriting the existing entry.
                     await RememberIntent(key, DeclineConfirmation(intent), owner, current, force: true);
@@ -220,7 +220,7 @@ namespace PelnoFen
                 if (busy) return; busy = true; back.IsEnabled = false; confirm.IsEnabled = false; submitted = true; note.Text = "正在撤回退款申请…";
                 try
                 {
-                    long status = await api.PostAsync("/api/account/refunds/" + Uri.EscapeDataString(refund.Id) + "/withdraw", new Newtonsoft.Json.Linq.JObject { ["expectedAccountId"] = owner, ["action"] = "withdraw" }); var result = await api.ClearAsync(status);
+                    long status = await api.PostAsync("/api/account/refunds/" + Uri.EscapeDataString(refund.Id) + "/withdraw", new Newtonsoft.Json.Linq.JObject { ["expectedAccountId"] = owner, ["action"] = "withdraw" }); var result = await api.TakeReplyAsync(status);
                     if (!current()) return;
                     // On success the statement is reloaded at the returned revision before
                     // closing. busy is cleared first so Closing does not cancel.
@@ -228,7 +228,7 @@ namespace PelnoFen
                     // Status 0 leaves the result unknown. The catch keeps the dialog open with a
                     // warning.
                     if (status == 0) throw new InvalidOperationException("网络中断，退款申请未确定是否已撤回。");
-                    string message = ClassifyRefund(result, status) ?? result["error"]?.ToString() ?? "退款申请状态已经变化。";
+                    string message = RefusalText(status, result) ?? result["error"]?.ToString() ?? "退款申请状态已经变化。";
                     if (current()) MessageDialog("退款申请未撤回", message, System.Windows.MessageBoxImage.Warning);
                     await Refresh(null); busy = false; window.Close();
                 }
@@ -255,8 +255,8 @@ namespace PelnoFen
             string title = type == "topup" ? "现金充值" : type == "charge" ? "API 调用消费" : "原路退款";
             string gateway = (string)row["gateway"];
             var details = new System.Collections.Generic.List<string>();
-            string[] labels = { "modelId", "requestId", "gateway", "orderId", "refundId" };
-            foreach (var key in labels)
+            string[] fields = { "modelId", "requestId", "gateway", "orderId", "refundId" };
+            foreach (var key in fields)
             {
                 var value = (string)row[key];
                 if (string.IsNullOrWhiteSpace(value)) continue;
@@ -287,7 +287,7 @@ namespace PelnoFen
         {
             var body = new Newtonsoft.Json.Linq.JObject { ["kind"] = kind, ["orderId"] = order, ["detailId"] = id };
             long status = await api.PostAsync("/api/account/refund-actions/check", body);
-            var result = await api.ClearAsync(status);
+            var result = await api.TakeReplyAsync(status);
             // When the account has changed, null is returned so the caller shows nothing.
             if (api.Owner != owner) return null;
             // 401 returns a notice instead of an error; the email verification opens right after.
@@ -305,7 +305,7 @@ namespace PelnoFen
             while (true)
             {
                 string address = path + "&limit=" + limit + (before == null ? "" : "&before=" + Uri.EscapeDataString(before));
-                long status = await api.GetAsync(address); var page = await api.ClearAsync(status);
+                long status = await api.GetAsync(address); var page = await api.TakeReplyAsync(status);
                 if (api.Owner != owner) throw new InvalidOperationException("账户已经变化，请在刷新后重新查看。");
                 // Each page must return status 200, an array under the key, and a nextBefore that
                 // is null or a string. Otherwise the read fails as a whole.

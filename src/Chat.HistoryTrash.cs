@@ -38,18 +38,18 @@ namespace PelnoFen
             picker.Children.Add(scroller);
             var actions = new WrapPanel();
             picker.Children.Add(actions);
-            Button move = ActionButton("永久删除", () => dialog.DialogResult = true), cancel = ActionButton("取消", () => dialog.DialogResult = false);
-            move.IsEnabled = false;
+            Button purge = ActionButton("永久删除", () => dialog.DialogResult = true), cancel = ActionButton("取消", () => dialog.DialogResult = false);
+            purge.IsEnabled = false;
             cancel.IsCancel = true;
-            actions.Children.Add(move);
+            actions.Children.Add(purge);
             actions.Children.Add(cancel);
 
             // A set, so checking the same id twice still counts one conversation.
             var selected = new HashSet<string>();
             void Count()
             {
-                move.IsEnabled = selected.Count > 0;
-                move.Content = selected.Count == 0 ? "永久删除" : "永久删除 " + selected.Count;
+                purge.IsEnabled = selected.Count > 0;
+                purge.Content = selected.Count == 0 ? "永久删除" : "永久删除 " + selected.Count;
             }
             foreach (var row in rows)
             {
@@ -174,10 +174,10 @@ namespace PelnoFen
                     var array = response["sessions"] as JArray;
                     if ((string)response["accountId"] != owner || array == null) throw new InvalidDataException("请重新打开登录记录。");
                     var sessions = array.Select(row => new DeviceLogin(row)).ToArray();
-                    var next = (long?)response["after"];
+                    var nextCursor = (long?)response["after"];
                     // A cursor that does not move forward would let "show more" loop over the same
                     // page, so it is rejected.
-                    if (next != null && next <= after) throw new InvalidDataException("登录记录分页无效。");
+                    if (nextCursor != null && nextCursor <= after) throw new InvalidDataException("登录记录分页无效。");
                     var publicCurrent = response["currentSession"] as JObject;
                     var newCurrent = publicCurrent == null ? sessions.FirstOrDefault(row => row.Current) : new DeviceLogin(publicCurrent);
                     // A current-session record not flagged as current would put the wrong device
@@ -195,7 +195,7 @@ namespace PelnoFen
                     // The current device appears only in the header, never in the list, so it
                     // cannot be chosen for disconnect.
                     foreach (var row in sessions.Where(row => !row.Current)) rows.Items.Add(row);
-                    cursor = next;
+                    cursor = nextCursor;
                     // The empty message shows only when no further page exists, since a later page
                     // may still hold rows.
                     status.Text = rows.Items.Count == 0 && !cursor.HasValue ? "没有其他有效登录。" : "";

@@ -23,20 +23,20 @@ namespace PelnoFen
    if(!launchReady||!win.IsVisible||target==null||target.Session!=null&&Busy)return;
    // Another visible dialog takes priority: the link either reuses it, or waits until it closes
    // and then resumes.
-   Window released=Application.Current.Windows.Cast<Window>().LastOrDefault(IsOtherVisibleDialog);
-   if(released!=null){
+   Window blocking=Application.Current.Windows.Cast<Window>().LastOrDefault(IsOtherVisibleDialog);
+   if(blocking!=null){
     // A membership link for the same account as the open membership window navigates that window
     // in place, leaving pendingLaunch set if no navigator is registered.
-    if(released==activeMembershipWindow&&target.Membership&&target.Owner==api.Owner&&profile==api.Owner){if(navigateMembership!=null){pendingLaunch=null;released.Activate();navigateMembership(target.SubscriptionOrder);}return;}
-    if(released==activeCashWindow&&target.Cash==activeCashId&&api.Owner==profile&&target.Owner==api.Owner){pendingLaunch=null;released.Activate();if(refreshOpenCash!=null)await refreshOpenCash();return;}
+    if(blocking==activeMembershipWindow&&target.Membership&&target.Owner==api.Owner&&profile==api.Owner){if(navigateMembership!=null){pendingLaunch=null;blocking.Activate();navigateMembership(target.SubscriptionOrder);}return;}
+    if(blocking==activeCashWindow&&target.Cash==activeCashId&&api.Owner==profile&&target.Owner==api.Owner){pendingLaunch=null;blocking.Activate();if(refreshOpenCash!=null)await refreshOpenCash();return;}
     // Only one dialog is watched at a time, so the previous Closed handler is detached before
     // attaching to the new one.
     if(waitingOn!=null)waitingOn.Closed-=ResumeAfterDialog;
-    waitingOn=released;released.Closed+=ResumeAfterDialog;
+    waitingOn=blocking;blocking.Closed+=ResumeAfterDialog;
     // An open cash window showing a different order is closed so the new order can be read once it
     // is gone.
-    if(released==activeCashWindow&&target.Cash!=null)released.Close();
-    if(released.IsVisible)released.Activate();
+    if(blocking==activeCashWindow&&target.Cash!=null)blocking.Close();
+    if(blocking.IsVisible)blocking.Activate();
     return;
    }
    pendingLaunch=null;

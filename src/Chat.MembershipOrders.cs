@@ -38,7 +38,7 @@ internal sealed partial class Chat
      throw new InvalidDataException("订阅订单列表未能核对。");
     // A plain page carries no refund or review data. One empty array stands in for all three
     // inputs.
-    var noAccess=new JArray();var rows=ReadSubscriptionRows(owner,pageOrders,noAccess,noAccess,noAccess);
+    var empty=new JArray();var rows=ReadSubscriptionRows(owner,pageOrders,empty,empty,empty);
     orders.Items.Clear();selection();scopedPage=false;status.Text="";
     foreach(SubscriptionRow row in rows)orders.Items.Add(row);
     var visibleTarget=rows.FirstOrDefault(x=>x.Id==checkout);
@@ -88,15 +88,15 @@ internal sealed partial class Chat
     // like any other failed read.
     if(checked(used+authHeld)!=occupied)
      throw new InvalidDataException("额度金额待核对。");
-    var purchase=entitlementJson.SelectToken("modelCredit.purchased") as JObject;
-    long visibleLimit=purchase==null?limit:WalletNumber(purchase["limitMicros"]);
+    var purchased=entitlementJson.SelectToken("modelCredit.purchased") as JObject;
+    long visibleLimit=purchased==null?limit:WalletNumber(purchased["limitMicros"]);
     // Amounts are in micros, so 2,500,000 shows as 2.5. Available credit is limit minus occupied,
     // floored at zero: a limit of 5,000,000 with 6,000,000 occupied shows 0, not a negative
     // figure.
     entitlement.Text="可用额度  "+Yuan(Math.Max(0,limit-occupied)/1000000m)+Environment.NewLine+
-                     (purchase==null?"本月总额  ":"本单累计已发  ")+Yuan(visibleLimit/1000000m)+Environment.NewLine+
+                     (purchased==null?"本月总额  ":"本单累计已发  ")+Yuan(visibleLimit/1000000m)+Environment.NewLine+
                      "已使用  "+Yuan(used/1000000m);
-    if(purchase!=null)entitlement.Text+=Environment.NewLine+"已发 "+(int)purchase["released"]+"/"+(int)purchase["installments"]+" 期";
+    if(purchased!=null)entitlement.Text+=Environment.NewLine+"已发 "+(int)purchased["released"]+"/"+(int)purchased["installments"]+" 期";
     if(authHeld>0)entitlement.Text+=Environment.NewLine+"暂占  "+Yuan(authHeld/1000000m)+" · 等待结算";
    }
    else throw new InvalidDataException("额度来源待核对。");

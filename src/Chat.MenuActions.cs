@@ -71,7 +71,7 @@ namespace PelnoFen
             // picking an answer re-asks the question that produced it.
             if (send) while (index >= 0 && (string)Messages[index]["role"] != "user") index--;
             if (index < 0) return;
-            var owner = active;
+            var thread = active;
             var model = send ? Selected() : null;
             if (model != null)
             {
@@ -93,7 +93,7 @@ namespace PelnoFen
                 if (confirm.ShowDialog() != true) return;
                 // The dialog is modal, so the user may have switched conversation, account or
                 // history while it was open; all are rechecked before anything is created.
-                if (Busy || active != owner || api.OwnerVersion != version || !Messages.Contains(msg)) { Note("原对话或账户已变化，请重新选择消息。"); return; }
+                if (Busy || active != thread || api.OwnerVersion != version || !Messages.Contains(msg)) { Note("原对话或账户已变化，请重新选择消息。"); return; }
             }
             // Fork onto a new branch that shares the history up to this turn.
             var conversation = Blank();

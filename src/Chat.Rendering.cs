@@ -129,13 +129,13 @@ namespace PelnoFen
         private void UpdateSend()
         {
             Button send = Get<Button>("Send");
-            // Despite its name, this is true only when the input is empty and no file is attached.
+            // True only when the input is empty and no file is attached.
             // In that state dictate shows in place of send, and the attach button keeps its plain
             // tooltip.
-            bool hasDraft = Input.Text.Length == 0 && active["file"] == null;
-            bool show = streaming == null && hasDraft;
+            bool emptyDraft = Input.Text.Length == 0 && active["file"] == null;
+            bool show = streaming == null && emptyDraft;
             Button attach = Get<Button>("Attach");
-            bool hasContent = !hasDraft;
+            bool hasContent = !emptyDraft;
             attach.Content = hasContent ? "\uE710" : "\uE723";
             attach.ToolTip = hasContent ? "添加附件或语音输入" : "添加附件";
             AutomationProperties.SetName(attach, (string)attach.ToolTip);

@@ -107,9 +107,9 @@ sealed partial class Chat
             };
             // Refund requests, bank operations and payment reviews are joined to the order by the
             // normalised Guid string of its id.
-            var reviewsForOrder = refunds.Where(x =>
+            var requestsForOrder = refunds.Where(x =>
                 (string)x["orderId"] == item.Id).ToArray();
-            item.HasRequest = reviewsForOrder.Length > 0;
+            item.HasRequest = requestsForOrder.Length > 0;
             // A bank check is offered only where canCheckBank is exactly 1. A missing or other
             // value never adds one.
             foreach (var bank in operations.Where(x =>
@@ -133,7 +133,7 @@ sealed partial class Chat
             item.Title = item.PlanLabel + " · " + item.OrderLabel;
             // Progress lists review requests first, then refunds, then payment reviews, one per
             // line. Any channel notice replaces the generic progress label.
-            item.Progress = string.Join(Environment.NewLine, reviewsForOrder.Select(x =>
+            item.Progress = string.Join(Environment.NewLine, requestsForOrder.Select(x =>
                 "售后审核：" +
                 (((string)x["status"]) == "approved" ? "已通过" :
                     SubscriptionProgress((string)x["status"])) +

@@ -21,7 +21,6 @@ internal sealed partial class Chat
     Func<Task> refreshOpenCash;
     readonly Dictionary<string, string> captions = new Dictionary<string, string>();
 
-    void UpdateRailBalance() => RailWallet_Click(null, null);
     /// <summary>The last caption of this kind ("member", "wallet") read for the signed-in account, shown while it reloads.</summary>
     void RememberCaption(string kind, string text) => captions[api.Owner + "/" + kind] = text;
     string PreviousCaption(string kind) => captions.TryGetValue(api.Owner + "/" + kind, out var text) ? text : "";
@@ -50,8 +49,7 @@ internal sealed partial class Chat
     /// <summary>The confirmed part of a refund intent, what SaveConfirmedActionIfCurrent records.</summary>
     static JObject RefundConfirmation(JObject intent) => new JObject { ["orderId"] = intent["orderId"], ["allocationId"] = intent["allocationId"], ["amountFen"] = intent["amountFen"], ["reason"] = intent["reason"] };
     /// <summary>The text of a refusal whose status says more than the server's error; null: use the error.</summary>
-    static string RefundConfirmation(long status, JObject response) => status == 401 || status == 403 ? "登录状态已变化，请重新登录后核对。" : status == 409 ? "状态已经变化，请刷新后核对。" : status == 429 ? "操作过于频繁，请稍后再试。" : null;
-    static string ClassifyRefund(JObject result, long status) => RefundConfirmation(status, result);
+    static string RefusalText(long status, JObject response) => status == 401 || status == 403 ? "登录状态已变化，请重新登录后核对。" : status == 409 ? "状态已经变化，请刷新后核对。" : status == 429 ? "操作过于频繁，请稍后再试。" : null;
     /// <summary>The intent as refused by the server; kept with its allocation id, so a resubmission stays one request.</summary>
     static JObject DeclineConfirmation(JObject intent) => new JObject(intent) { ["declinedAt"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
     /// <summary>Drops the pending intent of a confirmed action (key kind-orderId) and saves while the dialog is current: null. Otherwise nothing is changed and the action's id is returned for the caller to report.</summary>

@@ -112,8 +112,8 @@ namespace PelnoFen {
             var data = rows.Select(row => new WalletOrder(row, owner)).ToList();
             // The loop does not stop at the first match, so every closed intent is forgotten, and
             // the state is saved only once.
-            bool drafted = false; foreach (var row in data) if (Host.ForgetClosedIntent(row)) drafted = true;
-            if (drafted) Host.Save();
+            bool forgotIntent = false; foreach (var row in data) if (Host.ForgetClosedIntent(row)) forgotIntent = true;
+            if (forgotIntent) Host.Save();
             methods = DesktopChannels(payload); verified = payload.Value<bool>("emailVerified"); limits = payload["amountRange"] as JObject;
             refundsEnabled = payload.Value<bool?>("refundsEnabled") == true;
             channelNote.Text = methods.Length == 0 ? "此设备暂无可用的充值方式" : verified ? "" : "充值前请先验证账户邮箱。";

@@ -39,7 +39,7 @@ using System; using System.Collections.Generic; using System.Collections.Special
         BindHistorySearch();Get<TextBox>("Find").TextChanged+=(_,__)=>History();Get<TextBox>("Find").ToolTip="搜索历史对话";
         win.AllowDrop=true;win.PreviewDragOver+=(_,e)=>{if(!e.Data.GetDataPresent(DataFormats.FileDrop))return;e.Effects=Busy|DeskVisible?DragDropEffects.None:DragDropEffects.Copy;e.Handled=true;};
         win.PreviewDrop+=(_,e)=>{if(!e.Data.GetDataPresent(DataFormats.FileDrop))return;e.Handled=true;if(Busy||DeskVisible)return;var paths=e.Data.GetData(DataFormats.FileDrop) as string[];if(paths!=null&&paths.Length>0)AttachPaths(paths);};
-        Input.TextChanged+=(_,__)=>{if(!selecting){active["draft"]=Input.Text; UpdateSend(); Later();}};
+        Input.TextChanged+=(_,__)=>{if(!selecting){active["draft"]=Input.Text; UpdateSend(); SaveLater();}};
         var composing=false;
         TextCompositionManager.AddPreviewTextInputStartHandler(Input, (_,e)=>composing=true);
         TextCompositionManager.AddPreviewTextInputHandler(Input, (_,e)=>composing=false);
@@ -84,7 +84,7 @@ using System; using System.Collections.Generic; using System.Collections.Special
     /// <summary>
     /// Restarting the timer debounces saves to 350 ms after the last keystroke.
     /// </summary>
-    private void Later(){saveTimer.Stop();saveTimer.Start();}
+    private void SaveLater(){saveTimer.Stop();saveTimer.Start();}
     private void Save(){
         saveTimer.Stop();
         // A blank conversation (no draft, no messages, no file) is never added to the session

@@ -13,11 +13,11 @@ sealed partial class Chat {
 void Email(bool fromSettings,Action<bool> done) {
  long visit=++emailVisit;
  string owner=api.Owner;
- Window dialog=Control<Window>("window");dialog.Title="验证邮箱";
- TextBlock recipient=Control<TextBlock>("account"),message=Control<TextBlock>("message");recipient.Text="正在读取账户信息";
- Label label=Control<Label>("label");
- PasswordBox token=Control<PasswordBox>("password");
- Button send=Control<Button>("send"),submit=Control<Button>("submit"),cancel=Control<Button>("cancel"),retry=Control<Button>("retry");
+ Window dialog=FormPart<Window>("window");dialog.Title="验证邮箱";
+ TextBlock recipient=FormPart<TextBlock>("account"),message=FormPart<TextBlock>("message");recipient.Text="正在读取账户信息";
+ Label label=FormPart<Label>("label");
+ PasswordBox token=FormPart<PasswordBox>("password");
+ Button send=FormPart<Button>("send"),submit=FormPart<Button>("submit"),cancel=FormPart<Button>("cancel"),retry=FormPart<Button>("retry");
  string endpoint=api.Owner==null?"":"/api/account/email?expectedAccountId="+Uri.EscapeDataString(api.Owner);
  DispatcherTimer timer=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};
  DateTime resendAt=DateTime.MinValue;
@@ -92,11 +92,11 @@ void Email(bool fromSettings,Action<bool> done) {
 }
 
 async Task RestoreCashVisit() {
- Window dialog=Control<Window>("window");
- TextBlock message=Control<TextBlock>("message");
- Button close=Control<Button>("cancel");
+ Window dialog=FormPart<Window>("window");
+ TextBlock message=FormPart<TextBlock>("message");
+ Button close=FormPart<Button>("cancel");
  Func<Task> read=delegate{return RestoreCashWindow(null,delegate(string text){message.Text=text;});};
- Button resume=Control<Button>("resume");
+ Button resume=FormPart<Button>("resume");
  resume.Click+=async delegate{resume.IsEnabled=false;
   try {
    await RestoreCashWindow(dialog,delegate(string text){message.Text=text;});

@@ -51,8 +51,8 @@ internal static class Reading
             // fall through to the ordinary web-link handling below.
             if (source is not null && href is not null && href.StartsWith("#yw-", StringComparison.Ordinal))
             {
-                var baton = source(href);
-                if (baton is not null) return baton;
+                var sourceLink = source(href);
+                if (sourceLink is not null) return sourceLink;
             }
             // Only absolute http and https links become clickable; any other href leaves s as a
             // plain Span holding the link text.

@@ -295,13 +295,13 @@ namespace PelnoFen {
         internal Task<JObject> AccountPostAsync(string path, string json) { return Json("POST", path, JObject.Parse(json)); }
         readonly ConcurrentQueue<JObject> kept = new ConcurrentQueue<JObject>();
         /// <summary>
-        /// Sends without throwing on a refusal and returns the HTTP status; ClearAsync then hands
+        /// Sends without throwing on a refusal and returns the HTTP status; TakeReplyAsync then hands
         /// over the reply's body, in the order the replies arrived, so overlapping calls (the
         /// statement's two tabs) each get their own. A lost connection still throws.
         /// </summary>
         internal Task<long> PostAsync(string path, JObject body, object origin = null) { return Keep("POST", path, body); }
         internal Task<long> GetAsync(string path) { return Keep("GET", path, null); }
-        internal Task<JObject> ClearAsync(long status) { return Task.FromResult(kept.TryDequeue(out var body) ? body : new JObject()); }
+        internal Task<JObject> TakeReplyAsync(long status) { return Task.FromResult(kept.TryDequeue(out var body) ? body : new JObject()); }
         async Task<long> Keep(string method, string path, JObject body) {
             using (var m = Request(method, path, body))
             using (var res = await http.SendAsync(m)) {

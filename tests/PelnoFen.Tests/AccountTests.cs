@@ -27,10 +27,10 @@ public class AccountTests
         Routes((m, p, b) => m == "POST" ? Json(400, "{\"error\":\"凭据无效\"}") : Json(200, "{\"account\":{\"email\":\"a@b.c\"}}"));
         var api = new Service { Owner = "a1" };
         Assert.Equal(400, await api.PostAsync("/api/account/email?expectedAccountId=a1", new JObject { ["ticket"] = "x" }));
-        Assert.Equal("凭据无效", (string)(await api.ClearAsync(400))["error"]);
-        Assert.False((await api.ClearAsync(400)).HasValues);
+        Assert.Equal("凭据无效", (string)(await api.TakeReplyAsync(400))["error"]);
+        Assert.False((await api.TakeReplyAsync(400)).HasValues);
         Assert.Equal(200, await api.GetAsync("/api/account"));
-        Assert.Equal("a@b.c", (string)(await api.ClearAsync(200)).SelectToken("account.email"));
+        Assert.Equal("a@b.c", (string)(await api.TakeReplyAsync(200)).SelectToken("account.email"));
     }
 
     [Theory]

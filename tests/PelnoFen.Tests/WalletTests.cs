@@ -23,7 +23,7 @@ public class WalletTests
         Routes(async (m, p, b) => { if (p.StartsWith("/api/account/ledger")) await Task.Delay(300); return Json(200, "{\"path\":\"" + p + "\"}"); });
         var api = new Service { Owner = "a1" };
         await Task.WhenAll(api.GetAsync("/api/account/ledger"), api.GetAsync("/api/account/refunds/history"));
-        Assert.Equal("/api/account/refunds/history", (string)(await api.ClearAsync(200))["path"]);
-        Assert.Equal("/api/account/ledger", (string)(await api.ClearAsync(200))["path"]);
+        Assert.Equal("/api/account/refunds/history", (string)(await api.TakeReplyAsync(200))["path"]);
+        Assert.Equal("/api/account/ledger", (string)(await api.TakeReplyAsync(200))["path"]);
     }
 }

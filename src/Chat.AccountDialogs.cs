@@ -119,8 +119,7 @@ internal sealed partial class Chat
                 DefaultExt = ".json",
                 FileName = "Yonder-Works-账户数据-" + DateTime.Now.ToString("yyyy-MM-dd") + ".json"
             };
-            var accepted = dialog.ShowDialog(window);
-            if (accepted != true || !current()) return;
+            if (dialog.ShowDialog(window) != true || !current()) return;
             string candidate = null;
             using (var cancellation = new CancellationTokenSource(TimeSpan.FromMinutes(3)))
             {

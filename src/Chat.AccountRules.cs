@@ -16,7 +16,7 @@ internal sealed partial class Chat
     {
         long value = 0;
         receivedCursor = token != null && (token.Type == JTokenType.Integer || token.Type == JTokenType.String) && long.TryParse((string)token, NumberStyles.None, CultureInfo.InvariantCulture, out value);
-        return receivedCursor ? value : (long?)null;
+        return receivedCursor ? value : null;
     }
 
     internal string NormalizedEmail(string text) => (text ?? "").Trim().ToLowerInvariant();

@@ -28,7 +28,7 @@ namespace PelnoFen
           if (owner != Host.api.Owner) { dialog.Close(); return; }
           // Models with no URLs are left out because saving sends the first URL as the base URL.
           var models = ((connection["chatModels"] as JArray) ?? new JArray()).OfType<JObject>()
-                        .Where(m => ((JArray) (m["urls"] as JArray ?? new JArray())).Count > 0)
+                        .Where(m => (m["urls"] as JArray ?? new JArray()).Count > 0)
                         .Select(m => new Choice {Label = (string) m["name"] + " · " + (string) m["vendor"], Model = m}).ToList();
           model.ItemsSource = models;
           model.SelectedIndex = models.Count == 0 ? -1 : 0;
@@ -74,7 +74,7 @@ namespace PelnoFen
           key.Clear(); writing = false; dialog.Close(); await Host.Refresh();
           // The save can succeed while the model stays unavailable; only an explicit true counts
           // as enabled.
-          if ((bool?) reply.Value<bool?>("enabled") != true) Host.Note("连接已保存，所选型号暂不可用。");
+          if (reply.Value<bool?>("enabled") != true) Host.Note("连接已保存，所选型号暂不可用。");
           Host.Input.Focus();
         }
         catch (Exception exception) { status.Text = Error(exception); }

@@ -90,7 +90,7 @@ namespace PelnoFen {
                         if (!Current) return; var current = Service.Find(projects, (string)chat.active["projectId"]);
                         try {
                             chat.AppendDraftFiles(new JObject[] { new JObject { { "id", f["id"] }, { "name", f["name"] }, { "content", content },
-                                { "selectedFrom", (object)current != null && Attached(current, f) ? "project" : "library" } } }); chat.Save(); chat.CloseDesk(); chat.Render(); chat.Input.Focus();
+                                { "selectedFrom", current != null && Attached(current, f) ? "project" : "library" } } }); chat.Save(); chat.CloseDesk(); chat.Render(); chat.Input.Focus();
                         } catch (Exception error) { if (Current) status.Text = Error(error); }
                     }); else status.Text += " · 已打开全文，聊天单份附件上限为 16,000 字节。";
                     var viewer = new TextBox { Text = content, IsReadOnly = true, BorderThickness = new Thickness(0),
@@ -133,7 +133,7 @@ namespace PelnoFen {
                     long when; if (!Due(d, t, out when)) return;
                     if (string.IsNullOrWhiteSpace(text.Text)) { status.Text = "请填写提醒内容。"; return; }
                     SaveAccount(new JObject { { "action", "reminder-edit" }, { "id", r["id"] }, { "text", text.Text.Trim() },
-                        { "dueAt", when }, { "expectedDueAt", r["dueAt"] }, { "revision", ((JToken)r).Value<long>("editRevision") } });
+                        { "dueAt", when }, { "expectedDueAt", r["dueAt"] }, { "revision", r.Value<long>("editRevision") } });
                 })); text.Focus();
             }
             void NewReminder() {

@@ -150,8 +150,7 @@ namespace PelnoFen
             var answer = restoring != null ? (restoring == true ? MessageBoxResult.Yes : MessageBoxResult.No) : MessageBox.Show("选择“是”恢复此对话；选择“否”永久删除。",
                 "回收站", MessageBoxButton.YesNoCancel);
             if (answer == MessageBoxResult.Cancel) return;
-            bool restore = answer == MessageBoxResult.Yes;
-            if (restore)
+            if (answer == MessageBoxResult.Yes)
             {
                 // Removing all three fields means DeletedThreads no longer lists the thread.
                 thread.Remove("deletedAt");

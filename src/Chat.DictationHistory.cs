@@ -310,7 +310,7 @@ internal sealed partial class Chat {
             }
             // updatedAt is clamped into the range DateTimeOffset can represent, so
             // FromUnixTimeMilliseconds does not throw on bad values.
-            var acc = 0L; var act = DateTimeOffset.MaxValue.ToUnixTimeMilliseconds(); var updated = DateTimeOffset.FromUnixTimeMilliseconds(Math.Max(acc, Math.Min(act, item.Value<long?>("updatedAt") ?? 0))).LocalDateTime.Date;
+            var updated = DateTimeOffset.FromUnixTimeMilliseconds(Math.Max(0L, Math.Min(DateTimeOffset.MaxValue.ToUnixTimeMilliseconds(), item.Value<long?>("updatedAt") ?? 0))).LocalDateTime.Date;
             var age = (DateTime.Today - updated).Days;
             var next = age <= 0 ? "今天" : age == 1 ? "昨天" : age < 7 ? "近七天" : "更早";
             // A header is shown only on the first row of each period. The list is ordered by time,

@@ -354,7 +354,7 @@ namespace PelnoFen
                     // does not collapse and flicker during the reload.
                     if (loadingRows)
                     {
-                        if (list.SelectedItem is StatementEntry waiting) loadingRows = false;
+                        if (list.SelectedItem is StatementEntry) loadingRows = false;
                         else return;
                     }
                     if (list.SelectedItem is not StatementEntry choice)

@@ -23,7 +23,7 @@ namespace PelnoFen
    if(!launchReady||!win.IsVisible||target==null||target.Session!=null&&Busy)return;
    // Another visible dialog takes priority: the link either reuses it, or waits until it closes
    // and then resumes.
-   Window blocking=Application.Current.Windows.Cast<Window>().LastOrDefault(IsOtherVisibleDialog);
+   Window blocking=Application.Current.Windows.Cast<Window>().LastOrDefault(IsOtherVisibleWindow);
    if(blocking!=null){
     // A membership link for the same account as the open membership window navigates that window
     // in place, leaving pendingLaunch set if no navigator is registered.
@@ -62,7 +62,7 @@ namespace PelnoFen
     if(ticket!=launchSequence||api.Owner!=owner||profile!=owner||!win.IsVisible)return;
     // If an overlay appeared during the read, the target is queued again instead of being shown
     // beneath it.
-    if(Application.Current.Windows.Cast<Window>().Any(IsOtherVisibleOverlay)){pendingLaunch=target;DispatchLaunch();}
+    if(Application.Current.Windows.Cast<Window>().Any(IsOtherVisibleWindow)){pendingLaunch=target;DispatchLaunch();}
     else ReviewCashOrder(win,owner,order);
    }catch(Exception){
     if(ticket==launchSequence&&owner==api.Owner&&win.IsVisible)MessageBox.Show(win,"无法读取这笔充值订单。请核对登录账户及网络，然后重新打开原链接。","核对充值订单");

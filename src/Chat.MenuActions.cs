@@ -188,11 +188,10 @@ namespace PelnoFen
             // The state reference is taken before the await; if it or the owner changes during the
             // sync, the result is dropped rather than written into the new state.
             var snapshot = state;
-            var document = (JObject)snapshot["pending"];
-            var current = document[id];
+            var pending = (JObject)snapshot["pending"];
             var local = CloudThread(active);
             var proposed = (JObject)local.DeepClone();
-            var baseVersion = current as JObject;
+            var baseVersion = pending[id] as JObject;
             // A pending entry's draft is carried over so the sync does not replace it with the
             // local draft.
             if (baseVersion != null && baseVersion["draft"] != null) proposed["draft"] = baseVersion["draft"].DeepClone();
@@ -202,8 +201,8 @@ namespace PelnoFen
             // The pending entry is cleared only if the conversation was not edited during the
             // sync; otherwise it stays, with what was just written as its baseline, so the newer
             // edits are pushed later.
-            if (JToken.DeepEquals(local, CloudThread(active))) document.Remove(id);
-            else document[id] = proposed.DeepClone();
+            if (JToken.DeepEquals(local, CloudThread(active))) pending.Remove(id);
+            else pending[id] = proposed.DeepClone();
             Save();
         }
     }

@@ -361,11 +361,8 @@ namespace PelnoFen
                         });
                     else
                     {
-                        // The summary is captured per iteration so each button keeps its own
-                        // label.
-                        string file_ = summary;
-                        Button attachment = ActionButton(file_, new AttachmentContext { Host = context, name = name, text = text }.ShowTextDialog);
-                        AutomationProperties.SetName(attachment, "查看附件：" + file_);
+                        Button attachment = ActionButton(summary, new AttachmentContext { Host = context, name = name, text = text }.ShowTextDialog);
+                        AutomationProperties.SetName(attachment, "查看附件：" + summary);
                         box.Children.Add(attachment);
                     }
                 }
@@ -398,8 +395,7 @@ namespace PelnoFen
             {
                 // The owner is captured when the menu is built, so the launch uses the account
                 // that was active then.
-                string owner = api.Owner;
-                Item(menu, "用这条提问新建工作", new ChatWorkContext { Host = context, owner = owner }.RunChatWork);
+                Item(menu, "用这条提问新建工作", new ChatWorkContext { Host = context, owner = api.Owner }.RunChatWork);
             }
             if (!user) Item(menu, "模型与用量", () => ShowReplyDetails(msg));
             body.ContextMenu = menu;

@@ -218,7 +218,7 @@ namespace PelnoFen {
                 handler.Accumulator = new StringBuilder();
                 handler.tick = Stopwatch.StartNew();
                 handler.checkpoint = Stopwatch.StartNew();
-                await api.Stream(request, new Func<JObject, Task>(handler.Dispatch), streaming.Token);
+                await api.Stream(request, handler.Dispatch, streaming.Token);
             }
             catch (Exception ex) {
                 context.streamError = ex;
@@ -288,15 +288,15 @@ namespace PelnoFen {
             }
             // Finishing and syncing run on the UI thread. A sync failure is kept in the context
             // rather than thrown.
-            await win.Dispatcher.InvokeAsync(new Action(context.FinishStream));
+            await win.Dispatcher.InvokeAsync(context.FinishStream);
             context.syncError = null;
             try {
-                await win.Dispatcher.InvokeAsync<Task>(new Func<Task>(SaveRemote)).Task.Unwrap();
+                await win.Dispatcher.InvokeAsync(SaveRemote).Task.Unwrap();
             }
             catch (Exception ex) {
                 context.syncError = ex;
             }
-            await win.Dispatcher.InvokeAsync(new Action(context.FinishSync));
+            await win.Dispatcher.InvokeAsync(context.FinishSync);
         }
         private async Task OpenLinkedSession(ExternalTarget target, long ticket, string owner) {
             JObject current = active;
@@ -310,7 +310,7 @@ namespace PelnoFen {
                 }
                 // While busy, or while another window is showing, the target is queued so it can
                 // be dispatched again later.
-                if (Busy || Application.Current.Windows.Cast<Window>().Any(new Func<Window, bool>(IsOtherVisibleWindow))) {
+                if (Busy || Application.Current.Windows.Cast<Window>().Any(IsOtherVisibleWindow)) {
                     pendingLaunch = target;
                     DispatchLaunch();
                     return;

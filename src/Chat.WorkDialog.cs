@@ -81,10 +81,9 @@ namespace PelnoFen
                     {
                         string accountQuery = "expectedAccountId=" + Uri.EscapeDataString(this.owner);
                         JObject catalog = await this.OwnerChat.api.Json("GET", "/api/agent/tasks?catalog=1&" + accountQuery, null, new System.Threading.CancellationToken());
-                        bool? workbenchEnabled = (bool?)catalog["workbenchEnabled"];
                         // The reply has to be for the account that was asked about and must allow
                         // the workbench. Otherwise loading stops with the error shown.
-                        if ((string)catalog["accountId"] != this.owner || workbenchEnabled != true)
+                        if ((string)catalog["accountId"] != this.owner || (bool?)catalog["workbenchEnabled"] != true)
                         {
                             throw new System.IO.IOException("当前账户可查看工作记录，创建工作需要工作台权益。");
                         }
@@ -193,8 +192,7 @@ namespace PelnoFen
                             {
                                 length++;
                             }
-                            DateTimeOffset dateTimeOffset = DateTimeOffset.FromUnixTimeMilliseconds((long)file["createdAt"]).ToLocalTime();
-                            label = string.Concat(new object[] { label, " · ", dateTimeOffset.ToString("yyyy-MM-dd HH:mm"), " · ", (long)file["size"], " 字节 · ", fileId.Substring(0, length) });
+                            label = string.Concat(new object[] { label, " · ", DateTimeOffset.FromUnixTimeMilliseconds((long)file["createdAt"]).ToLocalTime().ToString("yyyy-MM-dd HH:mm"), " · ", (long)file["size"], " 字节 · ", fileId.Substring(0, length) });
                         }
                         System.Windows.Controls.CheckBox checkBox = new System.Windows.Controls.CheckBox();
                         checkBox.Tag = file;
@@ -341,8 +339,7 @@ namespace PelnoFen
             /// </summary>
             private static bool IsReady(Newtonsoft.Json.Linq.JObject m)
             {
-                bool? nullable = (bool?)m["ready"];
-                return nullable == true;
+                return (bool?)m["ready"] == true;
             }
 
             /// <summary>

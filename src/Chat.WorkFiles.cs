@@ -221,14 +221,14 @@ namespace PelnoFen
                     if (!earlier && ((history ? (string)row["accountId"] != owner : (string)row["projectId"] != (string)thread["projectId"] || (string)runs[index]["accountId"] != owner || (string)runs[index]["threadId"] != (string)thread["id"] || (string)runs[index]["taskId"] != id)))
                         throw new InvalidDataException("记录归属未确认。");
                     // Only tasks carry an ordinal, taken from their paired run.
-                    int? ordinal = history ? (int?)null : WorkOrdinal(runs[index]);
+                    int? ordinal = history ? null : WorkOrdinal(runs[index]);
                     string title = (string)row[history ? "title" : "goal"],
                         detail = history ? "" : WorkStatus(row, ordinal);
                     if (history && !earlier)
                     {
                         int tail = (int)row["tailOrdinal"];
                         if (tail > 0) detail = tail + " 轮";
-                        if (((JToken)row).Value<string>("draftRecordId") != null)
+                        if (row.Value<string>("draftRecordId") != null)
                             detail += (detail == "" ? "" : " · ") + "有草稿";
                         // updatedAt is Unix milliseconds, shown in local time.
                         DateTime updated = DateTimeOffset.FromUnixTimeMilliseconds((long)row["updatedAt"]).LocalDateTime;

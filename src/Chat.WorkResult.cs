@@ -38,8 +38,6 @@ internal sealed partial class Chat
     /// </summary>
     private void ShowWorkResult(Window parent, string owner, JObject task, JObject project, int? ordinal, bool readOnly = false)
     {
-        const double mark = 28;
-        const double open = 8;
         const double horizontalPadding = 22;
         var body = new StackPanel { Margin = new Thickness(horizontalPadding, 16, horizontalPadding, 12) };
         var dialog = Dialog("工作详情", body, 570);
@@ -51,7 +49,7 @@ internal sealed partial class Chat
         dialog.Content = null;
         var shell = new DockPanel();
         dialog.Content = shell;
-        var footer = new StackPanel { Margin = new Thickness(22, 8, 22, 16) };
+        var footer = new StackPanel { Margin = new Thickness(horizontalPadding, 8, horizontalPadding, 16) };
         DockPanel.SetDock(footer, Dock.Bottom);
         shell.Children.Add(footer);
         shell.Children.Add(viewport);
@@ -95,8 +93,7 @@ internal sealed partial class Chat
         var back = ActionButton(WorkBackLabel(parent), () => dialog.DialogResult = false);
         back.IsCancel = true;
         links.Children.Add(back);
-        var resultTools = new[] { read, download, deliver };
-        foreach (var child in resultTools) child.Visibility = Visibility.Collapsed;
+        foreach (var child in new[] { read, download, deliver }) child.Visibility = Visibility.Collapsed;
         r.read = read; r.download = download; r.deliver = deliver; r.share = share; r.showContent = r.DisplayText; a.refresh = a.LoadPreview;
         if (readOnly) { links.Children.Remove(deliver); links.Children.Remove(share); }
         share.Click += a.OnShareClick;
@@ -124,8 +121,4 @@ internal sealed partial class Chat
         > ((string)m["role"] == "assistant" ? 1_000_000 : 20_000);
 
     private bool IsOtherVisibleWindow(Window w) => w != win && w.IsVisible;
-
-    private bool IsOtherVisibleDialog(Window w) => w != win && w.IsVisible;
-
-    private bool IsOtherVisibleOverlay(Window w) => w != win && w.IsVisible;
 }

@@ -41,7 +41,7 @@ long? expires=current.Value<long?>("expiresAt");int? days=current.Value<int?>("l
 // not-yet-created link shows its lifetime in days.
 string life=created&&expires>0&&expires<=253402300799999L?"有效至 "+DateTimeOffset.FromUnixTimeMilliseconds(expires.Value).LocalDateTime.ToString("yyyy-MM-dd HH:mm"):!created&&days>0?"有效期 "+days+" 天":"服务未提供有效期";
 note.Text=primary.IsEnabled?audience+"。"+life+"。":"新的分享链接已暂停。";};
-var path_=path+"&artifact=share-status";var status=await api.Json("GET",path_);current=status["share"] as JObject;
+var status=await api.Json("GET",path+"&artifact=share-status");current=status["share"] as JObject;
 // No dialog opens when the status has no share object.
 if(!parent.IsVisible||owner!=api.Owner||current==null)return;
 var panel=new StackPanel{Margin=new Thickness(20)};dialog=Dialog("分享成果",panel,430);dialog.Owner=parent;panel.Children.Add(new TextBlock{Text=ResultName(snapshot),FontSize=18,TextWrapping=TextWrapping.Wrap});

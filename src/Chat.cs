@@ -33,7 +33,7 @@ using System; using System.Collections.Generic; using System.Collections.Special
         Click("Send",()=>{if(streaming!=null){streaming.Cancel();return;}_=Send(null);});
         Click("RailWallet",()=>{if(!Busy&&api.Owner!="")OpenWallet();});Click("LibraryNav",()=>OpenDesk("资料与项目"));Click("ScheduleNav",()=>OpenDesk("定时提醒"));Click("SettingsNav",()=>OpenDesk("设置"));
         Click("Dictate",Dictate);Click("WorkRecords",OpenWorkRecords);Click("Picker",Choose);Click("Attach",Attachment);Click("RemoveAttachment",()=>{active.Remove("file");Note("");Save();Render();});Click("Account",Account);Click("More",Menu);
-        var readingArea=Get<ScrollViewer>("Scroll");Click("JumpLatest",JumpToLatest);readingArea.ScrollChanged+=ReaderScrolled;
+        Click("JumpLatest",JumpToLatest);Get<ScrollViewer>("Scroll").ScrollChanged+=ReaderScrolled;
         Click("RetrySave",async()=>await Sync());Click("Toggle",()=>Rail(!railTargetOpen,true));
         Get<ListBox>("History").SelectionChanged+=(_,__)=>{if(!selecting&&Get<ListBox>("History").SelectedItem is Row row&&SearchQuery=="")Open(row.Thread);};
         BindHistorySearch();Get<TextBox>("Find").TextChanged+=(_,__)=>History();Get<TextBox>("Find").ToolTip="搜索历史对话";
@@ -109,7 +109,7 @@ using System; using System.Collections.Generic; using System.Collections.Special
     private static string Error(Exception e)=>!(e is HttpRequestException)?e.GetBaseException().Message:"暂时连不上服务，请检查网络后重试。";
     private void Open(JObject thread){if(Busy)return;CloseDesk();ClearSearchReturn();Save();active=thread;Note("");Render();}
     private void New(){if(Busy)return;CloseDesk();ClearSearchReturn();Save();active=Blank();Note("");Render();Input.Focus();}
-    private IEnumerable<JObject> Ready(){return from m in catalog.OfType<JObject>() where (bool?)m.Value<bool?>("ready")==true && ((bool?)m.Value<bool?>("legacy"))!=true && (!(m["capabilities"] is JArray caps)||caps.Values<string>().Contains("chat")) select m;}
+    private IEnumerable<JObject> Ready(){return from m in catalog.OfType<JObject>() where m.Value<bool?>("ready")==true && m.Value<bool?>("legacy")!=true && (!(m["capabilities"] is JArray caps)||caps.Values<string>().Contains("chat")) select m;}
 
     private static bool AutomaticFunding(string value)=>value=="byok"||value=="platform"||value=="mock";
     private bool UsesMemberModels()=>api.Owner!="" && catalog.OfType<JObject>().Any(m=>(string)m["funding"]=="platform");

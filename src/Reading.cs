@@ -33,7 +33,7 @@ internal static class Reading
         if (e.Name.LocalName == "br") return new LineBreak();
         var s = e.Name.LocalName switch
         {
-            "strong" => (Span)new Bold(),
+            "strong" => new Bold(),
             "em" => new Italic(),
             _ => new Span(),
         };

@@ -170,8 +170,7 @@ namespace PelnoFen
         {
             using (var request = new HttpRequestMessage(HttpMethod.Post, "/shared-result")) {
                 if (authenticated) {
-                    var login = LocalState.Read("login");
-                    var session = (string)login["session"];
+                    var session = (string)LocalState.Read("login")["session"];
                     if (string.IsNullOrEmpty(session)) {
                         // Without a saved session a synthetic 401 is returned, so the caller shows
                         // the sign-in message instead of sending a request.

@@ -76,12 +76,6 @@ sealed partial class Chat
         public void OnConfirm(object s, RoutedEventArgs e) => ConfirmOrder();
     }
 
-    sealed partial class WalletDialog
-    {
-        public void OnDetailClicked(object s, RoutedEventArgs e) => OnReloadClicked(s, e);
-        public void OnWindowLoaded(object s, RoutedEventArgs e) => OnReloadClicked(s, e);
-    }
-
     /// <summary>The wallet's "继续核对上次订单": reviews the cash order saved as open, then reloads the wallet.</summary>
     private sealed class RestoreCashDialog
     {

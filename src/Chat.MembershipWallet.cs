@@ -478,7 +478,7 @@ internal sealed partial class Chat
         var buttons = new WrapPanel();
         var statement = ActionButton("收支与退款明细", wallet.OnStatementClicked);
         buttons.Children.Add(statement);
-        statement.Click += wallet.OnRefreshClicked;
+        statement.Click += wallet.OnReloadClicked;
         // A resume button appears only when a cash order id from an earlier session is still on
         // record.
         if (WorkId((string?)state["openCashOrder"]))
@@ -502,9 +502,9 @@ internal sealed partial class Chat
         panel.Children.Add(wallet.refund);
         panel.Children.Add(buttons);
         wallet.refund.Click += wallet.OnRefundClicked;
-        wallet.collect.Click += wallet.OnCollectClicked;
-        wallet.original.Click += wallet.OnDetailClicked;
-        wallet.dialog.Loaded += wallet.OnWindowLoaded;
+        wallet.collect.Click += wallet.OnReloadClicked;
+        wallet.original.Click += wallet.OnReloadClicked;
+        wallet.dialog.Loaded += wallet.OnReloadClicked;
         // After the modal closes, the side balance is refreshed because top-ups or refunds may
         // have changed it. Focus then returns to the account button.
         wallet.dialog.ShowDialog();

@@ -146,10 +146,6 @@ namespace PelnoFen {
             public void OnStatementClicked() {
         Host.WalletStatement(dialog, owner);
             }
-
-            public async void OnRefreshClicked(object s, RoutedEventArgs e) {
-        await read();
-            }
             public void OnChooseTopUp() {
         Host.ChooseTopUp(dialog, owner, methods, limits);
             }
@@ -175,10 +171,6 @@ namespace PelnoFen {
         // checkout started without payment.
         original.Visibility = row != null && (!row.PaidOrClosed || row.CheckoutStarted && row.Status != "paid") ? Visibility.Visible : Visibility.Collapsed;
         detail.Text = row == null ? "" : row.Detail; AutomationProperties.SetHelpText(detail, row == null ? "" : "订单编号 " + row.Id); detail.Visibility = row == null ? Visibility.Collapsed : Visibility.Visible;
-            }
-
-            public async void OnCollectClicked(object s, RoutedEventArgs e) {
-        await read();
             }
         }
     }

@@ -346,7 +346,7 @@ namespace PelnoFen {
                 }
             }
         }
-        private sealed class LaunchClosure {
+        private sealed class DeferredLaunch {
             public ExternalTarget target;
             public long ticket;
             public Chat host;

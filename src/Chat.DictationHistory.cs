@@ -331,11 +331,11 @@ internal sealed partial class Chat {
     private void BindHistorySearch() {
         var list = Get<ListBox>("History"); TextBox find = Get<TextBox>("Find");
         Click("SearchReturn", ReturnToSearch);
-        Click("ManageHistory", delegate { SessionHistory(list.Items.OfType<Row>().Where(delegate(Row r) { return CanTrashHistory(r.Thread); }).ToArray(), false); });
+        Click("ManageHistory", delegate { TrashHistoryDialog(list.Items.OfType<Row>().Where(delegate(Row r) { return CanTrashHistory(r.Thread); }).ToArray(), false); });
         Click("HistoryBin", RecycleBin);
         // The Delete key offers only the selected row for deletion, and only when it can be trashed.
         list.PreviewKeyDown += delegate(object s, KeyEventArgs e) {
-            if (e.Key == Key.Delete && !Busy && list.SelectedItem is Row row && CanTrashHistory(row.Thread)) { e.Handled = true; SessionHistory(new[] { row }, true); }
+            if (e.Key == Key.Delete && !Busy && list.SelectedItem is Row row && CanTrashHistory(row.Thread)) { e.Handled = true; TrashHistoryDialog(new[] { row }, true); }
         };
         // The menu is built for the row under the pointer, falling back to the selection. Handling
         // the event suppresses the menu when there is nothing to act on.
@@ -343,7 +343,7 @@ internal sealed partial class Chat {
             var item = e.OriginalSource is DependencyObject source ? ItemsControl.ContainerFromElement(list, source) as ListBoxItem : null;
             var row = item == null ? list.SelectedItem as Row : item.Content as Row;
             if (Busy || row == null || !CanTrashHistory(row.Thread)) { e.Handled = true; return; }
-            list.ContextMenu!.Items.Clear(); Item(list.ContextMenu, "永久删除", delegate { SessionHistory(new[] { row }, true); });
+            list.ContextMenu!.Items.Clear(); Item(list.ContextMenu, "永久删除", delegate { TrashHistoryDialog(new[] { row }, true); });
         };
         list.ContextMenu = new ContextMenu();
         // A click opens a result only while a query is active. Without a query, normal selection

@@ -25,7 +25,7 @@ namespace PelnoFen
 {
     internal sealed partial class Chat
     {
-        private async void SessionHistory(Row[] rows, bool preselect)
+        private async void TrashHistoryDialog(Row[] rows, bool preselect)
         {
             if (Busy || rows.Length == 0) return;
             var startedState = state;
@@ -46,7 +46,7 @@ namespace PelnoFen
 
             // A set, so checking the same id twice still counts one conversation.
             var selected = new HashSet<string>();
-            void Count()
+            void UpdatePurge()
             {
                 purge.IsEnabled = selected.Count > 0;
                 purge.Content = selected.Count == 0 ? "永久删除" : "永久删除 " + selected.Count;
@@ -55,8 +55,8 @@ namespace PelnoFen
             {
                 string id = (string)row.Thread["id"];
                 var box = new CheckBox { Content = row.Title, Padding = new Thickness(4), MinHeight = 34, VerticalContentAlignment = VerticalAlignment.Center };
-                box.Checked += (sender, args) => { selected.Add(id); Count(); };
-                box.Unchecked += (sender, args) => { selected.Remove(id); Count(); };
+                box.Checked += (sender, args) => { selected.Add(id); UpdatePurge(); };
+                box.Unchecked += (sender, args) => { selected.Remove(id); UpdatePurge(); };
                 list.Children.Add(box);
                 // Set after the handlers are attached so a preselected box fires Checked and lands
                 // in the set, enabling the delete button.

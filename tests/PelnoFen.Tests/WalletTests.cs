@@ -20,7 +20,7 @@ public class WalletTests
     [Fact]
     public async Task KeptReplies_OfOverlappingCalls_EachReachTheirOwnCaller()
     {
-        Routes(async (m, p, b) => { if (p.StartsWith("/api/account/ledger")) await Task.Delay(300); return Json(200, "{\"path\":\"" + p + "\"}"); });
+        Routes(async (m, p, b) => { if (p.StartsWith("/api/account/ledger")) await Task.Delay(1500); return Json(200, "{\"path\":\"" + p + "\"}"); });
         var api = new Service { Owner = "a1" };
         await Task.WhenAll(api.GetAsync("/api/account/ledger"), api.GetAsync("/api/account/refunds/history"));
         Assert.Equal("/api/account/refunds/history", (string)(await api.TakeReplyAsync(200))["path"]);
